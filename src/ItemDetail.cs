@@ -1,0 +1,40 @@
+namespace WelleZo;
+
+/// <summary>
+/// Immutable snapshot of one stored entry. Record equality compares the array members by reference,
+/// so two details with equal contents but separate arrays are not equal.
+/// </summary>
+internal sealed record ItemDetail(
+    string Id,
+    string Name,
+    string Type,
+    string Username,
+    string Password,
+    string PasswordStrengthLabel,
+    string Url,
+    string PrimaryUrlMatchMode,
+    string[] AdditionalUrlLines,
+    string[] CustomFieldLines,
+    string[] TypeFieldLines,
+    string Notes,
+    string[] Tags,
+    string FolderId,
+    bool Favorite,
+    bool HasTotp,
+    TotpSummary[] Totps,
+    string[] AdditionalTotpLines,
+    int? TotpDigits,
+    int? TotpPeriod,
+    string CreatedAt,
+    string UpdatedAt,
+    string DeletedAt,
+    string ExpiresAt,
+    string ReminderAt,
+    string[] RelatedItemIds,
+    AttachmentSummary[] Attachments,
+    ItemVersionSummary[] Versions,
+    int PasswordHistoryCount,
+    PasswordHistoryItem[] PasswordHistory,
+    VaultUrlEditorItem[] Urls,
+    VaultTotpEditorItem[] TotpConfigs,
+    VaultCustomFieldEditorItem[] CustomFields);
