@@ -397,6 +397,18 @@ internal sealed record FolderSummary(
     string UpdatedAt)
 {
     /// <summary>
+    /// The constructor parameters share the property names, hence the explicit this.
+    /// </summary>
+    public FolderSummary(string Id, string Name, string? Icon, string Color, string? ParentId, int SortOrder)
+        : this(Id, Name, ParentId, Icon, "", "")
+    {
+        this.Color = Color;
+        this.SortOrder = SortOrder;
+    }
+
+    public string Color { get; init; } = "";
+    public int SortOrder { get; init; }
+    /// <summary>
     /// This copies Name once, at construction. A with-expression that changes Name keeps the old
     /// DisplayName unless DisplayName is set too.
     /// </summary>

@@ -8,7 +8,7 @@ internal sealed record EntryTagChip(string Name, Brush Background, Brush BorderB
     /// <summary>
     /// Muted changes only the foreground; background and border stay fixed.
     /// </summary>
-    public static EntryTagChip Neutral(string name, bool muted)
+    public static EntryTagChip Neutral(string name, bool muted = false)
     {
         return Create(name,
             background: Color.FromArgb(255, 30, 41, 59),

@@ -8,31 +8,6 @@ using Windows.UI;
 namespace WelleZo;
 
 /// <summary>
-/// The constructor parameters share the property names, hence the explicit this. Depth is the only
-/// member settable after construction.
-/// </summary>
-internal sealed class FolderSummary
-{
-    public FolderSummary(string Id, string Name, string? Icon, string Color, string? ParentId, int SortOrder)
-    {
-        this.Id = Id;
-        this.Name = Name;
-        this.Icon = Icon;
-        this.Color = Color;
-        this.ParentId = ParentId;
-        this.SortOrder = SortOrder;
-    }
-
-    public string Id { get; init; }
-    public string Name { get; init; }
-    public string? Icon { get; init; }
-    public string Color { get; init; }
-    public string? ParentId { get; init; }
-    public int SortOrder { get; init; }
-    public int Depth { get; set; }
-}
-
-/// <summary>
 /// Record equality covers every instance field, including the view-state fields and the event
 /// below. Two summaries of the same entry therefore stop comparing equal once their selection,
 /// hover or layout state differs.
@@ -414,7 +389,7 @@ internal sealed record ItemSummary(
     /// give the first tag plus "+4". Two or fewer tags are always shown in full.
     /// </summary>
     public EntryTagChip[] TagChips => CompactDisplay && Tags.Length > 2
-        ? new[] { EntryTagChip.Neutral(Tags[0]), EntryTagChip.Neutral($"+{Tags.Length - 1}", alwaysVisible: true) }
+        ? new[] { EntryTagChip.Neutral(Tags[0]), EntryTagChip.Neutral($"+{Tags.Length - 1}", muted: true) }
         : Tags.Select(EntryTagChip.ForTag).ToArray();
 
     public string FavoriteIcon => Favorite ? "\uE735" : "\uE734";

@@ -1,7 +1,6 @@
 using System.IO.Pipes;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using PassaryWindows.Models;
 using Microsoft.UI.Dispatching;
 using Windows.Storage.Pickers;
 using WinRT.Interop;

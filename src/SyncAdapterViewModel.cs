@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using PassaryWindows.Models;
 using Windows.Storage;
 using Windows.Storage.AccessCache;
 

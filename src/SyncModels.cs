@@ -600,6 +600,20 @@ internal static class SyncDisplay {
       .ToString("MMM d, yyyy HH:mm");
 }
 
+/// <summary>
+/// One place the encrypted vault syncs to. A read returns the remote object and its version; a
+/// write succeeds only while the remote still has the expected version.
+/// </summary>
+internal interface IWindowsSyncTransport : IDisposable {
+  Task<SelectedFolderReadResult> ReadAsync(CancellationToken cancellationToken = default);
+
+  Task<SelectedFolderRemoteObject> WriteAsync(
+    string encryptedVault,
+    string expectedVersion,
+    CancellationToken cancellationToken = default
+  );
+}
+
 internal sealed class SelectedFolderWindowsSyncTransport : IWindowsSyncTransport {
   private readonly string folderPath;
   private readonly string vaultId;
