@@ -1,0 +1,118 @@
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text.Json.Nodes;
+
+namespace PassaryPlatform;
+
+/// <summary>
+/// Credentials, locking every session, vault settings and the recovery policy. Settings are the
+/// vault's own settings object, replaced whole by an update; the recovery policy is kept in the
+/// vault content as "recoveryPolicy" and reads as the defaults until one is stored.
+/// </summary>
+public static partial class Engine
+{
+    static readonly string[] PolicyFields =
+    [
+        "trashRetentionDays", "automaticSnapshotIntervalHours", "automaticSnapshotRetentionDays",
+        "maxAutomaticSnapshots", "restoreVerificationIntervalDays"
+    ];
+
+    [ModuleInitializer]
+    internal static void RegisterSettings()
+    {
+        Operations["vault.rewrapCredentials"] = RewrapCredentials;
+        Operations["system.lockAll"] = LockAll;
+        Operations["settings.get"] = payload => new JsonObject { ["settings"] = Session(payload).Settings.DeepClone() };
+        Operations["settings.update"] = UpdateSettings;
+        Operations["recovery.getPolicy"] = payload => new JsonObject { ["policy"] = Policy(Session(payload)) };
+        Operations["recovery.updatePolicy"] = UpdatePolicy;
+        Operations["recovery.applyTrashRetention"] = ApplyTrashRetention;
+    }
+
+    /// <summary>Applies a change to the session, touches it and answers with its summary.</summary>
+    static JsonNode Changed(VaultSession session, Action change)
+    {
+        change();
+        session.Touch();
+        return new JsonObject { ["summary"] = Summary(session) };
+    }
+
+    /// <summary>
+    /// Changes the master password and the keyfile together: the current password and keyfile must
+    /// derive the session's key, then the vault takes a fresh salt and the key of the new password
+    /// and keyfile (none removes the keyfile). The file keeps the old credentials until it is saved.
+    /// </summary>
+    static JsonNode RewrapCredentials(JsonObject payload)
+    {
+        var session = Session(payload);
+        var proof = DeriveKey(RequiredString(payload, "currentPassword"), Keyfile(payload, "currentKeyfileBase64"), session.Salt);
+        var proven = CryptographicOperations.FixedTimeEquals(proof, session.Key);
+        CryptographicOperations.ZeroMemory(proof);
+        if (!proven) throw new EngineException("The current master password or keyfile is incorrect.");
+        var keyfile = Keyfile(payload, "newKeyfileBase64");
+        var salt = RandomNumberGenerator.GetBytes(16);
+        var key = DeriveKey(RequiredString(payload, "newPassword"), keyfile, salt);
+        return Changed(session, () =>
+        {
+            CryptographicOperations.ZeroMemory(session.Key);
+            session.Key = key;
+            session.Salt = salt;
+            session.HasKeyfile = keyfile is not null;
+        });
+    }
+
+    static JsonNode LockAll(JsonObject payload)
+    {
+        foreach (var session in Sessions.Values) CryptographicOperations.ZeroMemory(session.Key);
+        Sessions.Clear();
+        return new JsonObject { ["locked"] = true };
+    }
+
+    static JsonNode UpdateSettings(JsonObject payload)
+    {
+        var session = Session(payload);
+        var settings = payload["settings"] as JsonObject ?? throw new EngineException("'settings' is required.");
+        return Changed(session, () => session.Content["settings"] = settings.DeepClone());
+    }
+
+    /// <summary>The stored policy, or the defaults for a vault that has none.</summary>
+    static JsonObject Policy(VaultSession session) =>
+        session.Content["recoveryPolicy"]?.DeepClone() as JsonObject ?? new JsonObject
+        {
+            ["trashRetentionDays"] = 30,
+            ["automaticSnapshotIntervalHours"] = 24,
+            ["automaticSnapshotRetentionDays"] = 30,
+            ["maxAutomaticSnapshots"] = 20,
+            ["restoreVerificationIntervalDays"] = 30
+        };
+
+    static JsonNode UpdatePolicy(JsonObject payload)
+    {
+        var session = Session(payload);
+        var given = payload["policy"] as JsonObject ?? throw new EngineException("'policy' is required.");
+        var policy = new JsonObject();
+        foreach (var field in PolicyFields)
+            policy[field] = given[field] is JsonValue value && value.TryGetValue<int>(out var number)
+                ? number
+                : throw new EngineException($"'{field}' must be a whole number.");
+        return Changed(session, () => session.Content["recoveryPolicy"] = policy);
+    }
+
+    /// <summary>
+    /// Purges the items that have been in the trash longer than the policy's retention days. A
+    /// retention of 0 keeps the trash until it is purged by hand; with nothing expired the vault
+    /// is left as it is, since every save applies retention first.
+    /// </summary>
+    static JsonNode ApplyTrashRetention(JsonObject payload)
+    {
+        var session = Session(payload);
+        var days = Policy(session)["trashRetentionDays"]!.GetValue<int>();
+        var cutoff = DateTimeOffset.UtcNow.AddDays(-days);
+        var expired = days == 0 ? [] : session.Items.OfType<JsonObject>()
+            .Where(item => item["deletedAt"] is JsonValue deletedAt
+                && DateTimeOffset.Parse(deletedAt.GetValue<string>(), null, System.Globalization.DateTimeStyles.RoundtripKind) < cutoff)
+            .ToList();
+        if (expired.Count == 0) return new JsonObject { ["summary"] = Summary(session) };
+        return Changed(session, () => expired.ForEach(item => session.Items.Remove(item)));
+    }
+}
