@@ -1,0 +1,154 @@
+// Stand-in for passary_platform's encrypted sync merge (see Exports.cs): a remote copy of the
+// vault is opened with the session's key, compared record by record and merged.
+using System.Runtime.CompilerServices;
+using System.Text.Json.Nodes;
+using static PassaryPlatform.StoredItems;
+
+namespace PassaryPlatform;
+
+/// <summary>
+/// sync.review and sync.resolve. The remote file must be the same vault and open with the
+/// session's key (a copy whose credentials were changed does not). Items and folders are compared
+/// by id, ignoring history, updatedAt and lastUsedAt. A record on one side only was added there;
+/// one that differs was changed on the side whose history holds the other side's version, and is
+/// a conflict when neither does (folders keep no history, so a folder changed on both sides is
+/// always one). The relationship is identical, local-ahead, remote-ahead or diverged.
+///
+/// Resolving takes each record changed on one side from that side, and each conflict from the
+/// side its choice ("local" or "remote", keyed by the conflict id) names. Device grants are merged
+/// by device, the later event (approval or revocation) winning; the rest of the content (settings
+/// and the like) stays local. The merged vault is dirty, with its encrypted form and save token.
+/// </summary>
+public static partial class Engine
+{
+    sealed record RecordChange(string Kind, string Id, JsonObject? Local, JsonObject? Remote, string Side)
+    {
+        public string ConflictId => $"{(Kind == "items" ? "item" : "folder")}:{Id}";
+    }
+
+    [ModuleInitializer]
+    internal static void RegisterSync()
+    {
+        Operations["sync.review"] = payload =>
+        {
+            var session = Session(payload);
+            var remote = RemoteCopy(session, payload);
+            var changes = RecordChanges(session.Content, remote.Content);
+            return new JsonObject
+            {
+                ["vaultId"] = session.VaultId,
+                ["relationship"] = changes.Select(change => change.Side).Distinct().ToArray() switch
+                {
+                    [] => "identical",
+                    ["local"] => "local-ahead",
+                    ["remote"] => "remote-ahead",
+                    _ => "diverged"
+                },
+                ["localUpdatedAt"] = Text(session.Content, "updatedAt") ?? "",
+                ["remoteUpdatedAt"] = Text(remote.Content, "updatedAt") ?? "",
+                ["recordConflicts"] = new JsonArray(changes.Where(change => change.Side == "conflict")
+                    .Select(change => (JsonNode)new JsonObject
+                    {
+                        ["id"] = change.ConflictId,
+                        ["recordId"] = change.Id,
+                        ["entityType"] = change.Kind == "items" ? "item" : "folder",
+                        ["entityId"] = change.Id,
+                        ["label"] = Text(change.Local, "name") ?? change.Id,
+                        ["localTimestamp"] = Text(change.Local, "updatedAt") ?? "",
+                        ["remoteTimestamp"] = Text(change.Remote, "updatedAt") ?? ""
+                    }).ToArray()),
+                ["credentialWrapConflict"] = false,
+                ["localDeviceRevoked"] = GrantStatus(remote.Content) == "revoked" && GrantStatus(session.Content) != "revoked"
+            };
+        };
+        Operations["sync.resolve"] = ResolveSync;
+    }
+
+    static VaultSession RemoteCopy(VaultSession session, JsonObject payload)
+    {
+        var envelope = ParseEnvelope(RequiredString(payload, "encryptedVault"));
+        if (envelope["header"]!["vaultId"]!.GetValue<string>() != session.VaultId)
+            throw new EngineException("The remote vault is another vault.");
+        return Decrypt(envelope, session.Key, "The remote vault does not open with this session's key; its credentials differ.");
+    }
+
+    static string? GrantStatus(JsonObject content) =>
+        (content["deviceGrants"] as JsonArray ?? []).OfType<JsonObject>()
+            .FirstOrDefault(grant => Text(grant, "deviceId") == ThisDevice.Id) is { } grant ? Text(grant, "status") : null;
+
+    static List<RecordChange> RecordChanges(JsonObject local, JsonObject remote)
+    {
+        var changes = new List<RecordChange>();
+        foreach (var kind in new[] { "items", "folders" })
+        {
+            var locals = ById(local, kind);
+            var remotes = ById(remote, kind);
+            foreach (var id in locals.Keys.Concat(remotes.Keys).Distinct())
+            {
+                var (mine, theirs) = (locals.GetValueOrDefault(id), remotes.GetValueOrDefault(id));
+                var side = mine is null ? "remote"
+                    : theirs is null ? "local"
+                    : JsonNode.DeepEquals(Comparable(mine), Comparable(theirs)) ? null
+                    : Descends(mine, theirs) ? "local"
+                    : Descends(theirs, mine) ? "remote"
+                    : "conflict";
+                if (side is not null) changes.Add(new RecordChange(kind, id, mine, theirs, side));
+            }
+        }
+        return changes;
+    }
+
+    static Dictionary<string, JsonObject> ById(JsonObject content, string kind) =>
+        (content[kind] as JsonArray ?? []).OfType<JsonObject>().Where(record => Text(record, "id") is not null)
+            .ToDictionary(record => Text(record, "id")!);
+
+    static JsonObject Comparable(JsonObject record)
+    {
+        var copy = (JsonObject)record.DeepClone();
+        foreach (var name in new[] { "history", "updatedAt", "lastUsedAt" }) copy.Remove(name);
+        return copy;
+    }
+
+    /// <summary>Whether newer's history holds older as one of its earlier versions.</summary>
+    static bool Descends(JsonObject newer, JsonObject older) =>
+        (newer["history"] as JsonArray ?? []).OfType<JsonObject>()
+            .Any(version => version["item"] is JsonObject snapshot && JsonNode.DeepEquals(Comparable(snapshot), Comparable(older)));
+
+    static JsonNode ResolveSync(JsonObject payload)
+    {
+        var session = Session(payload);
+        var remote = RemoteCopy(session, payload);
+        var choices = payload["resolution"]?["recordChoices"] as JsonObject ?? [];
+        var merged = (JsonObject)session.Content.DeepClone();
+        foreach (var change in RecordChanges(session.Content, remote.Content))
+        {
+            var choice = change.Side != "conflict" ? change.Side
+                : Text(choices, change.ConflictId) is "local" or "remote" ? Text(choices, change.ConflictId)
+                : throw new EngineException($"Choose the local or the remote version of '{Text(change.Local, "name") ?? change.Id}'.");
+            if (choice == "local") continue;
+            var records = merged[change.Kind] as JsonArray ?? (JsonArray)(merged[change.Kind] = new JsonArray());
+            var index = records.OfType<JsonObject>().ToList().FindIndex(record => Text(record, "id") == change.Id);
+            if (index >= 0) records[index] = change.Remote!.DeepClone();
+            else records.Add(change.Remote!.DeepClone());
+        }
+        var grants = merged["deviceGrants"] as JsonArray ?? (JsonArray)(merged["deviceGrants"] = new JsonArray());
+        foreach (var theirs in (remote.Content["deviceGrants"] as JsonArray ?? []).OfType<JsonObject>())
+        {
+            var mine = grants.OfType<JsonObject>().FirstOrDefault(grant => Text(grant, "deviceId") == Text(theirs, "deviceId"));
+            if (mine is not null && string.CompareOrdinal(LastEvent(theirs), LastEvent(mine)) <= 0) continue;
+            if (mine is not null) grants.Remove(mine);
+            grants.Add(theirs.DeepClone());
+        }
+        session.Content = merged;
+        session.Revision = Math.Max(session.Revision, remote.Revision);
+        session.Touch();
+        return new JsonObject
+        {
+            ["encryptedVault"] = Encrypt(session),
+            ["saveToken"] = NewSaveToken(session),
+            ["summary"] = Summary(session)
+        };
+    }
+
+    static string LastEvent(JsonObject grant) => Text(grant, "revokedAt") ?? Text(grant, "createdAt") ?? "";
+}
