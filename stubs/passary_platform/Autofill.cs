@@ -34,7 +34,7 @@ static class Autofill
         };
         Engine.Operations["autofill.revealCredential"] = payload =>
         {
-            var item = Find(Engine.Session(payload), Engine.RequiredString(payload, "itemId"));
+            var item = Engine.ItemById(Engine.Session(payload), Engine.RequiredString(payload, "itemId"));
             if (item["deletedAt"] is not null || Match(item, Pages(payload)) is null)
                 throw new EngineException("The item does not match the requesting site.");
             return new JsonObject
@@ -52,7 +52,7 @@ static class Autofill
     readonly record struct PageMatch(Page Page, string Host, string Type);
 
     static Page[] Pages(JsonObject payload) =>
-        (payload["serviceIdentifiers"] as JsonArray ?? []).OfType<JsonObject>()
+        Engine.ObjectsIn(payload, "serviceIdentifiers")
             .Select(identifier => Text(identifier, "kind") is "url" or "domain" && Text(identifier, "identifier") is { } value
                 && Url(Text(identifier, "kind") == "domain" ? "https://" + value : value) is { } uri
                 ? new Page(value, uri) : (Page?)null)
@@ -62,7 +62,7 @@ static class Autofill
     /// <summary>The item's best website match for any of the pages: exact before parent-domain.</summary>
     static PageMatch? Match(JsonObject item, Page[] pages)
     {
-        var websites = (item["urls"] as JsonArray ?? []).OfType<JsonObject>().ToList();
+        var websites = Engine.ObjectsIn(item, "urls").ToList();
         if (websites.Count == 0 && Text(item, "url") is { } url)
             websites.Add(new JsonObject
             {

@@ -63,7 +63,7 @@ public static partial class Engine
         Operations["deviceEnrollment.list"] = payload => new JsonObject
         {
             ["currentDeviceId"] = ThisDevice.Id,
-            ["devices"] = new JsonArray(Session(payload).Array("deviceGrants").OfType<JsonObject>()
+            ["devices"] = new JsonArray(ObjectsIn(Session(payload).Content, "deviceGrants")
                 .Select(grant => (JsonNode)new JsonObject
                 {
                     ["deviceId"] = Text(grant, "deviceId"),
@@ -111,23 +111,10 @@ public static partial class Engine
             "The device-unlock enrollment no longer opens this vault. Unlock with the master password and enable device unlock again."), payload);
     }
 
-    /// <summary>The new session's reply, as vault.unlock gives it.</summary>
-    static JsonNode Opened(VaultSession unlocked, JsonObject payload)
-    {
-        var session = Open(unlocked);
-        if (OptionalBool(payload, "unpersisted")) session.PersistedRevision = 0;
-        return new JsonObject
-        {
-            ["sessionHandle"] = session.Handle,
-            ["saveToken"] = session.Dirty ? NewSaveToken(session) : null,
-            ["summary"] = Summary(session)
-        };
-    }
-
     static VaultSession GrantedDecrypt(JsonObject envelope, byte[] key, string refusal)
     {
         var unlocked = Decrypt(envelope, key, refusal);
-        if (unlocked.Array("deviceGrants").OfType<JsonObject>()
+        if (ObjectsIn(unlocked.Content, "deviceGrants")
             .Any(grant => Text(grant, "deviceId") == ThisDevice.Id && Text(grant, "status") == "revoked"))
             throw new EngineException("This device's grant was revoked. Unlock with the master password.");
         return unlocked;
@@ -240,21 +227,19 @@ public static partial class Engine
         if (grants.OfType<JsonObject>().FirstOrDefault(value => Text(value, "deviceId") == deviceId) is { } previous)
             grants.Remove(previous);
         grants.Add((JsonNode)grant);
-        session.Touch();
-        return new JsonObject { ["summary"] = Summary(session) };
+        return TouchedSummary(session);
     }
 
     static JsonNode RevokeGrant(JsonObject payload)
     {
         var session = Session(payload);
         var deviceId = RequiredString(payload, "deviceId");
-        var grant = session.Array("deviceGrants").OfType<JsonObject>()
+        var grant = ObjectsIn(session.Content, "deviceGrants")
             .FirstOrDefault(value => Text(value, "deviceId") == deviceId && Text(value, "status") == "active")
             ?? throw new EngineException("The device has no active grant.");
         grant["status"] = "revoked";
         grant["revokedAt"] = Now();
         foreach (var name in new[] { "ephemeralKey", "nonce", "wrappedKey" }) grant.Remove(name);
-        session.Touch();
-        return new JsonObject { ["summary"] = Summary(session) };
+        return TouchedSummary(session);
     }
 }

@@ -18,10 +18,6 @@ static class StoredItems
     public static IEnumerable<JsonObject> Active(VaultSession session) =>
         session.Items.OfType<JsonObject>().Where(item => item["deletedAt"] is null);
 
-    public static JsonObject Find(VaultSession session, string itemId) =>
-        session.Items.OfType<JsonObject>().FirstOrDefault(item => Text(item, "id") == itemId)
-            ?? throw new EngineException("The item does not exist.");
-
     /// <summary>A string property that is present and not empty, else null.</summary>
     public static string? Text(JsonNode? value, string name) =>
         value is JsonObject node && node[name] is JsonValue text && text.TryGetValue<string>(out var result) && result.Length > 0 ? result : null;
@@ -236,7 +232,7 @@ static class Import
         if (document["encrypted"]?.GetValue<bool>() == true)
             throw new EngineException("Encrypted Bitwarden exports cannot be imported; export unencrypted JSON.");
         if (document["items"] is not JsonArray items) throw new EngineException("The file is not a Bitwarden JSON export.");
-        var folders = (document["folders"] as JsonArray ?? []).OfType<JsonObject>()
+        var folders = Engine.ObjectsIn(document, "folders")
             .Where(folder => Text(folder, "id") is not null && Text(folder, "name") is not null)
             .ToDictionary(folder => Text(folder, "id")!, folder => Text(folder, "name")!);
         foreach (var entry in items.OfType<JsonObject>())
@@ -288,14 +284,14 @@ static class Import
         item["favorite"] = source["favorite"]?.GetValue<bool>() == true;
         item["createdAt"] = Timestamp(Text(source, "creationDate"));
         item["updatedAt"] = Timestamp(Text(source, "revisionDate"));
-        var fields = (source["fields"] as JsonArray ?? []).OfType<JsonObject>().Where(field => Text(field, "name") is not null)
+        var fields = Engine.ObjectsIn(source, "fields").Where(field => Text(field, "name") is not null)
             .Select(field => (JsonNode)new JsonObject
             {
                 ["id"] = Guid.NewGuid().ToString(), ["label"] = Text(field, "name"), ["value"] = Text(field, "value") ?? "",
                 ["type"] = field["type"]?.GetValue<int>() == 1 ? "concealed" : "visible"
             }).ToArray();
         if (fields.Length > 0) item["customFields"] = new JsonArray(fields);
-        var history = (source["passwordHistory"] as JsonArray ?? []).OfType<JsonObject>().Where(entry => Text(entry, "password") is not null)
+        var history = Engine.ObjectsIn(source, "passwordHistory").Where(entry => Text(entry, "password") is not null)
             .Select(entry => (JsonNode)new JsonObject
             {
                 ["password"] = Text(entry, "password"), ["changedAt"] = Timestamp(Text(entry, "lastUsedDate")) ?? Engine.Now()

@@ -49,18 +49,17 @@ static class Passkeys
         Engine.Operations["passkey.confirmBackup"] = ConfirmBackup;
     }
 
-    static IEnumerable<JsonObject> Of(JsonObject item) => (item["passkeys"] as JsonArray ?? []).OfType<JsonObject>();
+    static IEnumerable<JsonObject> Of(JsonObject item) => Engine.ObjectsIn(item, "passkeys");
 
     static JsonNode Change(JsonObject payload, Action<JsonObject, JsonObject> change)
     {
         var session = Engine.Session(payload);
-        var item = Find(session, Engine.RequiredString(payload, "itemId"));
+        var item = Engine.ItemById(session, Engine.RequiredString(payload, "itemId"));
         var passkeyId = Engine.RequiredString(payload, "passkeyId");
         change(item, Of(item).FirstOrDefault(passkey => Text(passkey, "id") == passkeyId)
             ?? throw new EngineException("The passkey does not exist."));
         item["updatedAt"] = Engine.Now();
-        session.Touch();
-        return new JsonObject { ["summary"] = Engine.Summary(session) };
+        return Engine.TouchedSummary(session);
     }
 
     static JsonNode ConfirmBackup(JsonObject payload)

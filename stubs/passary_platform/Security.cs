@@ -44,7 +44,7 @@ static class Security
         var compromised = payload["compromisedPasswords"] as JsonObject ?? [];
         var items = Active(session).Where(item => Text(item, "password") is not null).ToArray();
         var uses = items.GroupBy(item => Text(item, "password")!).ToDictionary(group => group.Key, group => group.Count());
-        var earlier = Active(session).SelectMany(item => (item["passwordHistory"] as JsonArray ?? []).OfType<JsonObject>())
+        var earlier = Active(session).SelectMany(item => Engine.ObjectsIn(item, "passwordHistory"))
             .Select(entry => Text(entry, "password")).OfType<string>().ToHashSet();
         var issues = new JsonArray();
         var counts = new Dictionary<string, int>();
@@ -112,7 +112,7 @@ static class Security
 
     /// <summary>When the password was last set: the newest password-history entry, else the item's creation.</summary>
     static DateTimeOffset? LastChanged(JsonObject item) =>
-        (item["passwordHistory"] as JsonArray ?? []).OfType<JsonObject>().Select(entry => Text(entry, "changedAt"))
+        Engine.ObjectsIn(item, "passwordHistory").Select(entry => Text(entry, "changedAt"))
             .Append(Text(item, "createdAt"))
             .Select(text => DateTimeOffset.TryParse(text, out var time) ? time : (DateTimeOffset?)null)
             .Max();

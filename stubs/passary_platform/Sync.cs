@@ -9,7 +9,7 @@ namespace PassaryPlatform;
 /// <summary>
 /// sync.review and sync.resolve. The remote file must be the same vault and open with the
 /// session's key (a copy whose credentials were changed does not). Items and folders are compared
-/// by id, ignoring history, updatedAt and lastUsedAt. A record on one side only was added there;
+/// by id, ignoring history, updatedAt, lastUsedAt and attachment bytes. A record on one side only was added there;
 /// one that differs was changed on the side whose history holds the other side's version, and is
 /// a conflict when neither does (folders keep no history, so a folder changed on both sides is
 /// always one). The relationship is identical, local-ahead, remote-ahead or diverged.
@@ -67,13 +67,13 @@ public static partial class Engine
     static VaultSession RemoteCopy(VaultSession session, JsonObject payload)
     {
         var envelope = ParseEnvelope(RequiredString(payload, "encryptedVault"));
-        if (envelope["header"]!["vaultId"]!.GetValue<string>() != session.VaultId)
+        if (VaultIdOf(envelope) != session.VaultId)
             throw new EngineException("The remote vault is another vault.");
         return Decrypt(envelope, session.Key, "The remote vault does not open with this session's key; its credentials differ.");
     }
 
     static string? GrantStatus(JsonObject content) =>
-        (content["deviceGrants"] as JsonArray ?? []).OfType<JsonObject>()
+        ObjectsIn(content, "deviceGrants")
             .FirstOrDefault(grant => Text(grant, "deviceId") == ThisDevice.Id) is { } grant ? Text(grant, "status") : null;
 
     static List<RecordChange> RecordChanges(JsonObject local, JsonObject remote)
@@ -99,19 +99,19 @@ public static partial class Engine
     }
 
     static Dictionary<string, JsonObject> ById(JsonObject content, string kind) =>
-        (content[kind] as JsonArray ?? []).OfType<JsonObject>().Where(record => Text(record, "id") is not null)
+        ObjectsIn(content, kind).Where(record => Text(record, "id") is not null)
             .ToDictionary(record => Text(record, "id")!);
 
     static JsonObject Comparable(JsonObject record)
     {
-        var copy = (JsonObject)record.DeepClone();
+        var copy = Revealed(record);
         foreach (var name in new[] { "history", "updatedAt", "lastUsedAt" }) copy.Remove(name);
         return copy;
     }
 
     /// <summary>Whether newer's history holds older as one of its earlier versions.</summary>
     static bool Descends(JsonObject newer, JsonObject older) =>
-        (newer["history"] as JsonArray ?? []).OfType<JsonObject>()
+        ObjectsIn(newer, "history")
             .Any(version => version["item"] is JsonObject snapshot && JsonNode.DeepEquals(Comparable(snapshot), Comparable(older)));
 
     static JsonNode ResolveSync(JsonObject payload)
@@ -132,7 +132,7 @@ public static partial class Engine
             else records.Add(change.Remote!.DeepClone());
         }
         var grants = merged["deviceGrants"] as JsonArray ?? (JsonArray)(merged["deviceGrants"] = new JsonArray());
-        foreach (var theirs in (remote.Content["deviceGrants"] as JsonArray ?? []).OfType<JsonObject>())
+        foreach (var theirs in ObjectsIn(remote.Content, "deviceGrants"))
         {
             var mine = grants.OfType<JsonObject>().FirstOrDefault(grant => Text(grant, "deviceId") == Text(theirs, "deviceId"));
             if (mine is not null && string.CompareOrdinal(LastEvent(theirs), LastEvent(mine)) <= 0) continue;

@@ -18,7 +18,7 @@ static class Totp
     {
         Engine.Operations["totp.generate"] = payload =>
         {
-            var item = StoredItems.Find(Engine.Session(payload), Engine.RequiredString(payload, "itemId"));
+            var item = Engine.ItemById(Engine.Session(payload), Engine.RequiredString(payload, "itemId"));
             var totpId = Engine.OptionalString(payload, "totpId");
             var entries = (item["totps"] as JsonArray)?.OfType<JsonObject>().ToArray() is { Length: > 0 } list ? list
                 : item["totp"] is JsonObject single ? [single] : [];
