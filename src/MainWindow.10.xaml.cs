@@ -24,7 +24,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.Windows.System;
-using PASSARY_WINDOWS;
 using WinRT.Interop;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics;
@@ -36,9 +35,6 @@ using Windows.System;
 using Windows.UI;
 using Windows.UI.Popups;
 using Windows.UI.ViewManagement;
-using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.UI.Controls.Dialogs;
 
 namespace WelleZo
 {

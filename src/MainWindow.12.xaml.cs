@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Windowing;
-using Passary.Sync;
 using Windows.Graphics;
 using Windows.Graphics.Imaging;
 using Windows.Storage;
@@ -18,16 +17,9 @@ using ZXing.Common;
 namespace WelleZo;
 
 public sealed partial class MainWindow : Window {
-    private ulong? sessionId;
-    private string? vaultPath;
-    private string? vaultDiskFingerprint;
-    private string? keyfileFingerprint;
     private byte[]? recoverySnapshotKeyfileBytes;
     private string? recoverySnapshotKeyfileName;
     private string? recoverySnapshotKeyfileFingerprint;
-    private long vaultSessionVersion;
-    private string? currentVaultId;
-    private string? pendingRestoreTargetVaultPath;
     private RecoveryPolicy? recoveryPolicy;
 
     private async Task<bool> WritePreparedVaultAsync(

@@ -10,8 +10,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Passary.Core;
-using Passary.Core.Interop;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics;
 using Windows.Foundation;

@@ -11,7 +11,6 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using WelleZo.Models;
 using Windows.Graphics;
 using Windows.Security.Cryptography;
 
@@ -20,7 +19,7 @@ public sealed partial class MainWindow
 {
     private async Task<string?> StageCredentialRecoveryAsync(ulong id)
     {
-        var summary = TornerioCoreBridge.GetSessionSummary(id);
+        var summary = PassaryCoreBridge.GetSessionSummary(id);
         if (!summary.Ok || summary.Summary is null)
         {
             StatusText.Text = summary.Error ?? "Could not inspect the vault before changing credentials.";
@@ -143,7 +142,7 @@ public sealed partial class MainWindow
                 UpdateRecoveryUi();
                 return;
             }
-            var summaryResult = TornerioCoreBridge.GetSessionSummary(currentSessionId);
+            var summaryResult = PassaryCoreBridge.GetSessionSummary(currentSessionId);
             if (!summaryResult.Ok || summaryResult.Summary is null)
             {
                 StatusText.Text = summaryResult.Error ?? "Could not inspect the current vault.";
@@ -177,7 +176,7 @@ public sealed partial class MainWindow
             try
             {
                 if (sessionId != currentSessionId || vaultPath != livePath || currentVaultId != liveVaultId) return;
-                var saveSummary = TornerioCoreBridge.GetSessionSummary(currentSessionId);
+                var saveSummary = PassaryCoreBridge.GetSessionSummary(currentSessionId);
                 if (!saveSummary.Ok || (saveSummary.Summary?.Dirty ?? true))
                 {
                     StatusText.Text = "The vault changed before credential recovery. Save the current changes and try again.";
@@ -207,7 +206,7 @@ public sealed partial class MainWindow
                     // With unlockNow set to false and no latest-keyfile requirement, the older
                     // envelope can be opened as a separate session without taking over the current
                     // one.
-                    result = TornerioCoreBridge.UnlockSession(
+                    result = PassaryCoreBridge.UnlockSession(
                         recoveryBytes,
                         password,
                         recoveryKeyfile,
@@ -223,7 +222,7 @@ public sealed partial class MainWindow
                 if (!result.Ok || result.Summary is null
                     || !result.Summary.VaultId.Equals(liveVaultId, StringComparison.Ordinal))
                 {
-                    if (result.Summary is not null) TornerioCoreBridge.TryLockSession(result.Summary.SessionId);
+                    if (result.Summary is not null) PassaryCoreBridge.TryLockSession(result.Summary.SessionId);
                     CryptographicOperations.ZeroMemory(recoveryBytes);
                     StatusText.Text = result.Error ?? "The previous credentials did not unlock the same vault.";
                     return;
@@ -248,14 +247,14 @@ public sealed partial class MainWindow
                         // fails, the files are put back and the newly unlocked recovered session
                         // is locked too, so no session is left open for an envelope that is not on
                         // disk.
-                        var lockResult = TornerioCoreBridge.TryLockSession(currentSessionId);
+                        var lockResult = PassaryCoreBridge.TryLockSession(currentSessionId);
                         if (!lockResult.Ok)
                         {
                             var rollbackError = await RollbackCredentialRecoveryFilesAsync(
                                 livePath, recoveryPath, currentEncrypted, recoveredEncrypted,
                                 canonicalEnvelopeReplaced, recoveryEnvelopeReplaced,
                                 currentSessionId);
-                            TornerioCoreBridge.TryLockSession(result.Summary.SessionId);
+                            PassaryCoreBridge.TryLockSession(result.Summary.SessionId);
                             StatusText.Text = lockResult.Error ?? "Could not replace the active session with the recovered envelope.";
                             if (rollbackError is not null) StatusText.Text += " File rollback also needs attention: " + rollbackError;
                             return;
@@ -301,7 +300,7 @@ public sealed partial class MainWindow
                             var rollbackError = await RollbackCredentialRecoveryFilesAsync(
                                 livePath, recoveryPath, currentEncrypted, recoveredEncrypted,
                                 canonicalEnvelopeReplaced, recoveryEnvelopeReplaced, currentSessionId);
-                            TornerioCoreBridge.TryLockSession(result.Summary.SessionId);
+                            PassaryCoreBridge.TryLockSession(result.Summary.SessionId);
                             StatusText.Text = rollbackError is null
                                 ? "Credential recovery failed: " + ex.Message
                                 : "Credential recovery failed: " + ex.Message +
@@ -408,9 +407,9 @@ public sealed partial class MainWindow
 
         // Both fingerprints must be present and equal before the bytes are kept. An empty
         // fingerprint on either side is treated as a failure, not as a match.
-        var validate = TornerioCoreBridge.ValidateKeyfile(bytes);
-        var candidateFingerprint = TornerioCoreBridge.KeyfileFingerprint(bytes);
-        var sessionFingerprint = TornerioCoreBridge.SessionKeyfileFingerprint(id);
+        var validate = PassaryCoreBridge.ValidateKeyfile(bytes);
+        var candidateFingerprint = PassaryCoreBridge.KeyfileFingerprint(bytes);
+        var sessionFingerprint = PassaryCoreBridge.SessionKeyfileFingerprint(id);
         if (!validate.Ok || !candidateFingerprint.Ok
             || string.IsNullOrWhiteSpace(candidateFingerprint.Fingerprint)
             || !sessionFingerprint.Ok
@@ -573,7 +572,7 @@ public sealed partial class MainWindow
             // an undo copy once a change succeeds.
             var recoverySlot = await StageCredentialRecoveryAsync(id);
             if (recoverySlot is null) return;
-            var result = TornerioCoreBridge.ChangeSessionPassword(
+            var result = PassaryCoreBridge.ChangeSessionPassword(
                 id, CurrentPasswordBox.Password, NewPasswordBox.Password, 2, currentProof);
             if (!result.Ok || result.Summary is null)
             {
@@ -664,7 +663,7 @@ public sealed partial class MainWindow
         {
             var recoverySlot = await StageCredentialRecoveryAsync(id);
             if (recoverySlot is null) return false;
-            var result = TornerioCoreBridge.ReplaceSessionKeyfile(id, password, newKeyfile);
+            var result = PassaryCoreBridge.ReplaceSessionKeyfile(id, password, newKeyfile);
             if (!result.Ok || result.Summary is null)
             {
                 var cleanupError = DiscardStagedCredentialRecovery(recoverySlot);
@@ -680,7 +679,7 @@ public sealed partial class MainWindow
             // must remain valid.
             keyfileBytes = newKeyfile.ToArray();
             keyfileName = newKeyfileName ?? "tornerio-keyfile.bin";
-            keyfileFingerprint = newKeyfileFingerprint ?? TornerioCoreBridge.KeyfileFingerprint(newKeyfile).Fingerprint;
+            keyfileFingerprint = newKeyfileFingerprint ?? PassaryCoreBridge.KeyfileFingerprint(newKeyfile).Fingerprint;
             generatedKeyfileNeedsBackup = false;
             UpdateKeyfileButtons();
             return await SaveCurrentVaultAsync(
@@ -700,7 +699,7 @@ public sealed partial class MainWindow
         {
             var recoverySlot = await StageCredentialRecoveryAsync(id);
             if (recoverySlot is null) return false;
-            var result = TornerioCoreBridge.ReplaceSessionKeyfile(id, password, null);
+            var result = PassaryCoreBridge.ReplaceSessionKeyfile(id, password, null);
             if (!result.Ok || result.Summary is null)
             {
                 var cleanupError = DiscardStagedCredentialRecovery(recoverySlot);
@@ -732,7 +731,7 @@ public sealed partial class MainWindow
         {
             var recoverySlot = await StageCredentialRecoveryAsync(id);
             if (recoverySlot is null) return false;
-            var result = TornerioCoreBridge.ReencryptSession(id, password);
+            var result = PassaryCoreBridge.ReencryptSession(id, password);
             if (!result.Ok || result.Summary is null)
             {
                 var cleanupError = DiscardStagedCredentialRecovery(recoverySlot);

@@ -152,7 +152,7 @@ public sealed partial class MainWindow
 
     void RegeneratePassword()
     {
-        var generated = TornerioCoreBridge.GeneratePassword(generatorOptions);
+        var generated = PassaryCoreBridge.GeneratePassword(generatorOptions);
         if (!generated.Ok || generated.Generator is null)
         {
             StatusText.Text = generated.Error ?? "Could not generate password.";
@@ -185,7 +185,7 @@ public sealed partial class MainWindow
     private void ShowTotpButton_Click(object sender, RoutedEventArgs e)
     {
         if (sessionId is not { } id || selectedItem is null) return;
-        var code = TornerioCoreBridge.TotpCode(id, selectedItem.Id, null);
+        var code = PassaryCoreBridge.TotpCode(id, selectedItem.Id, null);
         if (!code.Ok || code.Code is null) { StatusText.Text = code.Error ?? "Could not generate TOTP."; return; }
         TotpCodeText.Text = "Current TOTP: " + code.Code;
         StatusText.Text = "TOTP generated.";
@@ -215,8 +215,8 @@ public sealed partial class MainWindow
             // a bare secret with SHA1, 6 digits and a 30 second period.
             var directOtpAuth = decoded.StartsWith("otpauth://", StringComparison.OrdinalIgnoreCase);
             var config = directOtpAuth
-                ? TornerioCoreBridge.ParseTotpEditorInput(decoded)
-                : TornerioCoreBridge.NormalizeTotpEditorItem(new VaultTotpEditorItem(
+                ? PassaryCoreBridge.ParseTotpEditorInput(decoded)
+                : PassaryCoreBridge.NormalizeTotpEditorItem(new VaultTotpEditorItem(
                     null, decoded, null, null, null, "SHA1", 6, 30, 0));
             SetPendingTotp(config, directOtpAuth);
             StatusText.Text = "TOTP configuration read from QR image. Review it before adding it.";
@@ -384,7 +384,7 @@ public sealed partial class MainWindow
         {
             // The current item's id is passed so that the item does not report reuse of its own
             // password. At most three names are listed.
-            var reused = TornerioCoreBridge.PasswordReuseNames(sid, password, selectedItem?.Id);
+            var reused = PassaryCoreBridge.PasswordReuseNames(sid, password, selectedItem?.Id);
             if (reused.Ok) reusedNames = (reused.Items ?? []).Take(3).ToArray();
         }
         PasswordReuseWarning.Visibility = reusedNames.Length > 0 ? Visibility.Visible : Visibility.Collapsed;

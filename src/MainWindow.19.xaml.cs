@@ -12,7 +12,6 @@ namespace WelleZo;
 
 public sealed partial class MainWindow : Window
 {
-    private ulong? sessionId;
     private bool updatingEditorFields;
     private Func<Task>? pendingDeleteAction;
 

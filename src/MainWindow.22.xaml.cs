@@ -25,7 +25,7 @@ public sealed partial class MainWindow
         string nextState = passkey.State.Equals("active", StringComparison.OrdinalIgnoreCase)
             ? "hidden"
             : "active";
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.SetPasskeyState(id, passkey.ItemId, passkey.PasskeyId, nextState);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.SetPasskeyState(id, passkey.ItemId, passkey.PasskeyId, nextState);
         if (!result.Ok)
         {
             StatusText.Text = result.Error ?? "Could not update the passkey.";
@@ -59,7 +59,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.DeletePasskey(id, passkey.ItemId, passkey.PasskeyId);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.DeletePasskey(id, passkey.ItemId, passkey.PasskeyId);
         if (!result.Ok)
         {
             StatusText.Text = result.Error ?? "Could not delete the passkey.";
@@ -237,7 +237,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.RestoreItemVersion(id, itemId, version.Id);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.RestoreItemVersion(id, itemId, version.Id);
         if (!result.Ok)
         {
             StatusText.Text = result.Error ?? "Could not restore the selected version.";
@@ -272,7 +272,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.ClearItemHistory(id, itemId);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.ClearItemHistory(id, itemId);
         if (!result.Ok)
         {
             StatusText.Text = result.Error ?? "Could not clear item history.";
@@ -316,7 +316,7 @@ public sealed partial class MainWindow
         // one. A failure for one code sets the status text and moves on to the rest.
         foreach (TotpSummary totp in requestedTotp is null ? detailsItem.Totps : [requestedTotp])
         {
-            CoreEnvelope<string> result = TornerioCoreBridge.TotpCode(id, detailsItem.Id, totp.Id);
+            CoreEnvelope<string> result = PassaryCoreBridge.TotpCode(id, detailsItem.Id, totp.Id);
             if (!result.Ok || result.Code is null)
             {
                 StatusText.Text = result.Error ?? "Could not generate TOTP.";
@@ -442,7 +442,7 @@ public sealed partial class MainWindow
         // The favourite flag is inverted from the row's current value. The status message below
         // reads item.Favorite, which may still be the pre-toggle value if RefreshVaultAsync
         // replaces the items rather than mutating them.
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.BulkMarkFavorite(id, [item.Id], !item.Favorite);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.BulkMarkFavorite(id, [item.Id], !item.Favorite);
         if (!result.Ok)
         {
             StatusText.Text = result.Error ?? "Could not update favorite.";
@@ -487,7 +487,7 @@ public sealed partial class MainWindow
 
         // Row summaries do not carry the password, so the full detail is fetched from the core
         // only at copy time.
-        CoreEnvelope<ItemDetail> detail = TornerioCoreBridge.ItemDetail(id, item.Id);
+        CoreEnvelope<ItemDetail> detail = PassaryCoreBridge.ItemDetail(id, item.Id);
         if (!detail.Ok || string.IsNullOrEmpty(detail.Item?.Password))
         {
             StatusText.Text = detail.Error ?? "This entry has no password.";
@@ -502,7 +502,7 @@ public sealed partial class MainWindow
 
     private void MarkItemUsedWithoutRefresh(ulong id, string itemId)
     {
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.MarkItemUsed(id, itemId);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.MarkItemUsed(id, itemId);
         if (!result.Ok)
         {
             StatusText.Text = result.Error ?? "Could not update recent activity.";
@@ -517,7 +517,7 @@ public sealed partial class MainWindow
 
     private async Task MarkItemUsedAsync(ulong id, string itemId)
     {
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.MarkItemUsed(id, itemId);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.MarkItemUsed(id, itemId);
         if (!result.Ok)
         {
             StatusText.Text = result.Error ?? "Could not update recent activity.";
@@ -550,7 +550,7 @@ public sealed partial class MainWindow
         ConfigureMoveToTrashConfirmation(item.Name, 1);
         pendingDeleteAction = async () =>
         {
-            CoreEnvelope<SessionSummary> result = TornerioCoreBridge.DeleteItem(id, item.Id);
+            CoreEnvelope<SessionSummary> result = PassaryCoreBridge.DeleteItem(id, item.Id);
             if (!result.Ok)
             {
                 StatusText.Text = result.Error ?? "Could not move the item to trash.";
@@ -586,7 +586,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.RestoreItems(id, [item.Id]);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.RestoreItems(id, [item.Id]);
         if (!result.Ok)
         {
             StatusText.Text = result.Error ?? "Could not restore the item.";
@@ -650,7 +650,7 @@ public sealed partial class MainWindow
                 byte[] plaintext = (await Windows.Storage.FileIO.ReadBufferAsync(file)).ToArray();
                 try
                 {
-                    return TornerioCoreBridge.AddAttachment(
+                    return PassaryCoreBridge.AddAttachment(
                         id,
                         itemId,
                         file.Name,
@@ -778,7 +778,7 @@ public sealed partial class MainWindow
         try
         {
             CoreEnvelope<byte[]> result = await Task.Run(() =>
-                TornerioCoreBridge.DownloadAttachment(id, itemId, attachment.Id));
+                PassaryCoreBridge.DownloadAttachment(id, itemId, attachment.Id));
             // A session change during decryption discards the result before anything is written to
             // the chosen file.
             if (!result.Ok || result.Value is null || sessionId != id)
@@ -853,7 +853,7 @@ public sealed partial class MainWindow
         // anything from a stale continuation.
         if (sessionId != id) return;
 
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.RemoveAttachment(id, itemId, attachment.Id);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.RemoveAttachment(id, itemId, attachment.Id);
         if (!result.Ok)
         {
             ShowAttachmentError(reopenDetails, result.Error ?? "Could not remove the attachment.");
@@ -883,7 +883,7 @@ public sealed partial class MainWindow
             return; // Do not apply a response for a stale session/selection.
         }
 
-        CoreEnvelope<ItemDetail> detail = TornerioCoreBridge.ItemDetail(id, itemId);
+        CoreEnvelope<ItemDetail> detail = PassaryCoreBridge.ItemDetail(id, itemId);
         if (!detail.Ok || detail.Item is not ItemDetail updated)
         {
             return;
@@ -912,7 +912,7 @@ public sealed partial class MainWindow
         // message are replaced, so width and padding stay as last configured.
         pendingDeleteAction = async () =>
         {
-            CoreEnvelope<SessionSummary> result = TornerioCoreBridge.PurgeItems(id, [item.Id]);
+            CoreEnvelope<SessionSummary> result = PassaryCoreBridge.PurgeItems(id, [item.Id]);
             if (!result.Ok)
             {
                 StatusText.Text = result.Error ?? "Could not permanently delete the item.";

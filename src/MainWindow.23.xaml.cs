@@ -66,7 +66,7 @@ public sealed partial class MainWindow : Window
 
         // The dirty flag is read after the editor prompt, because leaving the editor may itself
         // have changed or saved the vault.
-        var summary = TornerioCoreBridge.GetSessionSummary(id);
+        var summary = PassaryCoreBridge.GetSessionSummary(id);
         if (!summary.Ok || summary.Summary is null)
         {
             StatusText.Text = summary.Error ?? "Could not check the vault before locking.";
@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
 
         // discardChanges is true only when the user explicitly chose to lock without saving.
         // Otherwise the vault is either clean or was just saved.
-        var locked = TornerioCoreBridge.TryLockSession(id, discardChanges);
+        var locked = PassaryCoreBridge.TryLockSession(id, discardChanges);
         if (!locked.Ok)
         {
             StatusText.Text = locked.Error ?? "Could not lock the vault.";
@@ -162,7 +162,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            var summary = TornerioCoreBridge.GetSessionSummary(id);
+            var summary = PassaryCoreBridge.GetSessionSummary(id);
             if (!summary.Ok || summary.Summary is null)
             {
                 StatusText.Text = summary.Error ?? "Could not check the vault before closing.";
@@ -211,7 +211,7 @@ public sealed partial class MainWindow : Window
 
                 // Locking without discard fails if the vault is dirty again. Changes made during
                 // the save are then reported instead of lost, and the window stays open.
-                var locked = TornerioCoreBridge.TryLockSession(id, discardChanges: false);
+                var locked = PassaryCoreBridge.TryLockSession(id, discardChanges: false);
                 if (!locked.Ok)
                 {
                     StatusText.Text = locked.Error ?? "New changes arrived while saving. Save again before closing.";
@@ -223,7 +223,7 @@ public sealed partial class MainWindow : Window
             {
                 // Discard was explicitly chosen, so the native lock may drop the unsaved encrypted
                 // changes.
-                var locked = TornerioCoreBridge.TryLockSession(id, true);
+                var locked = PassaryCoreBridge.TryLockSession(id, true);
                 if (!locked.Ok)
                 {
                     StatusText.Text = locked.Error ?? "Could not discard changes before closing.";
@@ -271,7 +271,7 @@ public sealed partial class MainWindow : Window
         // sessionId is nulled so nothing later reuses it.
         if (sessionId is { } id)
         {
-            TornerioCoreBridge.LockSession(id);
+            PassaryCoreBridge.LockSession(id);
             sessionId = null;
         }
         ClearSensitiveBuffer(ref keyfileBytes);
@@ -341,7 +341,7 @@ public sealed partial class MainWindow : Window
             // Each native call runs off the UI thread. After every await the session and refresh
             // version are re-checked, because a lock, switch or newer refresh may have happened
             // meanwhile.
-            var envelope = await Task.Run(() => TornerioCoreBridge.AllItemSummaries(id));
+            var envelope = await Task.Run(() => PassaryCoreBridge.AllItemSummaries(id));
             if (sessionId != id || refreshVersion != vaultRefreshVersion)
             {
                 return;
@@ -391,7 +391,7 @@ public sealed partial class MainWindow : Window
             // result for the same revision) always owns the published rows.
             await RefreshEntrySearchMatchesAsync(render: false);
 
-            var folderEnvelope = await Task.Run(() => TornerioCoreBridge.FolderSummaries(id));
+            var folderEnvelope = await Task.Run(() => PassaryCoreBridge.FolderSummaries(id));
             if (sessionId != id || refreshVersion != vaultRefreshVersion)
             {
                 return;
@@ -429,7 +429,7 @@ public sealed partial class MainWindow : Window
             RefreshSidebarFolderList();
             RefreshFolderManagementView();
 
-            var tagEnvelope = await Task.Run(() => TornerioCoreBridge.TagSummaries(id));
+            var tagEnvelope = await Task.Run(() => PassaryCoreBridge.TagSummaries(id));
             if (sessionId != id || refreshVersion != vaultRefreshVersion)
             {
                 return;
@@ -523,7 +523,7 @@ public sealed partial class MainWindow : Window
             }
 
             var recoveryPolicyEnvelope = await Task.Run(
-                () => TornerioCoreBridge.GetRecoveryPolicy(id));
+                () => PassaryCoreBridge.GetRecoveryPolicy(id));
             if (sessionId != id || refreshVersion != vaultRefreshVersion)
             {
                 return;
@@ -541,7 +541,7 @@ public sealed partial class MainWindow : Window
                 RestoreVerificationDaysBox.Text = policy.RestoreVerificationIntervalDays.ToString();
             }
 
-            var devicesEnvelope = await Task.Run(() => TornerioCoreBridge.DeviceGrants(id));
+            var devicesEnvelope = await Task.Run(() => PassaryCoreBridge.DeviceGrants(id));
             if (sessionId != id || refreshVersion != vaultRefreshVersion)
             {
                 return;
@@ -556,7 +556,7 @@ public sealed partial class MainWindow : Window
                         new ResponsiveSettingsListRowLayout(settingsStackListRows)))
                 .ToArray();
 
-            var settingsEnvelope = await Task.Run(() => TornerioCoreBridge.VaultSettings(id));
+            var settingsEnvelope = await Task.Run(() => PassaryCoreBridge.VaultSettings(id));
             if (sessionId != id || refreshVersion != vaultRefreshVersion)
             {
                 return;

@@ -25,7 +25,6 @@ using WinRT;
 namespace WelleZo;
 
 [global::WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.Markup.IComponentConnector")]
-[global::WinRT.WinRTExposedType(typeof(global::WinRT.PassaryWindowsVtableClasses.PassaryWindows_MainWindowWinRTTypeDetails))]
 public sealed partial class MainWindow : Window
 {
     private string[] BuildTypeFieldLines(string type) => type switch

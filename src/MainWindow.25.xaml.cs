@@ -21,7 +21,6 @@ namespace WelleZo;
 public sealed partial class MainWindow : Window
 {
     private VaultTotpEditorItem? pendingTotpEditorItem;
-    private long totpSetupVersion;
     private DispatcherTimer? totpSetupTimer;
 
     private VaultTotpEditorItem BuildManualTotpSetupItem()
@@ -30,7 +29,7 @@ public sealed partial class MainWindow : Window
         // same values ResetTotpSetup puts back.
         var digits = int.TryParse(TotpDigitsSetupCombo.SelectedValue as string, out var parsedDigits) ? parsedDigits : 6;
         var period = int.TryParse(TotpPeriodSetupCombo.SelectedValue as string, out var parsedPeriod) ? parsedPeriod : 30;
-        return TornerioCoreBridge.NormalizeTotpEditorItem(new VaultTotpEditorItem(
+        return PassaryCoreBridge.NormalizeTotpEditorItem(new VaultTotpEditorItem(
             null,
             TotpSecretSetupBox.Password,
             TotpIssuerSetupBox.Text,
@@ -44,7 +43,7 @@ public sealed partial class MainWindow : Window
 
     private void SetPendingTotp(VaultTotpEditorItem value, bool populateManualFields = false)
     {
-        pendingTotpEditorItem = TornerioCoreBridge.NormalizeTotpEditorItem(value);
+        pendingTotpEditorItem = PassaryCoreBridge.NormalizeTotpEditorItem(value);
         TotpSecretSetupBox.Password = pendingTotpEditorItem.Secret;
         if (populateManualFields)
         {
@@ -84,7 +83,7 @@ public sealed partial class MainWindow : Window
         // the user sees now rather than the last parsed item.
         try { item = totpSetupMode == "manual" ? BuildManualTotpSetupItem() : pendingTotpEditorItem ?? throw new InvalidOperationException("Parse or scan a TOTP configuration first."); }
         catch (Exception error) { ShowTotpSetupError(error.Message); return; }
-        var expected = TornerioCoreBridge.GenerateTotpPreview(item);
+        var expected = PassaryCoreBridge.GenerateTotpPreview(item);
         // Inner spaces are stripped so a code typed in groups, such as "123 456", compares equal
         // to "123456".
         var entered = TotpVerifyCodeBox.Text.Trim().Replace(" ", "", StringComparison.Ordinal);
@@ -101,7 +100,7 @@ public sealed partial class MainWindow : Window
     {
         if (pendingTotpEditorItem is not null)
         {
-            TotpPreviewCodeText.Text = TornerioCoreBridge.GenerateTotpPreview(pendingTotpEditorItem);
+            TotpPreviewCodeText.Text = PassaryCoreBridge.GenerateTotpPreview(pendingTotpEditorItem);
         }
     }
 

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Windows.Devices.Hid;
 using Windows.UI.Text;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI;
@@ -24,7 +23,6 @@ using Windows.Networking;
 using Windows.Networking.Connectivity;
 using Windows.Graphics.Imaging;
 using ZXing;
-using ZXing.Windows.Compatibility;
 
 namespace WelleZo;
 
@@ -197,7 +195,7 @@ public sealed partial class MainWindow : Window
         for (var index = 0; index < VisualTreeHelper.GetChildrenCount(root); index++)
         {
             var child = VisualTreeHelper.GetChild(root, index);
-            if (child is TextBox or PasswordBox or ComboBox)
+            if (child is TextBox or Microsoft.UI.Xaml.Controls.PasswordBox or ComboBox)
             {
                 ApplyEditorControlSurface((Control)child, surfaceType, focusAccent, labelAccent);
             }
@@ -222,7 +220,7 @@ public sealed partial class MainWindow : Window
         for (var index = 0; index < VisualTreeHelper.GetChildrenCount(root); index++)
         {
             var child = VisualTreeHelper.GetChild(root, index);
-            if (child is TextBox or PasswordBox or ComboBox)
+            if (child is TextBox or Microsoft.UI.Xaml.Controls.PasswordBox or ComboBox)
             {
                 ApplyEditorControlPalette((Control)child, focusAccent, labelAccent);
             }
@@ -270,7 +268,7 @@ public sealed partial class MainWindow : Window
         control.FocusVisualPrimaryBrush = accentGlow;
         control.FocusVisualSecondaryBrush = clearGlow;
 
-        if (control is TextBox or PasswordBox)
+        if (control is TextBox or Microsoft.UI.Xaml.Controls.PasswordBox)
         {
             control.Resources["TextControlBackgroundPointerOver"] = idleBackground;
             control.Resources["TextControlBackgroundFocused"] = idleBackground;

@@ -241,7 +241,7 @@ public sealed partial class MainWindow
         var adapterId = Guid.NewGuid().ToString();
         try
         {
-            var envelope = TornerioCoreBridge.VaultSettings(id);
+            var envelope = PassaryCoreBridge.VaultSettings(id);
             if (!envelope.Ok || envelope.Settings is null) throw new InvalidOperationException(envelope.Error ?? "Could not load encrypted vault settings.");
             var settings = envelope.Settings;
             var adapters = ValidSyncAdapterNodes(settings);
@@ -255,7 +255,7 @@ public sealed partial class MainWindow
                 ["enabled"] = true
             });
             settings["sync"] = new JsonObject { ["protocolVersion"] = 1, ["adapters"] = adapters };
-            var update = TornerioCoreBridge.UpdateVaultSettings(id, settings);
+            var update = PassaryCoreBridge.UpdateVaultSettings(id, settings);
             if (!update.Ok) throw new InvalidOperationException(update.Error ?? "Could not add the selected-folder adapter.");
             // The folder path is stored in the local sync store under the vault and adapter id,
             // not in the encrypted settings. It is written before the save, so a failed save can
@@ -363,14 +363,14 @@ public sealed partial class MainWindow
     /// </summary>
     private async Task AddNetworkSyncAdapterAsync(ulong id, JsonObject adapter, string status)
     {
-        var envelope = TornerioCoreBridge.VaultSettings(id);
+        var envelope = PassaryCoreBridge.VaultSettings(id);
         if (!envelope.Ok || envelope.Settings is null) throw new InvalidOperationException(envelope.Error ?? "Could not load encrypted vault settings.");
         var settings = envelope.Settings;
         var adapters = ValidSyncAdapterNodes(settings);
         if (adapters.Count >= MaximumSyncAdapters) throw new InvalidOperationException($"A vault can configure at most {MaximumSyncAdapters} sync adapters.");
         adapters.Add(adapter);
         settings["sync"] = new JsonObject { ["protocolVersion"] = 1, ["adapters"] = adapters };
-        var update = TornerioCoreBridge.UpdateVaultSettings(id, settings);
+        var update = PassaryCoreBridge.UpdateVaultSettings(id, settings);
         if (!update.Ok) throw new InvalidOperationException(update.Error ?? "Could not add the encrypted sync adapter.");
         // UpdateVaultSettings has already changed the unlocked session at this point. If the save
         // fails the adapter is still there in memory, and the exception says so.

@@ -11,7 +11,6 @@ namespace WelleZo;
 /// </summary>
 public sealed partial class MainWindow : Window
 {
-    private ulong? sessionId;
 
     // Bulk header button hover effects
     private void BulkHeaderButton_PointerEntered(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)

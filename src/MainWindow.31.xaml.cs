@@ -67,7 +67,6 @@ public sealed partial class MainWindow : Window
     "^[0-9a-f]{8}-[0-9a-f]{4}-4[0-9a-f]{3}-[89ab][0-9a-f]{3}-[0-9a-f]{12}$",
     RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
-  private ulong? sessionId;
   /// <summary>
   /// Bumped for each two-factor setup attempt; IsTotpSetupCurrent compares against it to reject
   /// stale continuations.

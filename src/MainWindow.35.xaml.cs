@@ -22,7 +22,6 @@ using Windows.Media.Capture;
 using Windows.Media.MediaProperties;
 using WinRT.Interop;
 using ZXing;
-using ZXing.Windows.Compatibility;
 
 namespace WelleZo;
 

@@ -22,9 +22,6 @@ public sealed partial class MainWindow
 {
     private string? syncBusyId;
     private PendingWindowsSyncConflict? pendingSyncConflict;
-    private ulong? sessionId;
-    private string? vaultPath;
-    private string? currentVaultId;
 
     private async void RemoveSyncAdapterButton_Click(object sender, RoutedEventArgs e)
     {
@@ -43,7 +40,7 @@ public sealed partial class MainWindow
         UpdateSyncBusyState();
         try
         {
-            var current = TornerioCoreBridge.VaultSettings(id);
+            var current = PassaryCoreBridge.VaultSettings(id);
             if (!current.Ok || current.Settings is not { } settings)
             {
                 throw new InvalidOperationException(current.Error ?? "Could not load encrypted vault settings.");
@@ -67,7 +64,7 @@ public sealed partial class MainWindow
                 ["protocolVersion"] = 1,
                 ["adapters"] = remaining
             };
-            var updated = TornerioCoreBridge.UpdateVaultSettings(id, settings);
+            var updated = PassaryCoreBridge.UpdateVaultSettings(id, settings);
             if (!updated.Ok)
             {
                 throw new InvalidOperationException(updated.Error ?? "Could not remove the encrypted sync adapter.");
@@ -293,7 +290,7 @@ public sealed partial class MainWindow
         }
         // Authentication and merge classification happen in the core. Anything it cannot
         // authenticate stops the sync before the merge or write steps below.
-        var review = TornerioCoreBridge.ReviewSync(id, remoteObject.EncryptedVault);
+        var review = PassaryCoreBridge.ReviewSync(id, remoteObject.EncryptedVault);
         if (!review.Ok || review.Review is null)
         {
             throw new InvalidOperationException(review.Error ?? "The encrypted remote generation could not be authenticated.");
@@ -307,7 +304,7 @@ public sealed partial class MainWindow
         if (previous?.LastContentHash == local.ContentHash &&
             review.Review.Relationship == "remote-ahead")
         {
-            var merge = TornerioCoreBridge.ResolveSync(id, remoteObject.EncryptedVault, new Dictionary<string, string>(), null);
+            var merge = PassaryCoreBridge.ResolveSync(id, remoteObject.EncryptedVault, new Dictionary<string, string>(), null);
             if (!merge.Ok || merge.Resolution is null)
             {
                 throw new InvalidOperationException(merge.Error ?? "Authenticated remote changes could not be accepted.");
@@ -394,7 +391,7 @@ public sealed partial class MainWindow
                     currentRemote.Object?.Version);
             }
         }
-        var resolution = TornerioCoreBridge.ResolveSync(
+        var resolution = PassaryCoreBridge.ResolveSync(
             id,
             remoteObject.EncryptedVault,
             choices,

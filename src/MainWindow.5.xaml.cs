@@ -22,13 +22,7 @@ using Windows.Security.Credentials.UI;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using Windows.UI;
-using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.System.Diagnostics.ToolHelp;
-using Windows.Win32.UI.Input.KeyboardAndMouse;
 using ZXing;
-using ZXing.Windows.Compatibility;
-using WelleZo.Blazor;
 using System.Text.RegularExpressions;
 
 
@@ -268,7 +262,7 @@ public sealed partial class MainWindow : Window
             }
             // The core lock is tried first. If it fails, nothing local has been torn down yet and
             // the current session stays usable.
-            var lockResult = TornerioCoreBridge.TryLockSession(currentSession, false);
+            var lockResult = PassaryCoreBridge.TryLockSession(currentSession, false);
             if (!lockResult.Ok)
             {
                 if (restoreKeyfileBytes != null) CryptographicOperations.ZeroMemory(restoreKeyfileBytes);

@@ -19,7 +19,6 @@ using WinRT.Interop;
 using ZXing;
 using ZXing.Common;
 using ZXing.QrCode;
-using PassaryWindows.Localization;
 
 namespace WelleZo;
 

@@ -10,13 +10,11 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
-using Passary.Shared.Import;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Security.Cryptography;
 using WinRT.Interop;
 using ZXing;
-using ZXing.Windows.Compatibility;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics;
 using Windows.Networking.Connectivity;
@@ -49,9 +47,6 @@ public sealed partial class MainWindow : Window
     private string? currentVaultId;
     private string? pendingRestoreTargetVaultPath;
     private string? pendingRestoreExpectedVaultId;
-    private ItemSummary[] activeVaultItems = [];
-    private SecurityIssue[] securityIssues = [];
-    private WindowsRecoveryState recoveryState = new();
     private bool shutdownPrepared;
 
     private void SecurityIssuesList_SelectionChanged(object sender, SelectionChangedEventArgs e)

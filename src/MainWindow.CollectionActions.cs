@@ -15,7 +15,6 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
-using Passary.Interop;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.Graphics;
@@ -377,20 +376,6 @@ public sealed partial class MainWindow
             out var timestamp)
             ? timestamp.UtcDateTime.Ticks
             : 0L;
-    }
-
-    private async Task<StorageFile?> PickFileAsync(string[] extensions)
-    {
-        var picker = new FileOpenPicker
-        {
-            CommitButtonText = "Choose",
-            SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
-            ViewMode = PickerViewMode.List,
-        };
-        foreach (var ext in extensions) picker.FileTypeFilter.Add(ext);
-        // The desktop picker needs the window handle before it is shown, or the pick call fails.
-        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-        return await picker.PickSingleFileAsync();
     }
 
     private async Task UpdateDeviceUnlockUiAsync()

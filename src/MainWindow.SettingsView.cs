@@ -32,7 +32,7 @@ public sealed partial class MainWindow
         breachCheckCancellation = cancellation;
         // Captured before reading entries so that any edit made during the network round trips
         // shows up as a revision mismatch at the end.
-        var checkedRevision = TornerioCoreBridge.SessionRevision(checkedSessionId);
+        var checkedRevision = PassaryCoreBridge.SessionRevision(checkedSessionId);
         if (checkedRevision is null)
         {
             breachCheckCancellation = null;
@@ -46,7 +46,7 @@ public sealed partial class MainWindow
         var hashes = new Dictionary<string, List<string>>(StringComparer.Ordinal);
         try
         {
-            var summary = TornerioCoreBridge.ItemSummaries(checkedSessionId);
+            var summary = PassaryCoreBridge.ItemSummaries(checkedSessionId);
         if (!summary.Ok)
         {
             throw new InvalidOperationException(summary.Error ?? "Could not load vault entries.");
@@ -55,7 +55,7 @@ public sealed partial class MainWindow
         foreach (var item in (summary.Items ?? Array.Empty<ItemSummary>()).Where(item =>
             item.Type == "login" && item.HasPassword))
         {
-            var detail = TornerioCoreBridge.ItemDetail(checkedSessionId, item.Id);
+            var detail = PassaryCoreBridge.ItemDetail(checkedSessionId, item.Id);
             if (!detail.Ok || string.IsNullOrEmpty(detail.Item?.Password))
             {
                 continue;
@@ -129,7 +129,7 @@ public sealed partial class MainWindow
         // A newer click cancels this token. The check after the loop stops a superseded run from
         // overwriting the newer run's results.
         if (sessionId != checkedSessionId || cancellation.IsCancellationRequested) return;
-        if (TornerioCoreBridge.SessionRevision(checkedSessionId) != checkedRevision)
+        if (PassaryCoreBridge.SessionRevision(checkedSessionId) != checkedRevision)
         {
             BreachCheckStatusText.Text = "The vault changed during the check. Run it again to check the current passwords.";
             return;

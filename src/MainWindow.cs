@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
-using TornerioCore;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
@@ -413,7 +412,7 @@ public sealed partial class MainWindow : Window
         if (sidebarInputMode == "create-folder")
         {
             var createParentId = sidebarCreateFolderParentId;
-            CoreEnvelope<SessionSummary> result = TornerioCoreBridge.AddFolder(currentSessionId, new FolderEditInput(null, nextName, createParentId, null));
+            CoreEnvelope<SessionSummary> result = PassaryCoreBridge.AddFolder(currentSessionId, new FolderEditInput(null, nextName, createParentId, null));
             if (!result.Ok)
             {
                 StatusText.Text = result.Error ?? "Could not create folder.";
@@ -432,7 +431,7 @@ public sealed partial class MainWindow : Window
         else if (sidebarInputMode == "create-tag")
         {
             // A tag is created by writing metadata for the new name with an empty list.
-            CoreEnvelope<SessionSummary> result = TornerioCoreBridge.UpdateTagMetadata(currentSessionId, nextName, new TagMetadataInput(false, null, Array.Empty<string>()));
+            CoreEnvelope<SessionSummary> result = PassaryCoreBridge.UpdateTagMetadata(currentSessionId, nextName, new TagMetadataInput(false, null, Array.Empty<string>()));
             if (!result.Ok)
             {
                 StatusText.Text = result.Error ?? "Could not create tag.";
@@ -443,7 +442,7 @@ public sealed partial class MainWindow : Window
         }
         else if (sidebarRenameFolder is { } folder)
         {
-            CoreEnvelope<SessionSummary> result = TornerioCoreBridge.UpdateFolder(
+            CoreEnvelope<SessionSummary> result = PassaryCoreBridge.UpdateFolder(
                 currentSessionId,
                 folder.Id,
                 new FolderEditInput(folder.Id, nextName, folder.ParentId, folder.Icon));
@@ -458,7 +457,7 @@ public sealed partial class MainWindow : Window
         }
         else if (sidebarRenameTag is { } tag)
         {
-            CoreEnvelope<SessionSummary> result = TornerioCoreBridge.RenameTag(currentSessionId, tag.Name, nextName);
+            CoreEnvelope<SessionSummary> result = PassaryCoreBridge.RenameTag(currentSessionId, tag.Name, nextName);
 
             if (!result.Ok)
             {

@@ -9,7 +9,6 @@ using System.Collections;
 using System.IO.Pipes;
 using System.Text.Json;
 using Microsoft.Win32;
-using Passary.Core;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.Graphics;
