@@ -84,4 +84,11 @@ internal sealed record AttachmentSummary(string Id, string Name, string MimeType
     };
 
     public string MimeTypeDisplay => string.IsNullOrWhiteSpace(MimeType) ? "application/octet-stream" : MimeType;
+
+    /// <summary>
+    /// The file type offered when the attachment is saved: the extension of its name without the
+    /// dot, for example "pdf", described as "PDF file"; both are empty for a name without one.
+    /// </summary>
+    public string Extension => Path.GetExtension(Name).TrimStart('.');
+    public string Category => Extension.Length == 0 ? "" : Extension.ToUpperInvariant() + " file";
 }

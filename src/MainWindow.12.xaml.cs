@@ -286,7 +286,7 @@ public sealed partial class MainWindow : Window {
             try {
                 var directory = RecoverySnapshotDirectory(snapshotVaultId);
                 Directory.CreateDirectory(directory);
-                if (new DirectoryInfo(directory).Attributes.HasFlag(FileAttributes.ReparsePoint)) {
+                if (new DirectoryInfo(directory).Attributes.HasFlag(System.IO.FileAttributes.ReparsePoint)) {
                     throw new IOException("The private snapshot directory cannot be a reparse point.");
                 }
                 var reason = requestedReason ?? "automatic";
@@ -319,7 +319,7 @@ public sealed partial class MainWindow : Window {
                 if (!Directory.Exists(directory)) {
                     throw new DirectoryNotFoundException("The selected backup folder is unavailable.");
                 }
-                if (new DirectoryInfo(directory).Attributes.HasFlag(FileAttributes.ReparsePoint)) {
+                if (new DirectoryInfo(directory).Attributes.HasFlag(System.IO.FileAttributes.ReparsePoint)) {
                     throw new IOException("The selected backup folder cannot be a reparse point.");
                 }
                 var prefix = RecoverySnapshotPrefix(snapshotVaultId);
@@ -405,7 +405,7 @@ public sealed partial class MainWindow : Window {
         // when the count is below the maximum.
         var cutoff = now.UtcDateTime.AddDays(-policy.AutomaticSnapshotRetentionDays);
         foreach (FileInfo file in candidates
-            .Where((file, index) => file.LastWriteTimeUtc < cutoff || index >= policy.AutomaticSnapshotMaximumCount)
+            .Where((file, index) => file.LastWriteTimeUtc < cutoff || index >= policy.MaxAutomaticSnapshots)
             .DistinctBy(file => file.FullName, StringComparer.OrdinalIgnoreCase)
             .ToArray()) {
             string path = Path.GetFullPath(file.FullName);

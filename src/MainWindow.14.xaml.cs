@@ -30,8 +30,7 @@ public sealed partial class MainWindow
         {
             var saved = await SaveCurrentVaultAsync(
                 id,
-                "Vault saved before changing credentials.",
-                silentReadability: true);
+                "Vault saved before changing credentials.");
             if (!saved) return null;
         }
 
@@ -149,8 +148,7 @@ public sealed partial class MainWindow
                 return;
             }
             if (summaryResult.Summary.Dirty && !await SaveCurrentVaultAsync(
-                currentSessionId, "Current vault saved before credential recovery.",
-                silentReadability: true)) return;
+                currentSessionId, "Current vault saved before credential recovery.")) return;
             // The save above awaits, so the session, path and vault id may all have changed. Every
             // later await is followed by the same triple check.
             if (sessionId != currentSessionId || vaultPath != livePath || currentVaultId != liveVaultId) return;
@@ -209,9 +207,7 @@ public sealed partial class MainWindow
                     result = PassaryCoreBridge.UnlockSession(
                         recoveryBytes,
                         password,
-                        recoveryKeyfile,
-                        unlockNow: false,
-                        requireLatestClientKeyfile: false);
+                        recoveryKeyfile);
                 }
                 finally
                 {
@@ -222,7 +218,7 @@ public sealed partial class MainWindow
                 if (!result.Ok || result.Summary is null
                     || !result.Summary.VaultId.Equals(liveVaultId, StringComparison.Ordinal))
                 {
-                    if (result.Summary is not null) PassaryCoreBridge.TryLockSession(result.Summary.SessionId);
+                    if (result.Summary is not null) PassaryCoreBridge.TryLockSession(result.Summary.SessionId, discardChanges: true);
                     CryptographicOperations.ZeroMemory(recoveryBytes);
                     StatusText.Text = result.Error ?? "The previous credentials did not unlock the same vault.";
                     return;
@@ -247,14 +243,14 @@ public sealed partial class MainWindow
                         // fails, the files are put back and the newly unlocked recovered session
                         // is locked too, so no session is left open for an envelope that is not on
                         // disk.
-                        var lockResult = PassaryCoreBridge.TryLockSession(currentSessionId);
+                        var lockResult = PassaryCoreBridge.TryLockSession(currentSessionId, discardChanges: false);
                         if (!lockResult.Ok)
                         {
                             var rollbackError = await RollbackCredentialRecoveryFilesAsync(
                                 livePath, recoveryPath, currentEncrypted, recoveredEncrypted,
                                 canonicalEnvelopeReplaced, recoveryEnvelopeReplaced,
                                 currentSessionId);
-                            PassaryCoreBridge.TryLockSession(result.Summary.SessionId);
+                            PassaryCoreBridge.TryLockSession(result.Summary.SessionId, discardChanges: true);
                             StatusText.Text = lockResult.Error ?? "Could not replace the active session with the recovered envelope.";
                             if (rollbackError is not null) StatusText.Text += " File rollback also needs attention: " + rollbackError;
                             return;
@@ -278,7 +274,7 @@ public sealed partial class MainWindow
                         keyfileName = recoveryKeyfile is null ? null : recoveryKeyfileName;
                         keyfileFingerprint = recoveryKeyfile is null ? null : recoveryKeyfileFingerprint;
                         generatedKeyfileNeedsBackup = false;
-                        ClearRecoveryCredentialKeyfile(clearVisual: true);
+                        ClearRecoveryCredentialKeyfile(updateUi: true);
                         recoveryState = recoveryState with
                         {
                             CredentialRecoveryAt = DateTimeOffset.UtcNow.ToString("O"),
@@ -300,7 +296,7 @@ public sealed partial class MainWindow
                             var rollbackError = await RollbackCredentialRecoveryFilesAsync(
                                 livePath, recoveryPath, currentEncrypted, recoveredEncrypted,
                                 canonicalEnvelopeReplaced, recoveryEnvelopeReplaced, currentSessionId);
-                            PassaryCoreBridge.TryLockSession(result.Summary.SessionId);
+                            PassaryCoreBridge.TryLockSession(result.Summary.SessionId, discardChanges: true);
                             StatusText.Text = rollbackError is null
                                 ? "Credential recovery failed: " + ex.Message
                                 : "Credential recovery failed: " + ex.Message +
@@ -572,8 +568,8 @@ public sealed partial class MainWindow
             // an undo copy once a change succeeds.
             var recoverySlot = await StageCredentialRecoveryAsync(id);
             if (recoverySlot is null) return;
-            var result = PassaryCoreBridge.ChangeSessionPassword(
-                id, CurrentPasswordBox.Password, NewPasswordBox.Password, 2, currentProof);
+            var result = PassaryCoreBridge.RekeySession(
+                id, CurrentPasswordBox.Password, NewPasswordBox.Password, currentProof ?? keyfileBytes);
             if (!result.Ok || result.Summary is null)
             {
                 var cleanupError = DiscardStagedCredentialRecovery(recoverySlot);
@@ -591,8 +587,7 @@ public sealed partial class MainWindow
             // holds no keyfile bytes of its own.
             var shouldSwapKeyfile = currentProof is not null && keyfileBytes is null;
             var saved = await SaveCurrentVaultAsync(
-                id, "Master password changed and previous credentials preserved.",
-                silentReadability: true, persistCreatedKeyfile: shouldSwapKeyfile);
+                id, "Master password changed and previous credentials preserved.");
             if (!saved)
             {
                 StatusText.Text += shouldSwapKeyfile
@@ -683,8 +678,7 @@ public sealed partial class MainWindow
             generatedKeyfileNeedsBackup = false;
             UpdateKeyfileButtons();
             return await SaveCurrentVaultAsync(
-                id, "Vault keyfile updated and previous credentials preserved.",
-                silentReadability: true);
+                id, "Vault keyfile updated and previous credentials preserved.");
         }
         finally
         {
@@ -716,8 +710,7 @@ public sealed partial class MainWindow
             generatedKeyfileNeedsBackup = false;
             UpdateKeyfileButtons();
             return await SaveCurrentVaultAsync(
-                id, "Vault keyfile removed and previous credentials preserved.",
-                silentReadability: true);
+                id, "Vault keyfile removed and previous credentials preserved.");
         }
         finally
         {
@@ -742,8 +735,7 @@ public sealed partial class MainWindow
             if (!await CommitCredentialRecoveryAsync(
                     id, recoverySlot, "credential-wrap-refresh")) return false;
             return await SaveCurrentVaultAsync(
-                id, "Credential wrap refreshed and previous envelope preserved.",
-                silentReadability: true);
+                id, "Credential wrap refreshed and previous envelope preserved.");
         }
         finally
         {

@@ -355,8 +355,7 @@ public sealed partial class MainWindow
             // stay in place so the user can retry without re-entering them.
             KeePassPasswordBox.Password = "";
             ClearPendingKeePassKeyfile();
-            bool saved = await SaveCurrentVaultAsync(id, "Imported entries saved to the encrypted vault.",
-                updateSessionRevision: true);
+            bool saved = await SaveCurrentVaultAsync(id, "Imported entries saved to the encrypted vault.");
             // Saving awaits, so the dialog may have been reset in the meantime. Skip the refresh
             // and the result view if the session or version moved on.
             if (sessionId != id || version != importVersion) return;

@@ -234,6 +234,18 @@ public sealed partial class MainWindow : Window
         UpdateEditorScheduleDisplay(EditorScheduleControls("reminder"));
     }
 
+    /// <summary>
+    /// Without a date the date line shows the empty text, the time line is blank and the clear
+    /// button is hidden.
+    /// </summary>
+    private static void UpdateEditorScheduleDisplay((CalendarDatePicker DatePicker, TimePicker TimePicker, TextBlock DateText, TextBlock TimeText, Button ClearButton, string EmptyText) controls)
+    {
+        var date = controls.DatePicker.Date;
+        controls.DateText.Text = date?.ToString("d MMM yyyy", System.Globalization.CultureInfo.CurrentCulture) ?? controls.EmptyText;
+        controls.TimeText.Text = date is null ? "" : DateTime.Today.Add(controls.TimePicker.Time).ToString("HH:mm", System.Globalization.CultureInfo.CurrentCulture);
+        controls.ClearButton.Visibility = date is null ? Visibility.Collapsed : Visibility.Visible;
+    }
+
     private void ShowEditorScheduleDateFlyout(
         Button target,
         CalendarDatePicker datePicker,

@@ -53,7 +53,7 @@ public sealed partial class MainWindow
             $"Delete the passkey for {username} at {passkey.RpId}? This cannot be undone from item history.",
             "Delete permanently",
             "Keep passkey",
-            primaryDestructive: true);
+            danger: true);
         if (confirmed != ContentDialogResult.Primary)
         {
             return;
@@ -95,7 +95,7 @@ public sealed partial class MainWindow
     private void CopyDetailsUsernameButton_Click(object sender, RoutedEventArgs e)
     {
         if (!string.IsNullOrEmpty(detailsItem?.Username)
-            && CopyToClipboard(detailsItem.Username, "Username", announceLocked: false))
+            && CopyToClipboard(detailsItem.Username, "Username"))
         {
             ShowCopiedButtonFeedback(sender);
         }
@@ -104,7 +104,7 @@ public sealed partial class MainWindow
     private void CopyDetailsPasswordButton_Click(object sender, RoutedEventArgs e)
     {
         if (!string.IsNullOrEmpty(detailsItem?.Password)
-            && CopyToClipboard(detailsItem.Password, "Password", announceLocked: false))
+            && CopyToClipboard(detailsItem.Password, "Password"))
         {
             ShowCopiedButtonFeedback(sender);
         }
@@ -115,7 +115,7 @@ public sealed partial class MainWindow
         if (sender is FrameworkElement element
             && element.Tag is string value
             && !string.IsNullOrWhiteSpace(value)
-            && CopyToClipboard(value, "Website URL", announceLocked: false))
+            && CopyToClipboard(value, "Website URL"))
         {
             ShowCopiedButtonFeedback(sender);
         }
@@ -162,7 +162,7 @@ public sealed partial class MainWindow
     private void CopyDetailsExpiresButton_Click(object sender, RoutedEventArgs e)
     {
         if (!string.IsNullOrWhiteSpace(DetailsExpiresText.Text) &&
-            CopyToClipboard(DetailsExpiresText.Text, "Expiry date", announceLocked: false))
+            CopyToClipboard(DetailsExpiresText.Text, "Expiry date"))
         {
             ShowCopiedButtonFeedback(sender);
         }
@@ -171,7 +171,7 @@ public sealed partial class MainWindow
     private void CopyDetailsReminderButton_Click(object sender, RoutedEventArgs e)
     {
         if (!string.IsNullOrWhiteSpace(DetailsReminderText.Text) &&
-            CopyToClipboard(DetailsReminderText.Text, "Reminder date", announceLocked: false))
+            CopyToClipboard(DetailsReminderText.Text, "Reminder date"))
         {
             ShowCopiedButtonFeedback(sender);
         }
@@ -188,7 +188,7 @@ public sealed partial class MainWindow
     private void CopyDetailsCustomFieldButton_Click(object sender, RoutedEventArgs e)
     {
         if (sender is FrameworkElement { Tag: VaultCustomFieldEditorItem field } &&
-            CopyToClipboard(field.Value, string.IsNullOrWhiteSpace(field.Label) ? "Custom field" : field.Label, announceLocked: false))
+            CopyToClipboard(field.Value, string.IsNullOrWhiteSpace(field.Label) ? "Custom field" : field.Label))
         {
             ShowCopiedButtonFeedback(sender);
         }
@@ -198,7 +198,7 @@ public sealed partial class MainWindow
     {
         if (sender is FrameworkElement { DataContext: PasswordHistoryItem item })
         {
-            CopyToClipboard(item.Password, "Historical password", announceLocked: false);
+            CopyToClipboard(item.Password, "Historical password");
         }
     }
 
@@ -223,7 +223,7 @@ public sealed partial class MainWindow
         ContentDialogResult action = await ShowCanonicalDialogAsync(
             "Restore this entry version?",
             "The selected historical state will become current. The current state is retained as the newest encrypted history entry.",
-            "Restore version", primaryDestructive: false);
+            "Restore version", danger: false);
         if (action != ContentDialogResult.Primary)
         {
             return;
@@ -259,7 +259,7 @@ public sealed partial class MainWindow
         ContentDialogResult action = await ShowCanonicalDialogAsync(
             "Clear this entry history?",
             "Every historical version stored in the live encrypted vault will be removed. The current entry is kept. Older encrypted backups may still contain history.",
-            "Clear history", primaryDestructive: true);
+            "Clear history", danger: true);
         if (action != ContentDialogResult.Primary)
         {
             return;
@@ -347,7 +347,7 @@ public sealed partial class MainWindow
         }
 
         if (!string.IsNullOrWhiteSpace(totp.Code) &&
-            CopyToClipboard(totp.Code, "One-time password", announceLocked: false))
+            CopyToClipboard(totp.Code, "One-time password"))
         {
             ShowCopiedButtonFeedback(sender);
         }
@@ -778,10 +778,10 @@ public sealed partial class MainWindow
         try
         {
             CoreEnvelope<byte[]> result = await Task.Run(() =>
-                PassaryCoreBridge.DownloadAttachment(id, itemId, attachment.Id));
+                PassaryCoreBridge.ReadAttachment(id, itemId, attachment.Id));
             // A session change during decryption discards the result before anything is written to
             // the chosen file.
-            if (!result.Ok || result.Value is null || sessionId != id)
+            if (!result.Ok || result.Attachment is null || sessionId != id)
             {
                 StatusText.Text = result.Error ?? "Could not decrypt the attachment.";
                 return;
@@ -789,13 +789,13 @@ public sealed partial class MainWindow
 
             try
             {
-                await Windows.Storage.FileIO.WriteBytesAsync(file, result.Value);
+                await Windows.Storage.FileIO.WriteBytesAsync(file, result.Attachment);
             }
             finally
             {
                 // The decrypted bytes are wiped after the write attempt, including when the write
                 // throws, limiting how long plaintext stays in memory.
-                Array.Clear(result.Value, 0, result.Value.Length);
+                Array.Clear(result.Attachment, 0, result.Attachment.Length);
             }
 
             StatusText.Text = "Attachment decrypted and saved.";
@@ -843,7 +843,7 @@ public sealed partial class MainWindow
         ContentDialogResult confirmed = await ShowCanonicalDialogAsync(
             "Remove encrypted attachment?",
             $"Remove “{attachment.Name}” from this entry? Historical versions can retain it until history is cleared.",
-            "Remove", primaryDestructive: true);
+            "Remove", danger: true);
         if (confirmed != ContentDialogResult.Primary)
         {
             return;

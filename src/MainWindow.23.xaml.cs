@@ -389,7 +389,7 @@ public sealed partial class MainWindow : Window
             // Its first await can otherwise render every active item during that
             // gap; a later bounded FTS match pass (including an exact empty
             // result for the same revision) always owns the published rows.
-            await RefreshEntrySearchMatchesAsync(render: false);
+            await RefreshEntrySearchMatchesAsync(debounce: false);
 
             var folderEnvelope = await Task.Run(() => PassaryCoreBridge.FolderSummaries(id));
             if (sessionId != id || refreshVersion != vaultRefreshVersion)

@@ -70,7 +70,7 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            SetItemPasswordRevealed(false, moveFocus: false);
+            SetItemPasswordRevealed(false, focus: false);
         }
         // The secret action row always starts hidden here, even for logins.
         LoginSecretActionsPanel.Visibility = Visibility.Collapsed;

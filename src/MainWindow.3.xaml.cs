@@ -234,7 +234,7 @@ public sealed partial class MainWindow
     private async void AddSelectedFolderSyncButton_Click(object sender, RoutedEventArgs e)
     {
         if (sessionId is not { } id || currentVaultId is not { } syncVaultId || syncBusyId is not null) return;
-        var folder = await PickSyncFolderAsync();
+        var folder = await PickFolderAsync();
         if (folder is null || sessionId != id || currentVaultId != syncVaultId || syncBusyId is not null) return;
         syncBusyId = "new-selected-folder";
         UpdateSyncBusyState();
@@ -515,7 +515,7 @@ public sealed partial class MainWindow
     {
         if (sessionId is not { } id || currentVaultId is not { } syncVaultId ||
             sender is not FrameworkElement { Tag: string adapterId } || syncBusyId is not null) return;
-        var folder = await PickSyncFolderAsync();
+        var folder = await PickFolderAsync();
         if (folder is null || sessionId != id || currentVaultId != syncVaultId || syncBusyId is not null) return;
         try
         {

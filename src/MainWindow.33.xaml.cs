@@ -126,7 +126,7 @@ public sealed partial class MainWindow
             {
                 // Saving right away writes the first backup into the new folder; suppressBackup
                 // avoids a second backup pass from the same save.
-                await SaveCurrentVaultAsync(id, "Local encrypted backup folder selected and initialized.", suppressBackup: true);
+                await SaveCurrentVaultAsync(id, "Local encrypted backup folder selected and initialized.");
             }
         }
         catch (Exception error)
@@ -148,7 +148,7 @@ public sealed partial class MainWindow
         // Extension requests arrive off the UI thread; the handler touches window state, so it is
         // marshalled through the dispatcher and its outcome relayed back through the completion
         // source.
-        if (!DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Normal, () =>
+        if (!DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Normal, () =>
         {
             _ = HandleNativeExtensionRequestOnUiThreadAsync(request)
                 .ContinueWith(

@@ -72,9 +72,9 @@ public sealed partial class MainWindow
             // The device-local record is removed only after the encrypted settings update
             // succeeded. A failed update therefore leaves the local folder permission in place.
             await WindowsSyncStore.RemoveAsync(syncVaultId, adapterId);
-            // throwOnFailure makes a failed save reach the catch below. Otherwise the status would
+            // The throw makes a failed save reach the catch below. Otherwise the status would
             // claim a removal that was never persisted.
-            await SaveCurrentVaultAsync(id, "Sync adapter removed locally. Remote encrypted generations were not deleted.", throwOnFailure: true);
+            if (!await SaveCurrentVaultAsync(id, "Sync adapter removed locally. Remote encrypted generations were not deleted.")) throw new IOException("The vault could not be saved.");
         }
         catch (Exception error)
         {
@@ -161,7 +161,7 @@ public sealed partial class MainWindow
         {
             throw new InvalidOperationException("The sync adapter is disabled.");
         }
-        if (!await SaveCurrentVaultAsync(id, "Vault saved before encrypted sync.", throwOnFailure: false))
+        if (!await SaveCurrentVaultAsync(id, "Vault saved before encrypted sync."))
         {
             throw new InvalidOperationException("The local encrypted vault must be saved before sync can continue.");
         }
@@ -174,6 +174,14 @@ public sealed partial class MainWindow
         var expectedLocalEncrypted = await BoundedFileReader.ReadUtf8Async(syncVaultPath, 52428800, cancellationToken);
         EnsureCurrentSyncContext(id, syncVaultId);
         var local = SelectedFolderSyncTransport.InspectEncryptedVault(expectedLocalEncrypted, syncVaultId);
+        // The transport steps of this run; each checks before and after its await that the run is
+        // still current.
+        var run = new cm { bkk = this, id = id, syncVaultId = syncVaultId, syncVaultPath = syncVaultPath, expectedLocalEncrypted = expectedLocalEncrypted, transport = transport, adapter = adapter, cancellationToken = cancellationToken };
+        Task<SelectedFolderReadResult> ReadCurrentRemoteAsync() => run.ReadRemoteAsync();
+        Task EnsureCurrentTransportAsync() => run.VerifyLocalVaultUnchangedAsync();
+        Task<SelectedFolderRemoteObject> WriteResolvedSyncArtifactAsync(string encrypted, string? version) => run.WriteRemoteAsync(encrypted, version!);
+        Task StoreAcceptedRemoteAsync(SelectedFolderRemoteObject accepted) => run.AcceptWrittenRemoteAsync(accepted);
+        Task CommitResolvedSyncMaterialAsync(SelectedFolderRemoteObject written) => run.RecordBackupProofAsync(written);
 
         var remote = await ReadCurrentRemoteAsync();
         await EnsureCurrentTransportAsync();

@@ -287,13 +287,13 @@ public sealed partial class MainWindow : Window
                     BoundedFileReader.ReadUtf8(path, 65536));
                 // Only the auto-lock values the combo offers are accepted (0, 1, 5, 15 or 60).
                 // Anything else keeps the 5-minute default, so a stored value of 7 loads as 5.
-                if (prefs?.AutoLockMinutes is 0 or 1 or 5 or 15 or 60)
+                if (prefs.AutoLockMinutes is 0 or 1 or 5 or 15 or 60)
                 {
                     loadedAutoLockMinutes = prefs.AutoLockMinutes;
                 }
 
                 // Any row density other than the two known strings keeps "comfortable".
-                if (prefs?.RowDensity is "comfortable" or "compact")
+                if (prefs.RowDensity is "comfortable" or "compact")
                 {
                     loadedRowDensity = prefs.RowDensity;
                 }

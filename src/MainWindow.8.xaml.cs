@@ -453,7 +453,7 @@ public sealed partial class MainWindow
         {
             // Route this through the shared close path so Rust sessions,
             // one-time reveals and in-memory vault bytes are cleared together.
-            LockCurrentSession(resetStatus: false, persistChanges: true, closeWorkspace: false);
+            LockCurrentSession(clearVaultPath: false);
         }
         // Runs after the lock; the recovery entry is looked up by the vault path that is still
         // set.

@@ -113,7 +113,7 @@ public sealed partial class MainWindow : Window
             "password-risks" => "Password risks",
             "hardening" => "Account hardening",
             "cleanup" => "Cleanup and lifecycle",
-            _ => SecurityIssueLabel(filter)
+            _ => SecurityIssue.Label(filter)
         };
         SecurityIssuesFilterButton.Content = filter == "all" ? label : label + " · Clear";
         StatusText.Text = filter == "all"
@@ -366,7 +366,7 @@ public sealed partial class MainWindow : Window
         var selectedKeyfile = keyfileBytes?.ToArray();
         // The existing session is locked before reading, but the password box and keyfile stay
         // intact because they are the credentials for this attempt.
-        LockCurrentSession(persistRecents: false, clearPasswordDraft: false, clearUnlockCredentials: false);
+        LockCurrentSession(clearVaultPath: false, clearKeyfile: false);
         var selectedPath = vaultPath;
         // Captured after LockCurrentSession so later comparisons detect only changes made while
         // this attempt is awaiting.
@@ -425,7 +425,7 @@ public sealed partial class MainWindow : Window
                     "Migrate V" + inspection.Inspection.FileFormatVersion + " vault to V3?",
                     "Passary can open this older vault only through an explicit V3 migration. The original file is not changed. Save the migrated vault after checking its contents.",
                     "Migrate and open", "Cancel",
-                    defaultButton: ContentDialogButton.Close, minWidth: 448, secondary: true);
+                    defaultButton: ContentDialogButton.Close, width: 448);
                 if (migrate != ContentDialogResult.Primary)
                 {
                     PasswordBox.Password = "";
@@ -441,8 +441,7 @@ public sealed partial class MainWindow : Window
                 vaultBytes,
                 masterPassword,
                 selectedKeyfile,
-                prepareLegacyMigration,
-                preservePasskeys: fromRecoveryKit || unlockRecoveryPath == selectedPath);
+                prepareLegacyMigration);
             // The password box is cleared whether unlock succeeded or failed; masterPassword keeps
             // its value for the assessment at the end.
             PasswordBox.Password = "";
@@ -538,8 +537,7 @@ public sealed partial class MainWindow : Window
             if (restoringSnapshot)
                 await SaveCurrentVaultAsync(
                     response.Summary.SessionId,
-                    "Encrypted snapshot restored to the live vault.",
-                    backupCurrentFirst: true);
+                    "Encrypted snapshot restored to the live vault.");
             else
                 await RefreshVaultAsync(
                     prepareLegacyMigration
@@ -645,8 +643,8 @@ public sealed partial class MainWindow : Window
                 }
 
                 // Locks any prior session state just before the device unlock replaces it.
-                LockCurrentSession(persistRecents: false, clearPasswordDraft: false, clearUnlockCredentials: false);
-                var response = PassaryCoreBridge.UnlockSessionWithDevice(vaultBytes, enrollment, preservePasskeys: unlockRecoveryPath == selectedPath);
+                LockCurrentSession(clearVaultPath: false, clearKeyfile: false);
+                var response = PassaryCoreBridge.UnlockSessionWithDevice(vaultBytes, enrollment);
                 if (!response.Ok || response.Summary is null)
                 {
                     StatusText.Text = response.Error ?? "The OS-protected device capability could not unlock this vault.";

@@ -271,7 +271,7 @@ public sealed partial class MainWindow
     private void CopyInspectedFolderIdButton_Click(object sender, RoutedEventArgs e)
     {
         if (ManageFolderList.SelectedItems.OfType<FolderSummary>().SingleOrDefault() is { } folder)
-            CopyToClipboard(folder.Id, "Folder ID", 30, mask: false);
+            CopyToClipboard(folder.Id, "Folder ID", 30);
     }
 
     private async void RenameFolderButton_Click(object sender, RoutedEventArgs e)

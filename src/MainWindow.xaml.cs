@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
     {
         return NativeExtensionBridgeTransport.RunAsync(
             "Passary.Windows.ExtensionBridge.v1",
-            async (request, token) => (await DispatchNativeExtensionRequestAsync(request, token)).Response,
+            async (request, token) => (await RouteNativeExtensionRequestAsync(request, token)).Response,
             cancellationToken);
     }
 
@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
     {
         // The draft is restored only when the unlocked vault's id matches the id stored with the
         // recovery. A different vault opened at the same path leaves the entry in place.
-        if (sessionId is not { Value: var id } || currentVaultId is null || unlockRecoveryPath is null ||
+        if (sessionId is not { } id || currentVaultId is null || unlockRecoveryPath is null ||
             !lockedChanges.TryGetValue(unlockRecoveryPath, out var recovery) ||
             currentVaultId != recovery.VaultId) return;
         byte[]? bytes = null;
@@ -229,7 +229,7 @@ public sealed partial class MainWindow : Window
 
     private async void ExportPendingLockedRecoveryButton_Click(object sender, RoutedEventArgs e)
     {
-        if (sessionId is not { Value: var id } || currentVaultId is null) return;
+        if (sessionId is not { } id || currentVaultId is null) return;
         // Only the first recovery matching the current vault id is exported, even if several keys
         // hold one.
         var recovery = lockedChanges.Values.FirstOrDefault(value => value.VaultId == currentVaultId);

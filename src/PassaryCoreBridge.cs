@@ -1028,6 +1028,18 @@ static class PassaryCoreBridge
             icon = input.Icon
         }));
 
+    /// <summary>
+    /// Moves every item of the source folder, active or trashed, into the target folder, or to no
+    /// folder when the target is null. An empty folder changes nothing.
+    /// </summary>
+    public static CoreEnvelope<SessionSummary> MergeFolders(ulong sessionId, string sourceFolderId, string? targetFolderId)
+    {
+        var items = AllItemSummaries(sessionId);
+        if (!items.Ok) return Failure<SessionSummary>(items.Error ?? "");
+        var itemIds = (items.Items ?? []).Where(item => item.FolderId == sourceFolderId).Select(item => item.Id).ToArray();
+        return itemIds.Length == 0 ? GetSessionSummary(sessionId) : BulkMoveItems(sessionId, itemIds, targetFolderId!);
+    }
+
     public static CoreEnvelope<SessionSummary> DeleteFolder(ulong sessionId, string folderId) =>
         Mutation(sessionId, state => Call("folder.delete", new
         {
@@ -2456,6 +2468,27 @@ static class PassaryCoreBridge
             totp["label"]?.GetValue<string>(), totp["algorithm"]?.GetValue<string>() ?? "SHA1",
             totp["digits"]?.GetValue<int>() ?? 6,
             totp["period"]?.GetValue<int>() ?? 30, input.Position);
+    }
+
+    /// <summary>
+    /// The current code of a TOTP configuration that is not saved yet, computed here as RFC 6238
+    /// does: HMAC of the 30 or 60 second step count, dynamically truncated to the digits.
+    /// </summary>
+    internal static string GenerateTotpPreview(VaultTotpEditorItem input)
+    {
+        var key = DecodeBase32(input.Secret);
+        var step = BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeSeconds() / input.Period);
+        if (BitConverter.IsLittleEndian) Array.Reverse(step);
+        var hash = input.Algorithm.ToUpperInvariant() switch
+        {
+            "SHA256" => HMACSHA256.HashData(key, step),
+            "SHA512" => HMACSHA512.HashData(key, step),
+            _ => HMACSHA1.HashData(key, step)
+        };
+        CryptographicOperations.ZeroMemory(key);
+        var offset = hash[^1] & 0x0f;
+        var value = ((hash[offset] & 0x7f) << 24) | (hash[offset + 1] << 16) | (hash[offset + 2] << 8) | hash[offset + 3];
+        return (value % (int)Math.Pow(10, input.Digits)).ToString(new string('0', input.Digits));
     }
 
     /// <summary>

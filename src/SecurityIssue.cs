@@ -43,7 +43,7 @@ namespace WelleZo
             Types.Select(type => Details.TryGetValue(type, out var detail)
                 ? Label(type) + ": " + detail
                 : Label(type)));
-        private static string Label(string type) => type switch
+        internal static string Label(string type) => type switch
         {
             "compromised-password" => "Compromised password",
             "compromised-domain" => "Compromised domain",
