@@ -472,8 +472,10 @@ public sealed partial class MainWindow
             using var transport = CreateSyncTransport(adapter);
             await SyncAdapterAsync(adapter, transport, allowInteractiveReview, cancellation.Token);
         }
-        catch (Exception error) when (currentVaultId == vaultId)
+        catch (Exception error)
         {
+            // A run stopped by a lock or a vault switch leaves the other vault's status alone.
+            if (currentVaultId != vaultId) return;
             StatusText.Text = "Encrypted sync did not complete: " + error.Message;
             await WindowsSyncStore.MarkPendingAsync(vaultId, adapter.Id, adapter.Kind, error.Message, null, null, true);
         }
