@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Windowing;
-using Passary.Sync;
 using Windows.Graphics;
 using Windows.Graphics.Imaging;
 using Windows.Storage;
@@ -18,16 +17,9 @@ using ZXing.Common;
 namespace WelleZo;
 
 public sealed partial class MainWindow : Window {
-    private ulong? sessionId;
-    private string? vaultPath;
-    private string? vaultDiskFingerprint;
-    private string? keyfileFingerprint;
     private byte[]? recoverySnapshotKeyfileBytes;
     private string? recoverySnapshotKeyfileName;
     private string? recoverySnapshotKeyfileFingerprint;
-    private long vaultSessionVersion;
-    private string? currentVaultId;
-    private string? pendingRestoreTargetVaultPath;
     private RecoveryPolicy? recoveryPolicy;
 
     private async Task<bool> WritePreparedVaultAsync(
@@ -294,7 +286,7 @@ public sealed partial class MainWindow : Window {
             try {
                 var directory = RecoverySnapshotDirectory(snapshotVaultId);
                 Directory.CreateDirectory(directory);
-                if (new DirectoryInfo(directory).Attributes.HasFlag(FileAttributes.ReparsePoint)) {
+                if (new DirectoryInfo(directory).Attributes.HasFlag(System.IO.FileAttributes.ReparsePoint)) {
                     throw new IOException("The private snapshot directory cannot be a reparse point.");
                 }
                 var reason = requestedReason ?? "automatic";
@@ -327,7 +319,7 @@ public sealed partial class MainWindow : Window {
                 if (!Directory.Exists(directory)) {
                     throw new DirectoryNotFoundException("The selected backup folder is unavailable.");
                 }
-                if (new DirectoryInfo(directory).Attributes.HasFlag(FileAttributes.ReparsePoint)) {
+                if (new DirectoryInfo(directory).Attributes.HasFlag(System.IO.FileAttributes.ReparsePoint)) {
                     throw new IOException("The selected backup folder cannot be a reparse point.");
                 }
                 var prefix = RecoverySnapshotPrefix(snapshotVaultId);
@@ -413,7 +405,7 @@ public sealed partial class MainWindow : Window {
         // when the count is below the maximum.
         var cutoff = now.UtcDateTime.AddDays(-policy.AutomaticSnapshotRetentionDays);
         foreach (FileInfo file in candidates
-            .Where((file, index) => file.LastWriteTimeUtc < cutoff || index >= policy.AutomaticSnapshotMaximumCount)
+            .Where((file, index) => file.LastWriteTimeUtc < cutoff || index >= policy.MaxAutomaticSnapshots)
             .DistinctBy(file => file.FullName, StringComparer.OrdinalIgnoreCase)
             .ToArray()) {
             string path = Path.GetFullPath(file.FullName);

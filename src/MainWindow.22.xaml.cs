@@ -25,7 +25,7 @@ public sealed partial class MainWindow
         string nextState = passkey.State.Equals("active", StringComparison.OrdinalIgnoreCase)
             ? "hidden"
             : "active";
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.SetPasskeyState(id, passkey.ItemId, passkey.PasskeyId, nextState);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.SetPasskeyState(id, passkey.ItemId, passkey.PasskeyId, nextState);
         if (!result.Ok)
         {
             StatusText.Text = result.Error ?? "Could not update the passkey.";
@@ -53,13 +53,13 @@ public sealed partial class MainWindow
             $"Delete the passkey for {username} at {passkey.RpId}? This cannot be undone from item history.",
             "Delete permanently",
             "Keep passkey",
-            primaryDestructive: true);
+            danger: true);
         if (confirmed != ContentDialogResult.Primary)
         {
             return;
         }
 
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.DeletePasskey(id, passkey.ItemId, passkey.PasskeyId);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.DeletePasskey(id, passkey.ItemId, passkey.PasskeyId);
         if (!result.Ok)
         {
             StatusText.Text = result.Error ?? "Could not delete the passkey.";
@@ -95,7 +95,7 @@ public sealed partial class MainWindow
     private void CopyDetailsUsernameButton_Click(object sender, RoutedEventArgs e)
     {
         if (!string.IsNullOrEmpty(detailsItem?.Username)
-            && CopyToClipboard(detailsItem.Username, "Username", announceLocked: false))
+            && CopyToClipboard(detailsItem.Username, "Username"))
         {
             ShowCopiedButtonFeedback(sender);
         }
@@ -104,7 +104,7 @@ public sealed partial class MainWindow
     private void CopyDetailsPasswordButton_Click(object sender, RoutedEventArgs e)
     {
         if (!string.IsNullOrEmpty(detailsItem?.Password)
-            && CopyToClipboard(detailsItem.Password, "Password", announceLocked: false))
+            && CopyToClipboard(detailsItem.Password, "Password"))
         {
             ShowCopiedButtonFeedback(sender);
         }
@@ -115,7 +115,7 @@ public sealed partial class MainWindow
         if (sender is FrameworkElement element
             && element.Tag is string value
             && !string.IsNullOrWhiteSpace(value)
-            && CopyToClipboard(value, "Website URL", announceLocked: false))
+            && CopyToClipboard(value, "Website URL"))
         {
             ShowCopiedButtonFeedback(sender);
         }
@@ -162,7 +162,7 @@ public sealed partial class MainWindow
     private void CopyDetailsExpiresButton_Click(object sender, RoutedEventArgs e)
     {
         if (!string.IsNullOrWhiteSpace(DetailsExpiresText.Text) &&
-            CopyToClipboard(DetailsExpiresText.Text, "Expiry date", announceLocked: false))
+            CopyToClipboard(DetailsExpiresText.Text, "Expiry date"))
         {
             ShowCopiedButtonFeedback(sender);
         }
@@ -171,7 +171,7 @@ public sealed partial class MainWindow
     private void CopyDetailsReminderButton_Click(object sender, RoutedEventArgs e)
     {
         if (!string.IsNullOrWhiteSpace(DetailsReminderText.Text) &&
-            CopyToClipboard(DetailsReminderText.Text, "Reminder date", announceLocked: false))
+            CopyToClipboard(DetailsReminderText.Text, "Reminder date"))
         {
             ShowCopiedButtonFeedback(sender);
         }
@@ -188,7 +188,7 @@ public sealed partial class MainWindow
     private void CopyDetailsCustomFieldButton_Click(object sender, RoutedEventArgs e)
     {
         if (sender is FrameworkElement { Tag: VaultCustomFieldEditorItem field } &&
-            CopyToClipboard(field.Value, string.IsNullOrWhiteSpace(field.Label) ? "Custom field" : field.Label, announceLocked: false))
+            CopyToClipboard(field.Value, string.IsNullOrWhiteSpace(field.Label) ? "Custom field" : field.Label))
         {
             ShowCopiedButtonFeedback(sender);
         }
@@ -198,7 +198,7 @@ public sealed partial class MainWindow
     {
         if (sender is FrameworkElement { DataContext: PasswordHistoryItem item })
         {
-            CopyToClipboard(item.Password, "Historical password", announceLocked: false);
+            CopyToClipboard(item.Password, "Historical password");
         }
     }
 
@@ -223,7 +223,7 @@ public sealed partial class MainWindow
         ContentDialogResult action = await ShowCanonicalDialogAsync(
             "Restore this entry version?",
             "The selected historical state will become current. The current state is retained as the newest encrypted history entry.",
-            "Restore version", primaryDestructive: false);
+            "Restore version", danger: false);
         if (action != ContentDialogResult.Primary)
         {
             return;
@@ -237,7 +237,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.RestoreItemVersion(id, itemId, version.Id);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.RestoreItemVersion(id, itemId, version.Id);
         if (!result.Ok)
         {
             StatusText.Text = result.Error ?? "Could not restore the selected version.";
@@ -259,7 +259,7 @@ public sealed partial class MainWindow
         ContentDialogResult action = await ShowCanonicalDialogAsync(
             "Clear this entry history?",
             "Every historical version stored in the live encrypted vault will be removed. The current entry is kept. Older encrypted backups may still contain history.",
-            "Clear history", primaryDestructive: true);
+            "Clear history", danger: true);
         if (action != ContentDialogResult.Primary)
         {
             return;
@@ -272,7 +272,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.ClearItemHistory(id, itemId);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.ClearItemHistory(id, itemId);
         if (!result.Ok)
         {
             StatusText.Text = result.Error ?? "Could not clear item history.";
@@ -316,7 +316,7 @@ public sealed partial class MainWindow
         // one. A failure for one code sets the status text and moves on to the rest.
         foreach (TotpSummary totp in requestedTotp is null ? detailsItem.Totps : [requestedTotp])
         {
-            CoreEnvelope<string> result = TornerioCoreBridge.TotpCode(id, detailsItem.Id, totp.Id);
+            CoreEnvelope<string> result = PassaryCoreBridge.TotpCode(id, detailsItem.Id, totp.Id);
             if (!result.Ok || result.Code is null)
             {
                 StatusText.Text = result.Error ?? "Could not generate TOTP.";
@@ -347,7 +347,7 @@ public sealed partial class MainWindow
         }
 
         if (!string.IsNullOrWhiteSpace(totp.Code) &&
-            CopyToClipboard(totp.Code, "One-time password", announceLocked: false))
+            CopyToClipboard(totp.Code, "One-time password"))
         {
             ShowCopiedButtonFeedback(sender);
         }
@@ -442,7 +442,7 @@ public sealed partial class MainWindow
         // The favourite flag is inverted from the row's current value. The status message below
         // reads item.Favorite, which may still be the pre-toggle value if RefreshVaultAsync
         // replaces the items rather than mutating them.
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.BulkMarkFavorite(id, [item.Id], !item.Favorite);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.BulkMarkFavorite(id, [item.Id], !item.Favorite);
         if (!result.Ok)
         {
             StatusText.Text = result.Error ?? "Could not update favorite.";
@@ -487,7 +487,7 @@ public sealed partial class MainWindow
 
         // Row summaries do not carry the password, so the full detail is fetched from the core
         // only at copy time.
-        CoreEnvelope<ItemDetail> detail = TornerioCoreBridge.ItemDetail(id, item.Id);
+        CoreEnvelope<ItemDetail> detail = PassaryCoreBridge.ItemDetail(id, item.Id);
         if (!detail.Ok || string.IsNullOrEmpty(detail.Item?.Password))
         {
             StatusText.Text = detail.Error ?? "This entry has no password.";
@@ -502,7 +502,7 @@ public sealed partial class MainWindow
 
     private void MarkItemUsedWithoutRefresh(ulong id, string itemId)
     {
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.MarkItemUsed(id, itemId);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.MarkItemUsed(id, itemId);
         if (!result.Ok)
         {
             StatusText.Text = result.Error ?? "Could not update recent activity.";
@@ -517,7 +517,7 @@ public sealed partial class MainWindow
 
     private async Task MarkItemUsedAsync(ulong id, string itemId)
     {
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.MarkItemUsed(id, itemId);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.MarkItemUsed(id, itemId);
         if (!result.Ok)
         {
             StatusText.Text = result.Error ?? "Could not update recent activity.";
@@ -550,7 +550,7 @@ public sealed partial class MainWindow
         ConfigureMoveToTrashConfirmation(item.Name, 1);
         pendingDeleteAction = async () =>
         {
-            CoreEnvelope<SessionSummary> result = TornerioCoreBridge.DeleteItem(id, item.Id);
+            CoreEnvelope<SessionSummary> result = PassaryCoreBridge.DeleteItem(id, item.Id);
             if (!result.Ok)
             {
                 StatusText.Text = result.Error ?? "Could not move the item to trash.";
@@ -586,7 +586,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.RestoreItems(id, [item.Id]);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.RestoreItems(id, [item.Id]);
         if (!result.Ok)
         {
             StatusText.Text = result.Error ?? "Could not restore the item.";
@@ -650,7 +650,7 @@ public sealed partial class MainWindow
                 byte[] plaintext = (await Windows.Storage.FileIO.ReadBufferAsync(file)).ToArray();
                 try
                 {
-                    return TornerioCoreBridge.AddAttachment(
+                    return PassaryCoreBridge.AddAttachment(
                         id,
                         itemId,
                         file.Name,
@@ -778,10 +778,10 @@ public sealed partial class MainWindow
         try
         {
             CoreEnvelope<byte[]> result = await Task.Run(() =>
-                TornerioCoreBridge.DownloadAttachment(id, itemId, attachment.Id));
+                PassaryCoreBridge.ReadAttachment(id, itemId, attachment.Id));
             // A session change during decryption discards the result before anything is written to
             // the chosen file.
-            if (!result.Ok || result.Value is null || sessionId != id)
+            if (!result.Ok || result.Attachment is null || sessionId != id)
             {
                 StatusText.Text = result.Error ?? "Could not decrypt the attachment.";
                 return;
@@ -789,13 +789,13 @@ public sealed partial class MainWindow
 
             try
             {
-                await Windows.Storage.FileIO.WriteBytesAsync(file, result.Value);
+                await Windows.Storage.FileIO.WriteBytesAsync(file, result.Attachment);
             }
             finally
             {
                 // The decrypted bytes are wiped after the write attempt, including when the write
                 // throws, limiting how long plaintext stays in memory.
-                Array.Clear(result.Value, 0, result.Value.Length);
+                Array.Clear(result.Attachment, 0, result.Attachment.Length);
             }
 
             StatusText.Text = "Attachment decrypted and saved.";
@@ -843,7 +843,7 @@ public sealed partial class MainWindow
         ContentDialogResult confirmed = await ShowCanonicalDialogAsync(
             "Remove encrypted attachment?",
             $"Remove “{attachment.Name}” from this entry? Historical versions can retain it until history is cleared.",
-            "Remove", primaryDestructive: true);
+            "Remove", danger: true);
         if (confirmed != ContentDialogResult.Primary)
         {
             return;
@@ -853,7 +853,7 @@ public sealed partial class MainWindow
         // anything from a stale continuation.
         if (sessionId != id) return;
 
-        CoreEnvelope<SessionSummary> result = TornerioCoreBridge.RemoveAttachment(id, itemId, attachment.Id);
+        CoreEnvelope<SessionSummary> result = PassaryCoreBridge.RemoveAttachment(id, itemId, attachment.Id);
         if (!result.Ok)
         {
             ShowAttachmentError(reopenDetails, result.Error ?? "Could not remove the attachment.");
@@ -883,7 +883,7 @@ public sealed partial class MainWindow
             return; // Do not apply a response for a stale session/selection.
         }
 
-        CoreEnvelope<ItemDetail> detail = TornerioCoreBridge.ItemDetail(id, itemId);
+        CoreEnvelope<ItemDetail> detail = PassaryCoreBridge.ItemDetail(id, itemId);
         if (!detail.Ok || detail.Item is not ItemDetail updated)
         {
             return;
@@ -912,7 +912,7 @@ public sealed partial class MainWindow
         // message are replaced, so width and padding stay as last configured.
         pendingDeleteAction = async () =>
         {
-            CoreEnvelope<SessionSummary> result = TornerioCoreBridge.PurgeItems(id, [item.Id]);
+            CoreEnvelope<SessionSummary> result = PassaryCoreBridge.PurgeItems(id, [item.Id]);
             if (!result.Ok)
             {
                 StatusText.Text = result.Error ?? "Could not permanently delete the item.";

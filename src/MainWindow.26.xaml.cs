@@ -15,9 +15,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.Windows.ApplicationModel.DynamicDependency;
-using Microsoft.Windows.ApplicationModel.Resources.Management;
 using Windows.Foundation.Collections;
-using Microsoft.UI.Text.Core;
 using ZXing;
 using ZXing.Common;
 using Windows.ApplicationModel.DataTransfer;
@@ -72,7 +70,7 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            SetItemPasswordRevealed(false, moveFocus: false);
+            SetItemPasswordRevealed(false, focus: false);
         }
         // The secret action row always starts hidden here, even for logins.
         LoginSecretActionsPanel.Visibility = Visibility.Collapsed;

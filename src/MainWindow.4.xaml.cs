@@ -22,9 +22,6 @@ public sealed partial class MainWindow
 {
     private string? syncBusyId;
     private PendingWindowsSyncConflict? pendingSyncConflict;
-    private ulong? sessionId;
-    private string? vaultPath;
-    private string? currentVaultId;
 
     private async void RemoveSyncAdapterButton_Click(object sender, RoutedEventArgs e)
     {
@@ -43,7 +40,7 @@ public sealed partial class MainWindow
         UpdateSyncBusyState();
         try
         {
-            var current = TornerioCoreBridge.VaultSettings(id);
+            var current = PassaryCoreBridge.VaultSettings(id);
             if (!current.Ok || current.Settings is not { } settings)
             {
                 throw new InvalidOperationException(current.Error ?? "Could not load encrypted vault settings.");
@@ -67,7 +64,7 @@ public sealed partial class MainWindow
                 ["protocolVersion"] = 1,
                 ["adapters"] = remaining
             };
-            var updated = TornerioCoreBridge.UpdateVaultSettings(id, settings);
+            var updated = PassaryCoreBridge.UpdateVaultSettings(id, settings);
             if (!updated.Ok)
             {
                 throw new InvalidOperationException(updated.Error ?? "Could not remove the encrypted sync adapter.");
@@ -75,9 +72,9 @@ public sealed partial class MainWindow
             // The device-local record is removed only after the encrypted settings update
             // succeeded. A failed update therefore leaves the local folder permission in place.
             await WindowsSyncStore.RemoveAsync(syncVaultId, adapterId);
-            // throwOnFailure makes a failed save reach the catch below. Otherwise the status would
+            // The throw makes a failed save reach the catch below. Otherwise the status would
             // claim a removal that was never persisted.
-            await SaveCurrentVaultAsync(id, "Sync adapter removed locally. Remote encrypted generations were not deleted.", throwOnFailure: true);
+            if (!await SaveCurrentVaultAsync(id, "Sync adapter removed locally. Remote encrypted generations were not deleted.")) throw new IOException("The vault could not be saved.");
         }
         catch (Exception error)
         {
@@ -164,7 +161,7 @@ public sealed partial class MainWindow
         {
             throw new InvalidOperationException("The sync adapter is disabled.");
         }
-        if (!await SaveCurrentVaultAsync(id, "Vault saved before encrypted sync.", throwOnFailure: false))
+        if (!await SaveCurrentVaultAsync(id, "Vault saved before encrypted sync."))
         {
             throw new InvalidOperationException("The local encrypted vault must be saved before sync can continue.");
         }
@@ -177,6 +174,14 @@ public sealed partial class MainWindow
         var expectedLocalEncrypted = await BoundedFileReader.ReadUtf8Async(syncVaultPath, 52428800, cancellationToken);
         EnsureCurrentSyncContext(id, syncVaultId);
         var local = SelectedFolderSyncTransport.InspectEncryptedVault(expectedLocalEncrypted, syncVaultId);
+        // The transport steps of this run; each checks before and after its await that the run is
+        // still current.
+        var run = new cm { bkk = this, id = id, syncVaultId = syncVaultId, syncVaultPath = syncVaultPath, expectedLocalEncrypted = expectedLocalEncrypted, transport = transport, adapter = adapter, cancellationToken = cancellationToken };
+        Task<SelectedFolderReadResult> ReadCurrentRemoteAsync() => run.ReadRemoteAsync();
+        Task EnsureCurrentTransportAsync() => run.VerifyLocalVaultUnchangedAsync();
+        Task<SelectedFolderRemoteObject> WriteResolvedSyncArtifactAsync(string encrypted, string? version) => run.WriteRemoteAsync(encrypted, version!);
+        Task StoreAcceptedRemoteAsync(SelectedFolderRemoteObject accepted) => run.AcceptWrittenRemoteAsync(accepted);
+        Task CommitResolvedSyncMaterialAsync(SelectedFolderRemoteObject written) => run.RecordBackupProofAsync(written);
 
         var remote = await ReadCurrentRemoteAsync();
         await EnsureCurrentTransportAsync();
@@ -293,7 +298,7 @@ public sealed partial class MainWindow
         }
         // Authentication and merge classification happen in the core. Anything it cannot
         // authenticate stops the sync before the merge or write steps below.
-        var review = TornerioCoreBridge.ReviewSync(id, remoteObject.EncryptedVault);
+        var review = PassaryCoreBridge.ReviewSync(id, remoteObject.EncryptedVault);
         if (!review.Ok || review.Review is null)
         {
             throw new InvalidOperationException(review.Error ?? "The encrypted remote generation could not be authenticated.");
@@ -307,7 +312,7 @@ public sealed partial class MainWindow
         if (previous?.LastContentHash == local.ContentHash &&
             review.Review.Relationship == "remote-ahead")
         {
-            var merge = TornerioCoreBridge.ResolveSync(id, remoteObject.EncryptedVault, new Dictionary<string, string>(), null);
+            var merge = PassaryCoreBridge.ResolveSync(id, remoteObject.EncryptedVault, new Dictionary<string, string>(), null);
             if (!merge.Ok || merge.Resolution is null)
             {
                 throw new InvalidOperationException(merge.Error ?? "Authenticated remote changes could not be accepted.");
@@ -394,7 +399,7 @@ public sealed partial class MainWindow
                     currentRemote.Object?.Version);
             }
         }
-        var resolution = TornerioCoreBridge.ResolveSync(
+        var resolution = PassaryCoreBridge.ResolveSync(
             id,
             remoteObject.EncryptedVault,
             choices,

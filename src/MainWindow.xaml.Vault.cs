@@ -9,7 +9,6 @@ using System.Collections;
 using System.IO.Pipes;
 using System.Text.Json;
 using Microsoft.Win32;
-using Passary.Core;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.Graphics;
@@ -272,7 +271,7 @@ public sealed partial class MainWindow
     private void CopyInspectedFolderIdButton_Click(object sender, RoutedEventArgs e)
     {
         if (ManageFolderList.SelectedItems.OfType<FolderSummary>().SingleOrDefault() is { } folder)
-            CopyToClipboard(folder.Id, "Folder ID", 30, mask: false);
+            CopyToClipboard(folder.Id, "Folder ID", 30);
     }
 
     private async void RenameFolderButton_Click(object sender, RoutedEventArgs e)
