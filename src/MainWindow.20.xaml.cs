@@ -47,7 +47,6 @@ using Windows.Storage.Streams;
 using WinRT.Interop;
 using ZXing;
 using ZXing.Common;
-using static WelleZo.Serialization;
 
 namespace WelleZo;
 

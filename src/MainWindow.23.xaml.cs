@@ -40,7 +40,6 @@ using ContentDialog = Microsoft.UI.Xaml.Controls.ContentDialog;
 using ListView = Microsoft.UI.Xaml.Controls.ListView;
 using Orientation = Microsoft.UI.Xaml.Controls.Orientation;
 using PasswordBox = Microsoft.UI.Xaml.Controls.PasswordBox;
-using SliderSemanticMode = WelleZo.NativeSliderSizingPolicy.SemanticMode;
 using TextBox = Microsoft.UI.Xaml.Controls.TextBox;
 using Window = Microsoft.UI.Xaml.Window;
 

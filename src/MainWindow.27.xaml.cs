@@ -30,8 +30,6 @@ public sealed partial class MainWindow : Window
 {
     private const int MaximumSyncAdapters = 16;
 
-    private StackPanel EditorMainColumn = null!;
-
     /// <summary>
     /// This returns the preview background for an item type. Payment cards get a diagonal four-stop
     /// gradient. Secure notes get a diagonal fade from the accent corner. Every other type gets a
@@ -327,19 +325,6 @@ public sealed partial class MainWindow : Window
         // end.
         children.Insert(anchor + (type == "generic" ? 0 : 1), CustomFieldsSection);
     }
-
-    private Border LoginCredentialsSection = null!;
-    private Border CustomFieldsSection = null!;
-    private Border TypeFieldsPanel = null!;
-    private Border EditorNotesSection = null!;
-    private Border EditorNoteComposerBorder = null!;
-    private TextBox NotesBox = null!;
-    private TextBox InlineFolderNameBox = null!;
-    private ComboBox FolderCombo = null!;
-    private TextBox TagsBox = null!;
-    private ListView CustomFieldsEditorList = null!;
-    private ComboBox ItemTypeCombo = null!;
-    private PasswordBox PasswordBox = null!;
 
     /// <summary>
     /// An empty or whitespace-only value gives "Not added". Whitespace is stripped before counting,
