@@ -18,12 +18,9 @@ internal static class NativeExtensionBridgeTransport
         Func<JsonNode, CancellationToken, Task<JsonObject>> handler,
         CancellationToken cancellationToken)
     {
-        while (!cancellationToken.IsCancellationRequested)
+        var server = Listen(pipeName);
+        while (true)
         {
-            // CurrentUserOnly keeps other accounts on the machine off the pipe.
-            var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte,
-                PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
             try
             {
                 await server.WaitForConnectionAsync(cancellationToken);
@@ -33,9 +30,18 @@ internal static class NativeExtensionBridgeTransport
                 await server.DisposeAsync();
                 return;
             }
-            _ = ServeAsync(server, handler, cancellationToken);
+            // The next instance listens before this connection is served, so the pipe name never
+            // goes without a listener while one connection closes and the next arrives.
+            var connection = server;
+            server = Listen(pipeName);
+            _ = ServeAsync(connection, handler, cancellationToken);
         }
     }
+
+    // CurrentUserOnly keeps other accounts on the machine off the pipe.
+    static NamedPipeServerStream Listen(string pipeName) => new(pipeName, PipeDirection.InOut,
+        NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte,
+        PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
 
     static async Task ServeAsync(
         NamedPipeServerStream connection,
