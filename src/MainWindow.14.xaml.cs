@@ -201,9 +201,8 @@ public sealed partial class MainWindow
                 CoreEnvelope<SessionSummary> result;
                 try
                 {
-                    // With unlockNow set to false and no latest-keyfile requirement, the older
-                    // envelope can be opened as a separate session without taking over the current
-                    // one.
+                    // The older envelope is opened as a separate session without taking over the
+                    // current one.
                     result = PassaryCoreBridge.UnlockSession(
                         recoveryBytes,
                         password,

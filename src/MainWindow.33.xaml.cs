@@ -124,8 +124,7 @@ public sealed partial class MainWindow
                 StatusText.Text = $"Backup folder selected for this session, but the setting could not be saved: {error}";
             else
             {
-                // Saving right away writes the first backup into the new folder; suppressBackup
-                // avoids a second backup pass from the same save.
+                // Saving right away writes the first backup into the new folder.
                 await SaveCurrentVaultAsync(id, "Local encrypted backup folder selected and initialized.");
             }
         }
