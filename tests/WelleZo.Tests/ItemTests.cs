@@ -119,6 +119,11 @@ public class ItemTests
         Ok(PassaryCoreBridge.AddItem(vault, Input("Portal")));
         Ok(PassaryCoreBridge.BulkMoveItems(vault, [Find(vault, "Portal").Id], Folder("Clients").Id));
         Assert.Equal(Folder("Clients").Id, Find(vault, "Portal").FolderId);
+        Ok(PassaryCoreBridge.AddFolder(vault, new FolderEditInput(null!, "Archive", null!)));
+        Ok(PassaryCoreBridge.MergeFolders(vault, Folder("Clients").Id, Folder("Archive").Id));
+        Assert.Equal(Folder("Archive").Id, Find(vault, "Portal").FolderId);
+        Ok(PassaryCoreBridge.MergeFolders(vault, Folder("Archive").Id, Folder("Clients").Id));
+        Ok(PassaryCoreBridge.DeleteFolder(vault, Folder("Archive").Id));
 
         Ok(PassaryCoreBridge.DeleteFolder(vault, Folder("Work").Id));
         Assert.Null(Folder("Clients").ParentId);

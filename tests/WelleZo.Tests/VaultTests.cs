@@ -22,4 +22,30 @@ public class VaultTests
         Assert.Equal(created.Summary.VaultId, unlocked.Summary!.VaultId);
         Assert.Equal(3, PassaryCoreBridge.InspectVault(bytes).Inspection!.FileFormatVersion);
     }
+
+    [Fact]
+    public void OnlyTheNewestPreparedSaveIsConfirmedAndAnEditAfterItKeepsTheVaultDirty()
+    {
+        var id = PassaryCoreBridge.CreateEmptySession("correct horse battery", null).Summary!.SessionId;
+        var first = PassaryCoreBridge.ExportVault(id);
+        Assert.True(PassaryCoreBridge.IsPreparedSaveCurrent(id, first.SaveToken!));
+        Assert.True(PassaryCoreBridge.UpdateVaultSettings(id, new() { ["theme"] = "dark" }).Ok);
+        Assert.False(PassaryCoreBridge.IsPreparedSaveCurrent(id, first.SaveToken!));
+        var second = PassaryCoreBridge.ExportVault(id);
+        Assert.False(PassaryCoreBridge.ConfirmPersisted(id, first.SaveToken).Ok);
+        Assert.False(PassaryCoreBridge.ConfirmPersisted(id, second.SaveToken).Summary!.Dirty);
+    }
+
+    [Fact]
+    public void ASnapshotIsVerifiedAgainstItsVaultAndAGeneratedKeyfile()
+    {
+        var keyfile = Convert.FromBase64String(PassaryCoreBridge.GenerateKeyfile().Keyfile!.BytesBase64);
+        var created = PassaryCoreBridge.CreateEmptySession("correct horse battery", keyfile).Summary!;
+        Assert.Equal(PassaryCoreBridge.ValidateKeyfile(keyfile).Fingerprint, PassaryCoreBridge.SessionKeyfileFingerprint(created.SessionId).Fingerprint);
+        var snapshot = Encoding.UTF8.GetBytes(PassaryCoreBridge.ExportVault(created.SessionId).VaultJson!);
+
+        Assert.True(PassaryCoreBridge.VerifyEncryptedVault(snapshot, "correct horse battery", keyfile, created.VaultId).Ok);
+        Assert.False(PassaryCoreBridge.VerifyEncryptedVault(snapshot, "correct horse battery", null, created.VaultId).Ok);
+        Assert.Contains("different vault", PassaryCoreBridge.VerifyEncryptedVault(snapshot, "correct horse battery", keyfile, "another-vault").Error);
+    }
 }
