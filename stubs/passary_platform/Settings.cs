@@ -1,3 +1,5 @@
+// Part of the passary_platform stand-in (see Exports.cs): credential rewrap, lock all, vault
+// settings, the recovery policy and trash retention.
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
