@@ -8,7 +8,6 @@ internal sealed record CoreEnvelope<T>
 {
     public bool Ok { get; init; }
     public string? Error { get; init; }
-    public T? Value { get; init; }
     public T? Item { get; init; }
     public T? Items { get; init; }
     public T? Summary { get; init; }
