@@ -441,7 +441,8 @@ public sealed partial class MainWindow : Window
                 vaultBytes,
                 masterPassword,
                 selectedKeyfile,
-                prepareLegacyMigration);
+                prepareLegacyMigration,
+                unpersisted: fromRecoveryKit || unlockRecoveryPath == selectedPath);
             // The password box is cleared whether unlock succeeded or failed; masterPassword keeps
             // its value for the assessment at the end.
             PasswordBox.Password = "";
@@ -644,7 +645,7 @@ public sealed partial class MainWindow : Window
 
                 // Locks any prior session state just before the device unlock replaces it.
                 LockCurrentSession(clearVaultPath: false, clearKeyfile: false);
-                var response = PassaryCoreBridge.UnlockSessionWithDevice(vaultBytes, enrollment);
+                var response = PassaryCoreBridge.UnlockSessionWithDevice(vaultBytes, enrollment, unpersisted: unlockRecoveryPath == selectedPath);
                 if (!response.Ok || response.Summary is null)
                 {
                     StatusText.Text = response.Error ?? "The OS-protected device capability could not unlock this vault.";
