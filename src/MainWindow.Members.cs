@@ -271,8 +271,9 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// Shows the backup folder, the health of its snapshots, the kept credential envelope and a
-    /// retained locked draft. The snapshot actions need an open vault with a backup folder.
+    /// Shows the backup folder, the health of its snapshots, the private snapshots, the kept
+    /// credential envelope and a retained locked draft. The snapshot actions need an open vault
+    /// with a backup folder.
     /// </summary>
     private void UpdateRecoveryUi()
     {
@@ -296,6 +297,7 @@ public sealed partial class MainWindow
             _ => "No encrypted recovery snapshot is available yet."
         };
         SetRecoveryHealthAppearance(health);
+        RefreshRecoverySnapshotsUi();
         CredentialRecoveryText.Text = open && recoveryState.CredentialRecoveryAt is { } keptAt
             ? $"The previous credential envelope was kept {SyncDisplay.Timestamp(keptAt)} ({recoveryState.CredentialRecoveryReason})."
             : "No previous credential envelope is available.";
