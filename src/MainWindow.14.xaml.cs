@@ -582,8 +582,8 @@ public sealed partial class MainWindow
             ConfirmNewPasswordBox.Password = "";
             UpdateChangePasswordStrength();
             UpdateKeyfileButtons();
-            // A keyfile is written out only when the current keyfile was proven and the session
-            // holds no keyfile bytes of its own.
+            // A failed save is explained by whether the current keyfile was proven here while the
+            // window holds no keyfile bytes of its own.
             var shouldSwapKeyfile = currentProof is not null && keyfileBytes is null;
             var saved = await SaveCurrentVaultAsync(
                 id, "Master password changed and previous credentials preserved.");

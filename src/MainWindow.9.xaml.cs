@@ -364,8 +364,9 @@ public sealed partial class MainWindow : Window
         // The keyfile is copied so the copy can be zeroed in finally without destroying the
         // selected keyfile, which stays available for a retry.
         var selectedKeyfile = keyfileBytes?.ToArray();
-        // The existing session is locked before reading, but the password box and keyfile stay
-        // intact because they are the credentials for this attempt.
+        // The existing session is locked before reading. The lock empties the password box, so
+        // the password was taken above; the keyfile stays selected. Both are the credentials for
+        // this attempt.
         LockCurrentSession(clearVaultPath: false, clearKeyfile: false);
         var selectedPath = vaultPath;
         // Captured after LockCurrentSession so later comparisons detect only changes made while
