@@ -389,7 +389,7 @@ internal sealed record ItemSummary(
     /// give the first tag plus "+4". Two or fewer tags are always shown in full.
     /// </summary>
     public EntryTagChip[] TagChips => CompactDisplay && Tags.Length > 2
-        ? new[] { EntryTagChip.Neutral(Tags[0]), EntryTagChip.Neutral($"+{Tags.Length - 1}", muted: true) }
+        ? new[] { EntryTagChip.Neutral(Tags[0]), EntryTagChip.Neutral($"+{Tags.Length - 1}") }
         : Tags.Select(EntryTagChip.ForTag).ToArray();
 
     public string FavoriteIcon => Favorite ? "\uE735" : "\uE734";
