@@ -506,9 +506,12 @@ public sealed partial class MainWindow
             : Task.FromException(new InvalidOperationException(backup.Error ?? "Passkey backup evidence was not recorded."));
     }
 
-    /// <summary>The merged vault is written to the vault file and confirmed, without queuing another sync.</summary>
+    /// <summary>
+    /// The merged vault is written to the vault file and confirmed under the save gate, without
+    /// queuing another sync.
+    /// </summary>
     private Task<bool> PersistResolvedSyncVaultAsync(ulong id, string path, SyncResolutionResult resolution, string status) =>
-        WritePreparedVaultAsync(path, resolution.EncryptedVault, status, id, resolution.SaveToken, null, false);
+        WriteVaultAsync(path, resolution.EncryptedVault, status, id, resolution.SaveToken, queueEncryptedSync: false);
 
     /// <summary>
     /// Each conflicting record, and the credentials when both sides changed them, get a card for
