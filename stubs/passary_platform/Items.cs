@@ -197,7 +197,7 @@ public static partial class Engine
     /// <summary>
     /// Summaries of the items in scope (active, trash or all), in stored order. A query keeps the
     /// items where every word of it appears in the name, username, URLs, notes, tags or visible
-    /// custom fields, ignoring case.
+    /// custom fields, ignoring case. A trashed item's purgeAfter is when trash retention purges it.
     /// </summary>
     static JsonNode ListItems(JsonObject payload)
     {
@@ -211,11 +211,12 @@ public static partial class Engine
             _ => throw new EngineException($"Unknown item scope '{scope}'.")
         };
         var words = (OptionalString(payload, "query") ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var retentionDays = TrashRetentionDays(session);
         return new JsonObject
         {
             ["items"] = new JsonArray(session.Items.OfType<JsonObject>().Where(inScope)
                 .Where(item => words.Length == 0 || Matches(item, words))
-                .Select(item => (JsonNode)ItemListEntry(item)).ToArray())
+                .Select(item => (JsonNode)ItemListEntry(item, retentionDays)).ToArray())
         };
     }
 
@@ -235,7 +236,7 @@ public static partial class Engine
     static IEnumerable<JsonObject> VisibleCustomFields(JsonObject item) =>
         ObjectsIn(item, "customFields").Where(field => OptionalString(field, "type") != "concealed");
 
-    static JsonObject ItemListEntry(JsonObject item)
+    static JsonObject ItemListEntry(JsonObject item, int retentionDays)
     {
         var password = OptionalString(item, "password") ?? "";
         return new JsonObject
@@ -258,6 +259,7 @@ public static partial class Engine
             ["lastUsedAt"] = OptionalString(item, "lastUsedAt"),
             ["expiresAt"] = OptionalString(item, "expiresAt"),
             ["deletedAt"] = OptionalString(item, "deletedAt"),
+            ["purgeAfter"] = PurgeAfter(item, retentionDays)?.ToString("O"),
             ["historyCount"] = ObjectsIn(item, "history").Count(),
             ["collectionPreview"] = CollectionPreview(item)
         };

@@ -108,13 +108,18 @@ public static partial class Engine
     static JsonNode ApplyTrashRetention(JsonObject payload)
     {
         var session = Session(payload);
-        var days = Policy(session)["trashRetentionDays"]!.GetValue<int>();
-        var cutoff = DateTimeOffset.UtcNow.AddDays(-days);
-        var expired = days == 0 ? [] : session.Items.OfType<JsonObject>()
-            .Where(item => item["deletedAt"] is JsonValue deletedAt
-                && DateTimeOffset.Parse(deletedAt.GetValue<string>(), null, System.Globalization.DateTimeStyles.RoundtripKind) < cutoff)
-            .ToList();
+        var days = TrashRetentionDays(session);
+        var now = DateTimeOffset.UtcNow;
+        var expired = session.Items.OfType<JsonObject>().Where(item => PurgeAfter(item, days) < now).ToList();
         if (expired.Count == 0) return new JsonObject { ["summary"] = Summary(session) };
         return Changed(session, () => expired.ForEach(item => session.Items.Remove(item)));
     }
+
+    static int TrashRetentionDays(VaultSession session) => Policy(session)["trashRetentionDays"]!.GetValue<int>();
+
+    /// <summary>When retention purges a trashed item: its deletedAt plus the retention days; never for an active item or a retention of 0.</summary>
+    static DateTimeOffset? PurgeAfter(JsonObject item, int retentionDays) =>
+        retentionDays > 0 && item["deletedAt"] is JsonValue deletedAt
+            ? DateTimeOffset.Parse(deletedAt.GetValue<string>(), null, System.Globalization.DateTimeStyles.RoundtripKind).AddDays(retentionDays)
+            : null;
 }

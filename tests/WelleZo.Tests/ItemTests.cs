@@ -77,7 +77,8 @@ public class ItemTests
 
         Assert.Equal(1, PassaryCoreBridge.DeleteItem(vault, mail).Summary!.Items);
         Assert.Equal("Bank", Assert.Single(PassaryCoreBridge.ItemSummaries(vault).Items!).Name);
-        Assert.NotNull(Assert.Single(PassaryCoreBridge.TrashItemSummaries(vault).Items!).DeletedAt);
+        var trashed = Assert.Single(PassaryCoreBridge.TrashItemSummaries(vault).Items!);
+        Assert.Equal(DateTimeOffset.Parse(trashed.DeletedAt!).AddDays(30), DateTimeOffset.Parse(trashed.PurgeAfter!));
         Assert.False(PassaryCoreBridge.PurgeItems(vault, [bank]).Ok);
 
         Ok(PassaryCoreBridge.RestoreItems(vault, [mail]));
