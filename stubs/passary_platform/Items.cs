@@ -268,22 +268,28 @@ public static partial class Engine
     static string? NonEmpty(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
 
     /// <summary>
-    /// The password's length times log2 of its character pool, on the generator's scale: 100 bits
-    /// and more is Very strong, then Strong from 70, Good from 50, Fair from 36, else Weak.
+    /// The password's length times log2 of its character pool, in whole bits: 26 for ASCII
+    /// lowercase, 26 for uppercase, 10 for digits and 33 for any other character it uses.
     /// </summary>
-    static string StrengthLabel(string password)
+    public static int PasswordBits(string password)
     {
-        var pool = (password.Any(char.IsLower) ? 26 : 0) + (password.Any(char.IsUpper) ? 26 : 0)
-            + (password.Any(char.IsDigit) ? 10 : 0) + (password.Any(value => !char.IsLetterOrDigit(value)) ? 33 : 0);
-        return (password.Length * Math.Log2(pool)) switch
-        {
-            >= 100 => "Very strong",
-            >= 70 => "Strong",
-            >= 50 => "Good",
-            >= 36 => "Fair",
-            _ => "Weak"
-        };
+        var pool = (password.Any(char.IsAsciiLetterLower) ? 26 : 0) + (password.Any(char.IsAsciiLetterUpper) ? 26 : 0)
+            + (password.Any(char.IsAsciiDigit) ? 10 : 0) + (password.Any(character => !char.IsAsciiLetterOrDigit(character)) ? 33 : 0);
+        return (int)(password.Length * Math.Log2(pool));
     }
+
+    /// <summary>
+    /// The password's bits on the generator's scale: 100 bits and more is Very strong, then Strong
+    /// from 70, Good from 50, Fair from 36, else Weak.
+    /// </summary>
+    static string StrengthLabel(string password) => PasswordBits(password) switch
+    {
+        >= 100 => "Very strong",
+        >= 70 => "Strong",
+        >= 50 => "Good",
+        >= 36 => "Fair",
+        _ => "Weak"
+    };
 
     /// <summary>
     /// What a collection row shows of an item's type block, notes and custom fields. Card numbers

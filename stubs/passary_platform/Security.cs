@@ -53,7 +53,7 @@ static class Security
         {
             var password = Text(item, "password")!;
             var details = new JsonObject();
-            var bits = Bits(password);
+            var bits = Engine.PasswordBits(password);
             if (bits < 50) details["weak"] = $"About {bits} bits; use a longer or generated password.";
             if (uses[password] > 1) details["reused"] = $"Also used by {uses[password] - 1} other item(s).";
             if (earlier.Contains(password)) details["password-history-reuse"] = "This password was used before.";
@@ -101,13 +101,6 @@ static class Security
                 ["issueCounts"] = new JsonObject(counts.Select(count => KeyValuePair.Create(count.Key, (JsonNode?)count.Value)))
             }
         };
-    }
-
-    static int Bits(string password)
-    {
-        var pool = (password.Any(char.IsAsciiLetterLower) ? 26 : 0) + (password.Any(char.IsAsciiLetterUpper) ? 26 : 0)
-            + (password.Any(char.IsAsciiDigit) ? 10 : 0) + (password.Any(character => !char.IsAsciiLetterOrDigit(character)) ? 33 : 0);
-        return (int)(password.Length * Math.Log2(pool));
     }
 
     /// <summary>When the password was last set: the newest password-history entry, else the item's creation.</summary>
