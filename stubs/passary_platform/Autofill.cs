@@ -106,7 +106,7 @@ static class Autofill
             ["name"] = Text(item, "name"),
             ["username"] = Text(item, "username"),
             ["hasPassword"] = Text(item, "password") is not null,
-            ["hasTotp"] = item["totp"] is JsonObject || item["totps"] is JsonArray { Count: > 0 },
+            ["hasTotp"] = Engine.HasTotp(item),
             ["serviceIdentifiers"] = new JsonArray(
                 new JsonObject { ["kind"] = "domain", ["identifier"] = match.Host },
                 new JsonObject { ["kind"] = "url", ["identifier"] = Text(item, "url") ?? "https://" + match.Host }),

@@ -26,7 +26,7 @@ static class StoredItems
     public static Uri? Url(string? text) =>
         text is not null && Uri.TryCreate(text.Contains("://") ? text : "https://" + text, UriKind.Absolute, out var uri) ? uri : null;
 
-    /// <summary>Adds an imported item; createdAt and updatedAt are kept when the source had them.</summary>
+    /// <summary>Adds an item with the fields the engine owns; createdAt and updatedAt are kept when an import had them.</summary>
     public static void Add(VaultSession session, JsonObject item)
     {
         var now = Engine.Now();
@@ -117,13 +117,7 @@ static class Import
                     Text(value, "name") == name && Text(value, "parentId") == parentId);
                 if (folder is null)
                 {
-                    var now = Engine.Now();
-                    folder = new JsonObject
-                    {
-                        ["id"] = Guid.NewGuid().ToString(), ["name"] = name, ["parentId"] = parentId,
-                        ["icon"] = null, ["createdAt"] = now, ["updatedAt"] = now
-                    };
-                    Session.Folders.Add((JsonNode)folder);
+                    folder = Engine.AddFolder(Session, name, parentId, null);
                     AddedFolderIds.Add(folder["id"]!.GetValue<string>());
                 }
                 parentId = folder["id"]!.GetValue<string>();

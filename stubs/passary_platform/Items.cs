@@ -72,11 +72,15 @@ public static partial class Engine
         return new JsonObject { ["summary"] = Summary(session) };
     }
 
+    /// <summary>The items a request names in itemIds; an unknown id is refused before anything changes.</summary>
+    static List<JsonObject> ItemsNamed(VaultSession session, JsonObject payload) =>
+        StringList(payload, "itemIds").Select(id => ItemById(session, id)).ToList();
+
     /// <summary>Applies a change to every item named in itemIds; all ids are checked first.</summary>
     static JsonNode EachItem(JsonObject payload, Action<JsonObject> change)
     {
         var session = Session(payload);
-        foreach (var item in StringList(payload, "itemIds").Select(id => ItemById(session, id)).ToList()) change(item);
+        foreach (var item in ItemsNamed(session, payload)) change(item);
         return TouchedSummary(session);
     }
 
@@ -99,16 +103,7 @@ public static partial class Engine
     static JsonNode CreateItem(JsonObject payload)
     {
         var session = Session(payload);
-        var item = SentItem(payload);
-        var now = Now();
-        item["id"] = Guid.NewGuid().ToString();
-        item["createdAt"] = now;
-        item["updatedAt"] = now;
-        item["lastUsedAt"] = null;
-        item["deletedAt"] = null;
-        item["history"] = new JsonArray();
-        item["attachments"] = new JsonArray();
-        session.Items.Add((JsonNode)item);
+        StoredItems.Add(session, SentItem(payload));
         return TouchedSummary(session);
     }
 
@@ -158,7 +153,7 @@ public static partial class Engine
     static JsonNode PurgeItems(JsonObject payload)
     {
         var session = Session(payload);
-        var items = StringList(payload, "itemIds").Select(id => ItemById(session, id)).ToList();
+        var items = ItemsNamed(session, payload);
         if (items.Any(item => item["deletedAt"] is null)) throw new EngineException("Only items in the trash can be purged.");
         foreach (var item in items) session.Items.Remove(item);
         return TouchedSummary(session);
@@ -233,6 +228,9 @@ public static partial class Engine
     public static string[] ItemTags(JsonObject item) =>
         (item["tags"] as JsonArray)?.Select(tag => tag?.GetValue<string>() ?? "").ToArray() ?? [];
 
+    /// <summary>Whether the item has a one-time code: a primary totp or any in totps.</summary>
+    public static bool HasTotp(JsonObject item) => item["totp"] is JsonObject || item["totps"] is JsonArray { Count: > 0 };
+
     static IEnumerable<JsonObject> VisibleCustomFields(JsonObject item) =>
         ObjectsIn(item, "customFields").Where(field => OptionalString(field, "type") != "concealed");
 
@@ -253,7 +251,7 @@ public static partial class Engine
             ["hasPassword"] = password.Length > 0,
             ["passwordLength"] = password.Length,
             ["passwordStrengthLabel"] = password.Length > 0 ? StrengthLabel(password) : null,
-            ["hasTotp"] = item["totp"] is JsonObject || item["totps"] is JsonArray { Count: > 0 },
+            ["hasTotp"] = HasTotp(item),
             ["createdAt"] = OptionalString(item, "createdAt"),
             ["updatedAt"] = OptionalString(item, "updatedAt"),
             ["lastUsedAt"] = OptionalString(item, "lastUsedAt"),

@@ -60,8 +60,7 @@ public static partial class Engine
     static JsonNode ListOrganization(JsonObject payload)
     {
         var session = Session(payload);
-        var counts = session.Items.OfType<JsonObject>().Where(item => item["deletedAt"] is null)
-            .SelectMany(item => ItemTags(item).Distinct()).CountBy(tag => tag).ToDictionary();
+        var counts = StoredItems.Active(session).SelectMany(item => ItemTags(item).Distinct()).CountBy(tag => tag).ToDictionary();
         var names = counts.Keys.Concat(session.Array("tags").OfType<JsonObject>().Select(entry => OptionalString(entry, "name") ?? ""))
             .Distinct().Order(StringComparer.OrdinalIgnoreCase);
         return new JsonObject
@@ -101,17 +100,25 @@ public static partial class Engine
     static JsonNode CreateFolder(JsonObject payload)
     {
         var session = Session(payload);
+        AddFolder(session, FolderName(payload), ParentFor(session, payload, null), OptionalString(payload, "icon"));
+        return TouchedSummary(session);
+    }
+
+    /// <summary>Adds a folder to the vault's folders and returns it.</summary>
+    public static JsonObject AddFolder(VaultSession session, string name, string? parentId, string? icon)
+    {
         var now = Now();
-        session.Folders.Add((JsonNode)new JsonObject
+        var folder = new JsonObject
         {
             ["id"] = Guid.NewGuid().ToString(),
-            ["name"] = FolderName(payload),
-            ["parentId"] = ParentFor(session, payload, null),
-            ["icon"] = OptionalString(payload, "icon"),
+            ["name"] = name,
+            ["parentId"] = parentId,
+            ["icon"] = icon,
             ["createdAt"] = now,
             ["updatedAt"] = now
-        });
-        return TouchedSummary(session);
+        };
+        session.Folders.Add((JsonNode)folder);
+        return folder;
     }
 
     static JsonNode UpdateFolder(JsonObject payload)
@@ -142,9 +149,6 @@ public static partial class Engine
         session.Folders.Remove(folder);
         return TouchedSummary(session);
     }
-
-    static List<JsonObject> ItemsNamed(VaultSession session, JsonObject payload) =>
-        StringList(payload, "itemIds").Select(id => ItemById(session, id)).ToList();
 
     /// <summary>Runs a change on the tag a request names and answers with the summary.</summary>
     static JsonNode ChangeTag(JsonObject payload, Action<VaultSession, string> change)
