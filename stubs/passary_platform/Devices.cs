@@ -111,11 +111,15 @@ public static partial class Engine
             "The device-unlock enrollment no longer opens this vault. Unlock with the master password and enable device unlock again."), payload);
     }
 
+    /// <summary>The status of this device's grant in a vault's content ("active" or "revoked"), null without one.</summary>
+    static string? GrantStatus(JsonObject content) =>
+        ObjectsIn(content, "deviceGrants")
+            .FirstOrDefault(grant => Text(grant, "deviceId") == ThisDevice.Id) is { } grant ? Text(grant, "status") : null;
+
     static VaultSession GrantedDecrypt(JsonObject envelope, byte[] key, string refusal)
     {
         var unlocked = Decrypt(envelope, key, refusal);
-        if (ObjectsIn(unlocked.Content, "deviceGrants")
-            .Any(grant => Text(grant, "deviceId") == ThisDevice.Id && Text(grant, "status") == "revoked"))
+        if (GrantStatus(unlocked.Content) == "revoked")
             throw new EngineException("This device's grant was revoked. Unlock with the master password.");
         return unlocked;
     }

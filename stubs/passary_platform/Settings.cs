@@ -35,8 +35,7 @@ public static partial class Engine
     static JsonNode Changed(VaultSession session, Action change)
     {
         change();
-        session.Touch();
-        return new JsonObject { ["summary"] = Summary(session) };
+        return TouchedSummary(session);
     }
 
     /// <summary>

@@ -72,10 +72,6 @@ public static partial class Engine
         return Decrypt(envelope, session.Key, "The remote vault does not open with this session's key; its credentials differ.");
     }
 
-    static string? GrantStatus(JsonObject content) =>
-        ObjectsIn(content, "deviceGrants")
-            .FirstOrDefault(grant => Text(grant, "deviceId") == ThisDevice.Id) is { } grant ? Text(grant, "status") : null;
-
     static List<RecordChange> RecordChanges(JsonObject local, JsonObject remote)
     {
         var changes = new List<RecordChange>();
@@ -142,12 +138,7 @@ public static partial class Engine
         session.Content = merged;
         session.Revision = Math.Max(session.Revision, remote.Revision);
         session.Touch();
-        return new JsonObject
-        {
-            ["encryptedVault"] = Encrypt(session),
-            ["saveToken"] = NewSaveToken(session),
-            ["summary"] = Summary(session)
-        };
+        return Prepared(session);
     }
 
     static string LastEvent(JsonObject grant) => Text(grant, "revokedAt") ?? Text(grant, "createdAt") ?? "";
