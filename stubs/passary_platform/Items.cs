@@ -155,6 +155,15 @@ public static partial class Engine
         var session = Session(payload);
         var items = ItemsNamed(session, payload);
         if (items.Any(item => item["deletedAt"] is null)) throw new EngineException("Only items in the trash can be purged.");
+        return Purge(session, items);
+    }
+
+    /// <summary>
+    /// Removes items for good, and with them all they hold: history, password history, attachments
+    /// and passkeys. item.purge and trash retention both purge through here.
+    /// </summary>
+    static JsonNode Purge(VaultSession session, List<JsonObject> items)
+    {
         foreach (var item in items) session.Items.Remove(item);
         return TouchedSummary(session);
     }

@@ -102,7 +102,7 @@ public static partial class Engine
     /// <summary>
     /// Purges the items that have been in the trash longer than the policy's retention days. A
     /// retention of 0 keeps the trash until it is purged by hand; with nothing expired the vault
-    /// is left as it is, since every save applies retention first.
+    /// is left as it is, not marked changed.
     /// </summary>
     static JsonNode ApplyTrashRetention(JsonObject payload)
     {
@@ -110,8 +110,7 @@ public static partial class Engine
         var days = TrashRetentionDays(session);
         var now = DateTimeOffset.UtcNow;
         var expired = session.Items.OfType<JsonObject>().Where(item => PurgeAfter(item, days) < now).ToList();
-        if (expired.Count == 0) return new JsonObject { ["summary"] = Summary(session) };
-        return Changed(session, () => expired.ForEach(item => session.Items.Remove(item)));
+        return expired.Count == 0 ? new JsonObject { ["summary"] = Summary(session) } : Purge(session, expired);
     }
 
     static int TrashRetentionDays(VaultSession session) => Policy(session)["trashRetentionDays"]!.GetValue<int>();
