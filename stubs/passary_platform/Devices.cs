@@ -76,7 +76,7 @@ public static partial class Engine
         Operations["deviceEnrollment.unlock"] = payload =>
         {
             var envelope = ParseEnvelope(RequiredString(payload, "vaultJson"));
-            var grant = (envelope["manifest"]!["deviceGrants"] as JsonArray ?? []).OfType<JsonObject>()
+            var grant = ObjectsIn((JsonObject)envelope["manifest"]!, "deviceGrants")
                 .FirstOrDefault(value => Text(value, "deviceId") == ThisDevice.Id && Text(value, "status") == "active")
                 ?? throw new EngineException("This device has no active grant in this vault. Request access and bring back the approved vault.");
             using var ephemeral = ECDiffieHellman.Create();

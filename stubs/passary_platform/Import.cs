@@ -251,7 +251,7 @@ static class Import
         var item = source["type"]?.GetValue<int>() switch
         {
             1 => Login(name, Text(login, "username"), Text(login, "password"), null,
-                (login?["uris"] as JsonArray ?? []).OfType<JsonObject>().Where(uri => Text(uri, "uri") is not null)
+                Engine.ObjectsIn(login, "uris").Where(uri => Text(uri, "uri") is not null)
                     .Select(uri => (Text(uri, "uri")!, UrlMode(uri["match"]))).ToArray()),
             2 => new JsonObject { ["name"] = name, ["type"] = "secure-note" },
             3 => Typed(name, "payment-card", "paymentCard", source["card"], new()
@@ -296,7 +296,7 @@ static class Import
             item["totp"] = Totp(totp);
             item["totps"] = new JsonArray(item["totp"]!.DeepClone());
         }
-        var passkeys = (login?["fido2Credentials"] as JsonArray ?? []).OfType<JsonObject>().Select(Passkey).ToArray();
+        var passkeys = Engine.ObjectsIn(login, "fido2Credentials").Select(Passkey).ToArray();
         if (passkeys.Length > 0) item["passkeys"] = new JsonArray(passkeys);
         return item;
     }

@@ -61,9 +61,9 @@ public static partial class Engine
     public static JsonArray ListIn(JsonObject owner, string name) =>
         owner[name] as JsonArray ?? (JsonArray)(owner[name] = new JsonArray());
 
-    /// <summary>The objects in an array field, for reading; a missing field has none.</summary>
-    public static IEnumerable<JsonObject> ObjectsIn(JsonObject owner, string name) =>
-        (owner[name] as JsonArray)?.OfType<JsonObject>() ?? [];
+    /// <summary>The objects in an array field, for reading; a missing field or owner has none.</summary>
+    public static IEnumerable<JsonObject> ObjectsIn(JsonObject? owner, string name) =>
+        (owner?[name] as JsonArray)?.OfType<JsonObject>() ?? [];
 
     /// <summary>Marks the vault changed and answers with its summary, as every mutation does.</summary>
     public static JsonObject TouchedSummary(VaultSession session)

@@ -122,12 +122,12 @@ public static partial class Engine
                 : Text(choices, change.ConflictId) is "local" or "remote" ? Text(choices, change.ConflictId)
                 : throw new EngineException($"Choose the local or the remote version of '{Text(change.Local, "name") ?? change.Id}'.");
             if (choice == "local") continue;
-            var records = merged[change.Kind] as JsonArray ?? (JsonArray)(merged[change.Kind] = new JsonArray());
+            var records = ListIn(merged, change.Kind);
             var index = records.OfType<JsonObject>().ToList().FindIndex(record => Text(record, "id") == change.Id);
             if (index >= 0) records[index] = change.Remote!.DeepClone();
             else records.Add(change.Remote!.DeepClone());
         }
-        var grants = merged["deviceGrants"] as JsonArray ?? (JsonArray)(merged["deviceGrants"] = new JsonArray());
+        var grants = ListIn(merged, "deviceGrants");
         foreach (var theirs in ObjectsIn(remote.Content, "deviceGrants"))
         {
             var mine = grants.OfType<JsonObject>().FirstOrDefault(grant => Text(grant, "deviceId") == Text(theirs, "deviceId"));

@@ -20,7 +20,7 @@ static class Totp
         {
             var item = Engine.ItemById(Engine.Session(payload), Engine.RequiredString(payload, "itemId"));
             var totpId = Engine.OptionalString(payload, "totpId");
-            var entries = (item["totps"] as JsonArray)?.OfType<JsonObject>().ToArray() is { Length: > 0 } list ? list
+            var entries = Engine.ObjectsIn(item, "totps").ToArray() is { Length: > 0 } list ? list
                 : item["totp"] is JsonObject single ? [single] : [];
             var totp = (totpId is null ? entries.FirstOrDefault() : entries.FirstOrDefault(entry => StoredItems.Text(entry, "id") == totpId))
                 ?? throw new EngineException("The item has no such one-time code.");
