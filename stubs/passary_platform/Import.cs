@@ -26,7 +26,7 @@ static class StoredItems
     public static Uri? Url(string? text) =>
         text is not null && Uri.TryCreate(text.Contains("://") ? text : "https://" + text, UriKind.Absolute, out var uri) ? uri : null;
 
-    /// <summary>Adds an imported item; createdAt and updatedAt are kept when the source had them.</summary>
+    /// <summary>Adds an item with the fields the engine owns; createdAt and updatedAt are kept when an import had them.</summary>
     public static void Add(VaultSession session, JsonObject item)
     {
         var now = Engine.Now();
@@ -117,13 +117,7 @@ static class Import
                     Text(value, "name") == name && Text(value, "parentId") == parentId);
                 if (folder is null)
                 {
-                    var now = Engine.Now();
-                    folder = new JsonObject
-                    {
-                        ["id"] = Guid.NewGuid().ToString(), ["name"] = name, ["parentId"] = parentId,
-                        ["icon"] = null, ["createdAt"] = now, ["updatedAt"] = now
-                    };
-                    Session.Folders.Add((JsonNode)folder);
+                    folder = Engine.AddFolder(Session, name, parentId, null);
                     AddedFolderIds.Add(folder["id"]!.GetValue<string>());
                 }
                 parentId = folder["id"]!.GetValue<string>();
@@ -257,7 +251,7 @@ static class Import
         var item = source["type"]?.GetValue<int>() switch
         {
             1 => Login(name, Text(login, "username"), Text(login, "password"), null,
-                (login?["uris"] as JsonArray ?? []).OfType<JsonObject>().Where(uri => Text(uri, "uri") is not null)
+                Engine.ObjectsIn(login, "uris").Where(uri => Text(uri, "uri") is not null)
                     .Select(uri => (Text(uri, "uri")!, UrlMode(uri["match"]))).ToArray()),
             2 => new JsonObject { ["name"] = name, ["type"] = "secure-note" },
             3 => Typed(name, "payment-card", "paymentCard", source["card"], new()
@@ -302,7 +296,7 @@ static class Import
             item["totp"] = Totp(totp);
             item["totps"] = new JsonArray(item["totp"]!.DeepClone());
         }
-        var passkeys = (login?["fido2Credentials"] as JsonArray ?? []).OfType<JsonObject>().Select(Passkey).ToArray();
+        var passkeys = Engine.ObjectsIn(login, "fido2Credentials").Select(Passkey).ToArray();
         if (passkeys.Length > 0) item["passkeys"] = new JsonArray(passkeys);
         return item;
     }

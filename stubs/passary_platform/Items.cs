@@ -61,9 +61,9 @@ public static partial class Engine
     public static JsonArray ListIn(JsonObject owner, string name) =>
         owner[name] as JsonArray ?? (JsonArray)(owner[name] = new JsonArray());
 
-    /// <summary>The objects in an array field, for reading; a missing field has none.</summary>
-    public static IEnumerable<JsonObject> ObjectsIn(JsonObject owner, string name) =>
-        (owner[name] as JsonArray)?.OfType<JsonObject>() ?? [];
+    /// <summary>The objects in an array field, for reading; a missing field or owner has none.</summary>
+    public static IEnumerable<JsonObject> ObjectsIn(JsonObject? owner, string name) =>
+        (owner?[name] as JsonArray)?.OfType<JsonObject>() ?? [];
 
     /// <summary>Marks the vault changed and answers with its summary, as every mutation does.</summary>
     public static JsonObject TouchedSummary(VaultSession session)
@@ -72,11 +72,15 @@ public static partial class Engine
         return new JsonObject { ["summary"] = Summary(session) };
     }
 
+    /// <summary>The items a request names in itemIds; an unknown id is refused before anything changes.</summary>
+    static List<JsonObject> ItemsNamed(VaultSession session, JsonObject payload) =>
+        StringList(payload, "itemIds").Select(id => ItemById(session, id)).ToList();
+
     /// <summary>Applies a change to every item named in itemIds; all ids are checked first.</summary>
     static JsonNode EachItem(JsonObject payload, Action<JsonObject> change)
     {
         var session = Session(payload);
-        foreach (var item in StringList(payload, "itemIds").Select(id => ItemById(session, id)).ToList()) change(item);
+        foreach (var item in ItemsNamed(session, payload)) change(item);
         return TouchedSummary(session);
     }
 
@@ -99,16 +103,7 @@ public static partial class Engine
     static JsonNode CreateItem(JsonObject payload)
     {
         var session = Session(payload);
-        var item = SentItem(payload);
-        var now = Now();
-        item["id"] = Guid.NewGuid().ToString();
-        item["createdAt"] = now;
-        item["updatedAt"] = now;
-        item["lastUsedAt"] = null;
-        item["deletedAt"] = null;
-        item["history"] = new JsonArray();
-        item["attachments"] = new JsonArray();
-        session.Items.Add((JsonNode)item);
+        StoredItems.Add(session, SentItem(payload));
         return TouchedSummary(session);
     }
 
@@ -158,8 +153,17 @@ public static partial class Engine
     static JsonNode PurgeItems(JsonObject payload)
     {
         var session = Session(payload);
-        var items = StringList(payload, "itemIds").Select(id => ItemById(session, id)).ToList();
+        var items = ItemsNamed(session, payload);
         if (items.Any(item => item["deletedAt"] is null)) throw new EngineException("Only items in the trash can be purged.");
+        return Purge(session, items);
+    }
+
+    /// <summary>
+    /// Removes items for good, and with them all they hold: history, password history, attachments
+    /// and passkeys. item.purge and trash retention both purge through here.
+    /// </summary>
+    static JsonNode Purge(VaultSession session, List<JsonObject> items)
+    {
         foreach (var item in items) session.Items.Remove(item);
         return TouchedSummary(session);
     }
@@ -197,7 +201,7 @@ public static partial class Engine
     /// <summary>
     /// Summaries of the items in scope (active, trash or all), in stored order. A query keeps the
     /// items where every word of it appears in the name, username, URLs, notes, tags or visible
-    /// custom fields, ignoring case.
+    /// custom fields, ignoring case. A trashed item's purgeAfter is when trash retention purges it.
     /// </summary>
     static JsonNode ListItems(JsonObject payload)
     {
@@ -211,11 +215,12 @@ public static partial class Engine
             _ => throw new EngineException($"Unknown item scope '{scope}'.")
         };
         var words = (OptionalString(payload, "query") ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var retentionDays = TrashRetentionDays(session);
         return new JsonObject
         {
             ["items"] = new JsonArray(session.Items.OfType<JsonObject>().Where(inScope)
                 .Where(item => words.Length == 0 || Matches(item, words))
-                .Select(item => (JsonNode)ItemListEntry(item)).ToArray())
+                .Select(item => (JsonNode)ItemListEntry(item, retentionDays)).ToArray())
         };
     }
 
@@ -232,10 +237,13 @@ public static partial class Engine
     public static string[] ItemTags(JsonObject item) =>
         (item["tags"] as JsonArray)?.Select(tag => tag?.GetValue<string>() ?? "").ToArray() ?? [];
 
+    /// <summary>Whether the item has a one-time code: a primary totp or any in totps.</summary>
+    public static bool HasTotp(JsonObject item) => item["totp"] is JsonObject || item["totps"] is JsonArray { Count: > 0 };
+
     static IEnumerable<JsonObject> VisibleCustomFields(JsonObject item) =>
         ObjectsIn(item, "customFields").Where(field => OptionalString(field, "type") != "concealed");
 
-    static JsonObject ItemListEntry(JsonObject item)
+    static JsonObject ItemListEntry(JsonObject item, int retentionDays)
     {
         var password = OptionalString(item, "password") ?? "";
         return new JsonObject
@@ -252,12 +260,13 @@ public static partial class Engine
             ["hasPassword"] = password.Length > 0,
             ["passwordLength"] = password.Length,
             ["passwordStrengthLabel"] = password.Length > 0 ? StrengthLabel(password) : null,
-            ["hasTotp"] = item["totp"] is JsonObject || item["totps"] is JsonArray { Count: > 0 },
+            ["hasTotp"] = HasTotp(item),
             ["createdAt"] = OptionalString(item, "createdAt"),
             ["updatedAt"] = OptionalString(item, "updatedAt"),
             ["lastUsedAt"] = OptionalString(item, "lastUsedAt"),
             ["expiresAt"] = OptionalString(item, "expiresAt"),
             ["deletedAt"] = OptionalString(item, "deletedAt"),
+            ["purgeAfter"] = PurgeAfter(item, retentionDays)?.ToString("O"),
             ["historyCount"] = ObjectsIn(item, "history").Count(),
             ["collectionPreview"] = CollectionPreview(item)
         };
@@ -266,22 +275,28 @@ public static partial class Engine
     static string? NonEmpty(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
 
     /// <summary>
-    /// The password's length times log2 of its character pool, on the generator's scale: 100 bits
-    /// and more is Very strong, then Strong from 70, Good from 50, Fair from 36, else Weak.
+    /// The password's length times log2 of its character pool, in whole bits: 26 for ASCII
+    /// lowercase, 26 for uppercase, 10 for digits and 33 for any other character it uses.
     /// </summary>
-    static string StrengthLabel(string password)
+    public static int PasswordBits(string password)
     {
-        var pool = (password.Any(char.IsLower) ? 26 : 0) + (password.Any(char.IsUpper) ? 26 : 0)
-            + (password.Any(char.IsDigit) ? 10 : 0) + (password.Any(value => !char.IsLetterOrDigit(value)) ? 33 : 0);
-        return (password.Length * Math.Log2(pool)) switch
-        {
-            >= 100 => "Very strong",
-            >= 70 => "Strong",
-            >= 50 => "Good",
-            >= 36 => "Fair",
-            _ => "Weak"
-        };
+        var pool = (password.Any(char.IsAsciiLetterLower) ? 26 : 0) + (password.Any(char.IsAsciiLetterUpper) ? 26 : 0)
+            + (password.Any(char.IsAsciiDigit) ? 10 : 0) + (password.Any(character => !char.IsAsciiLetterOrDigit(character)) ? 33 : 0);
+        return (int)(password.Length * Math.Log2(pool));
     }
+
+    /// <summary>
+    /// The password's bits on the generator's scale: 100 bits and more is Very strong, then Strong
+    /// from 70, Good from 50, Fair from 36, else Weak.
+    /// </summary>
+    static string StrengthLabel(string password) => PasswordBits(password) switch
+    {
+        >= 100 => "Very strong",
+        >= 70 => "Strong",
+        >= 50 => "Good",
+        >= 36 => "Fair",
+        _ => "Weak"
+    };
 
     /// <summary>
     /// What a collection row shows of an item's type block, notes and custom fields. Card numbers

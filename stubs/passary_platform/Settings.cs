@@ -35,8 +35,7 @@ public static partial class Engine
     static JsonNode Changed(VaultSession session, Action change)
     {
         change();
-        session.Touch();
-        return new JsonObject { ["summary"] = Summary(session) };
+        return TouchedSummary(session);
     }
 
     /// <summary>
@@ -103,18 +102,22 @@ public static partial class Engine
     /// <summary>
     /// Purges the items that have been in the trash longer than the policy's retention days. A
     /// retention of 0 keeps the trash until it is purged by hand; with nothing expired the vault
-    /// is left as it is, since every save applies retention first.
+    /// is left as it is, not marked changed.
     /// </summary>
     static JsonNode ApplyTrashRetention(JsonObject payload)
     {
         var session = Session(payload);
-        var days = Policy(session)["trashRetentionDays"]!.GetValue<int>();
-        var cutoff = DateTimeOffset.UtcNow.AddDays(-days);
-        var expired = days == 0 ? [] : session.Items.OfType<JsonObject>()
-            .Where(item => item["deletedAt"] is JsonValue deletedAt
-                && DateTimeOffset.Parse(deletedAt.GetValue<string>(), null, System.Globalization.DateTimeStyles.RoundtripKind) < cutoff)
-            .ToList();
-        if (expired.Count == 0) return new JsonObject { ["summary"] = Summary(session) };
-        return Changed(session, () => expired.ForEach(item => session.Items.Remove(item)));
+        var days = TrashRetentionDays(session);
+        var now = DateTimeOffset.UtcNow;
+        var expired = session.Items.OfType<JsonObject>().Where(item => PurgeAfter(item, days) < now).ToList();
+        return expired.Count == 0 ? new JsonObject { ["summary"] = Summary(session) } : Purge(session, expired);
     }
+
+    static int TrashRetentionDays(VaultSession session) => Policy(session)["trashRetentionDays"]!.GetValue<int>();
+
+    /// <summary>When retention purges a trashed item: its deletedAt plus the retention days; never for an active item or a retention of 0.</summary>
+    static DateTimeOffset? PurgeAfter(JsonObject item, int retentionDays) =>
+        retentionDays > 0 && item["deletedAt"] is JsonValue deletedAt
+            ? DateTimeOffset.Parse(deletedAt.GetValue<string>(), null, System.Globalization.DateTimeStyles.RoundtripKind).AddDays(retentionDays)
+            : null;
 }

@@ -72,10 +72,6 @@ public static partial class Engine
         return Decrypt(envelope, session.Key, "The remote vault does not open with this session's key; its credentials differ.");
     }
 
-    static string? GrantStatus(JsonObject content) =>
-        ObjectsIn(content, "deviceGrants")
-            .FirstOrDefault(grant => Text(grant, "deviceId") == ThisDevice.Id) is { } grant ? Text(grant, "status") : null;
-
     static List<RecordChange> RecordChanges(JsonObject local, JsonObject remote)
     {
         var changes = new List<RecordChange>();
@@ -126,12 +122,12 @@ public static partial class Engine
                 : Text(choices, change.ConflictId) is "local" or "remote" ? Text(choices, change.ConflictId)
                 : throw new EngineException($"Choose the local or the remote version of '{Text(change.Local, "name") ?? change.Id}'.");
             if (choice == "local") continue;
-            var records = merged[change.Kind] as JsonArray ?? (JsonArray)(merged[change.Kind] = new JsonArray());
+            var records = ListIn(merged, change.Kind);
             var index = records.OfType<JsonObject>().ToList().FindIndex(record => Text(record, "id") == change.Id);
             if (index >= 0) records[index] = change.Remote!.DeepClone();
             else records.Add(change.Remote!.DeepClone());
         }
-        var grants = merged["deviceGrants"] as JsonArray ?? (JsonArray)(merged["deviceGrants"] = new JsonArray());
+        var grants = ListIn(merged, "deviceGrants");
         foreach (var theirs in ObjectsIn(remote.Content, "deviceGrants"))
         {
             var mine = grants.OfType<JsonObject>().FirstOrDefault(grant => Text(grant, "deviceId") == Text(theirs, "deviceId"));
@@ -142,12 +138,7 @@ public static partial class Engine
         session.Content = merged;
         session.Revision = Math.Max(session.Revision, remote.Revision);
         session.Touch();
-        return new JsonObject
-        {
-            ["encryptedVault"] = Encrypt(session),
-            ["saveToken"] = NewSaveToken(session),
-            ["summary"] = Summary(session)
-        };
+        return Prepared(session);
     }
 
     static string LastEvent(JsonObject grant) => Text(grant, "revokedAt") ?? Text(grant, "createdAt") ?? "";
