@@ -66,8 +66,9 @@ static class Passkeys
     {
         var session = Engine.Session(payload);
         var generation = Engine.RequiredString(payload, "backedUpGenerationSha256");
-        if (generation.Length != 64 || !generation.All(Uri.IsHexDigit))
-            throw new EngineException("The backed-up generation is not a SHA-256 hex digest.");
+        // The window names a generation as "sha256:" and the hex digest of its encrypted bytes.
+        if (!generation.StartsWith("sha256:", StringComparison.Ordinal) || generation.Length != 71 || !generation[7..].All(Uri.IsHexDigit))
+            throw new EngineException("The backed-up generation is not a SHA-256 digest.");
         var pending = Active(session).SelectMany(Of)
             .Where(passkey => passkey["backupEligible"]?.GetValue<bool>() == true && passkey["backupState"]?.GetValue<bool>() != true)
             .ToArray();

@@ -201,7 +201,7 @@ public class ToolsTests
         Assert.Equal(("office.example.com", "alice", "active", false), (passkey.RpId, passkey.Username, passkey.State, passkey.BackupState));
 
         Ok(PassaryCoreBridge.SetPasskeyState(vault, passkey.ItemId, passkey.PasskeyId, "hidden"));
-        Ok(PassaryCoreBridge.ConfirmPasskeyBackup(vault, new string('a', 64)));
+        Ok(PassaryCoreBridge.ConfirmPasskeyBackup(vault, SelectedFolderSyncTransport.HashContent(PassaryCoreBridge.ExportVault(vault).VaultJson!)));
         var changed = PassaryCoreBridge.LifecyclePasskeys(vault).Passkeys!.Single();
         Assert.Equal(("hidden", true), (changed.State, changed.BackupState));
         Ok(PassaryCoreBridge.DeletePasskey(vault, passkey.ItemId, passkey.PasskeyId));
