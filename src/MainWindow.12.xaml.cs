@@ -151,37 +151,14 @@ public sealed partial class MainWindow : Window {
         if (!Directory.Exists(directory)) {
             throw new DirectoryNotFoundException("The selected vault directory no longer exists.");
         }
-        var temporaryPath = Path.Combine(directory, $".{Path.GetFileName(fullPath)}.{Guid.NewGuid():N}.tmp");
-        try {
-            await using (var stream = new FileStream(
-                temporaryPath,
-                FileMode.CreateNew,
-                FileAccess.Write,
-                FileShare.None,
-                64 * 1024,
-                FileOptions.Asynchronous | FileOptions.WriteThrough)) {
-                // UTF-8 is written without a byte order mark, so the read-back below can compare
-                // the text ordinally with the input.
-                await using var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(false), 64 * 1024, leaveOpen: true);
-                await writer.WriteAsync(contents);
-                await writer.FlushAsync();
-                // The data is forced to the device before the rename. Otherwise a crash could
-                // leave the final name pointing at incomplete content.
-                stream.Flush(flushToDisk: true);
-            }
-            File.Move(temporaryPath, fullPath, overwrite: true);
-            // The destination is read back after the move. A mismatch throws even though the
-            // destination has already been replaced.
-            var persisted = await File.ReadAllTextAsync(fullPath, new System.Text.UTF8Encoding(false));
-            if (!persisted.Equals(contents, StringComparison.Ordinal)) {
-                throw new IOException("The destination did not persist the exact encrypted vault.");
-            }
-        } finally {
-            // The temporary file still exists here only if a step failed before or during the
-            // move. After a successful move, nothing is left to delete.
-            if (File.Exists(temporaryPath)) {
-                File.Delete(temporaryPath);
-            }
+        // UTF-8 is written without a byte order mark, so the read-back below can compare the text
+        // ordinally with the input.
+        await AtomicFileExport.WriteAsync(fullPath, new System.Text.UTF8Encoding(false).GetBytes(contents));
+        // The destination is read back after the move. A mismatch throws even though the
+        // destination has already been replaced.
+        var persisted = await File.ReadAllTextAsync(fullPath, new System.Text.UTF8Encoding(false));
+        if (!persisted.Equals(contents, StringComparison.Ordinal)) {
+            throw new IOException("The destination did not persist the exact encrypted vault.");
         }
     }
 
