@@ -14,13 +14,14 @@ namespace PassaryPlatform;
 /// deviceUnlock.* and deviceEnrollment.*. This device's identity (an id, a random secret, a P-256
 /// key agreement key and a P-256 signing key) lives in memory for the life of the process.
 ///
-/// Device unlock: enroll wraps the session's key with the device secret; the enrollment (vault id,
-/// device id, nonce, wrapped key) is what the window keeps OS-protected. The vault is not changed,
-/// so the enrollment opens the file saved just before it, and every later save of the same key.
+/// Device unlock: enroll wraps the session's vault key with the device secret; the enrollment
+/// (vault id, device id, nonce, wrapped key) is what the window keeps OS-protected. The vault is
+/// not changed, so the enrollment opens the file saved just before it, and every later save, the
+/// vault key staying through credential changes.
 ///
 /// Enrollment: a new device's request names the vault and carries its public keys, signed, with a
 /// 15-minute expiry. An unlocked copy of the vault reviews it (signature, vault, expiry) and
-/// approves it: the key is wrapped with a key agreed between a fresh ephemeral key and the
+/// approves it: the vault key is wrapped with a key agreed between a fresh ephemeral key and the
 /// requester's, into a grant in the vault content ("deviceGrants", mirrored in the file's manifest
 /// so it can be read before decrypting). The requester then unlocks the synced file with its own
 /// agreement key. Revoking a grant drops its wrapped key. Both unlocks refuse a vault whose

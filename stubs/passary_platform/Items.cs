@@ -114,20 +114,27 @@ public static partial class Engine
         return TouchedSummary(session);
     }
 
-    /// <summary>
-    /// Puts next in current's place. The engine's fields carry over, current becomes the newest
-    /// version in history, and a password that changes goes into passwordHistory.
-    /// </summary>
-    static void Replace(VaultSession session, JsonObject current, JsonObject next, string reason)
+    /// <summary>An earlier version of a record, as its history keeps it.</summary>
+    static JsonObject HistoryVersion(JsonObject record, string reason)
     {
         var version = new JsonObject
         {
             ["id"] = Guid.NewGuid().ToString(),
             ["capturedAt"] = Now(),
             ["reason"] = reason,
-            ["item"] = Revealed(current)
+            ["item"] = Revealed(record)
         };
         version["item"]!.AsObject().Remove("history");
+        return version;
+    }
+
+    /// <summary>
+    /// Puts next in current's place. The engine's fields carry over, current becomes the newest
+    /// version in history, and a password that changes goes into passwordHistory.
+    /// </summary>
+    static void Replace(VaultSession session, JsonObject current, JsonObject next, string reason)
+    {
+        var version = HistoryVersion(current, reason);
         foreach (var field in EngineItemFields) next[field] = current[field]?.DeepClone();
         next["updatedAt"] = Now();
         ListIn(next, "history").Add((JsonNode)version);

@@ -40,26 +40,18 @@ public static partial class Engine
 
     /// <summary>
     /// Changes the master password and the keyfile together: the current password and keyfile must
-    /// derive the session's key, then the vault takes a fresh salt and the key of the new password
-    /// and keyfile (none removes the keyfile). The file keeps the old credentials until it is saved.
+    /// unwrap the session's vault key, then the vault key is wrapped anew under a fresh salt by the
+    /// new password and keyfile (none removes the keyfile). The vault key itself stays, so device
+    /// enrollments and grants keep opening the vault. The file keeps the old credentials until it
+    /// is saved.
     /// </summary>
     static JsonNode RewrapCredentials(JsonObject payload)
     {
         var session = Session(payload);
-        var proof = DeriveKey(RequiredString(payload, "currentPassword"), Keyfile(payload, "currentKeyfileBase64"), session.Salt);
-        var proven = CryptographicOperations.FixedTimeEquals(proof, session.Key);
-        CryptographicOperations.ZeroMemory(proof);
-        if (!proven) throw new EngineException("The current master password or keyfile is incorrect.");
-        var keyfile = Keyfile(payload, "newKeyfileBase64");
-        var salt = RandomNumberGenerator.GetBytes(16);
-        var key = DeriveKey(RequiredString(payload, "newPassword"), keyfile, salt);
-        return Changed(session, () =>
-        {
-            CryptographicOperations.ZeroMemory(session.Key);
-            session.Key = key;
-            session.Salt = salt;
-            session.HasKeyfile = keyfile is not null;
-        });
+        CryptographicOperations.ZeroMemory(UnwrapCredentials(session.VaultId, session.Salt, session.KeyWrap,
+            RequiredString(payload, "currentPassword"), Keyfile(payload, "currentKeyfileBase64"),
+            "The current master password or keyfile is incorrect."));
+        return Changed(session, () => WrapCredentials(session, RequiredString(payload, "newPassword"), Keyfile(payload, "newKeyfileBase64")));
     }
 
     static JsonNode LockAll(JsonObject payload)

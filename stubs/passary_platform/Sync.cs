@@ -1,5 +1,5 @@
 // Stand-in for passary_platform's encrypted sync merge (see Exports.cs): a remote copy of the
-// vault is opened with the session's key, compared record by record and merged.
+// vault is opened with the session's vault key, compared record by record and merged.
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using static PassaryPlatform.StoredItems;
@@ -8,16 +8,22 @@ namespace PassaryPlatform;
 
 /// <summary>
 /// sync.review and sync.resolve. The remote file must be the same vault and open with the
-/// session's key (a copy whose credentials were changed does not). Items and folders are compared
-/// by id, ignoring history, updatedAt, lastUsedAt and attachment bytes. A record on one side only was added there;
-/// one that differs was changed on the side whose history holds the other side's version, and is
-/// a conflict when neither does (folders keep no history, so a folder changed on both sides is
-/// always one). The relationship is identical, local-ahead, remote-ahead or diverged.
+/// session's vault key; when its credentials wrap that key differently (a password or keyfile
+/// changed on one side), that is a credential conflict. Items and folders are compared by id,
+/// ignoring history, updatedAt, lastUsedAt and attachment bytes. A record on one side only was
+/// added there; one that differs was changed on the side whose history holds the other side's
+/// version, and is a conflict when neither does. The relationship is identical, local-ahead,
+/// remote-ahead or diverged.
 ///
 /// Resolving takes each record changed on one side from that side, and each conflict from the
-/// side its choice ("local" or "remote", keyed by the conflict id) names. Device grants are merged
-/// by device, the later event (approval or revocation) winning; the rest of the content (settings
-/// and the like) stays local. The merged vault is dirty, with its encrypted form and save token.
+/// side its choice ("local" or "remote", keyed by the conflict id) names; a conflict kept local
+/// records the remote version it overrode in its history, so the other side takes it as a
+/// descendant. The credentials come from the side credentialWrapChoice names. Device grants are
+/// merged by device, the later event (approval or revocation) winning; the rest of the content
+/// (settings and the like) stays local. Where the merge keeps the local vault as it is, or takes
+/// the remote one unchanged, that document is handed back as it is, so two devices settle on one;
+/// otherwise the merged vault is encrypted anew. Either way it is dirty until the save token
+/// confirms it.
 /// </summary>
 public static partial class Engine
 {
@@ -57,7 +63,7 @@ public static partial class Engine
                         ["localTimestamp"] = Text(change.Local, "updatedAt") ?? "",
                         ["remoteTimestamp"] = Text(change.Remote, "updatedAt") ?? ""
                     }).ToArray()),
-                ["credentialWrapConflict"] = false,
+                ["credentialWrapConflict"] = CredentialsDiffer(session, remote),
                 ["localDeviceRevoked"] = GrantStatus(remote.Content) == "revoked" && GrantStatus(session.Content) != "revoked"
             };
         };
@@ -69,8 +75,10 @@ public static partial class Engine
         var envelope = ParseEnvelope(RequiredString(payload, "encryptedVault"));
         if (VaultIdOf(envelope) != session.VaultId)
             throw new EngineException("The remote vault is another vault.");
-        return Decrypt(envelope, session.Key, "The remote vault does not open with this session's key; its credentials differ.");
+        return Decrypt(envelope, session.Key, "The remote vault does not open with this vault's key.");
     }
+
+    static bool CredentialsDiffer(VaultSession session, VaultSession remote) => !JsonNode.DeepEquals(session.KeyWrap, remote.KeyWrap);
 
     static List<RecordChange> RecordChanges(JsonObject local, JsonObject remote)
     {
@@ -114,18 +122,30 @@ public static partial class Engine
     {
         var session = Session(payload);
         var remote = RemoteCopy(session, payload);
-        var choices = payload["resolution"]?["recordChoices"] as JsonObject ?? [];
+        var resolution = payload["resolution"] as JsonObject;
+        var choices = resolution?["recordChoices"] as JsonObject ?? [];
+        var remoteCredentials = CredentialsDiffer(session, remote) && Text(resolution, "credentialWrapChoice") switch
+        {
+            "local" => false,
+            "remote" => true,
+            _ => throw new EngineException("Choose the local or the remote vault credentials.")
+        };
         var merged = (JsonObject)session.Content.DeepClone();
+        var changed = remoteCredentials;
         foreach (var change in RecordChanges(session.Content, remote.Content))
         {
             var choice = change.Side != "conflict" ? change.Side
                 : Text(choices, change.ConflictId) is "local" or "remote" ? Text(choices, change.ConflictId)
                 : throw new EngineException($"Choose the local or the remote version of '{Text(change.Local, "name") ?? change.Id}'.");
-            if (choice == "local") continue;
             var records = ListIn(merged, change.Kind);
             var index = records.OfType<JsonObject>().ToList().FindIndex(record => Text(record, "id") == change.Id);
-            if (index >= 0) records[index] = change.Remote!.DeepClone();
+            // A kept conflict descends from the remote version it overrode, as an edit records its previous one.
+            if (choice == "local" && change.Side == "conflict")
+                ListIn((JsonObject)records[index]!, "history").Add((JsonNode)HistoryVersion(change.Remote!, "sync-conflict"));
+            else if (choice == "local") continue;
+            else if (index >= 0) records[index] = change.Remote!.DeepClone();
             else records.Add(change.Remote!.DeepClone());
+            changed = true;
         }
         var grants = ListIn(merged, "deviceGrants");
         foreach (var theirs in ObjectsIn(remote.Content, "deviceGrants"))
@@ -134,11 +154,33 @@ public static partial class Engine
             if (mine is not null && string.CompareOrdinal(LastEvent(theirs), LastEvent(mine)) <= 0) continue;
             if (mine is not null) grants.Remove(mine);
             grants.Add(theirs.DeepClone());
+            changed = true;
         }
+        if ((remoteCredentials || !CredentialsDiffer(session, remote))
+            && RecordChanges(merged, remote.Content).Count == 0 && JsonNode.DeepEquals(Rest(merged), Rest(remote.Content)))
+        {
+            // Nothing of the local side is kept: the remote document, unchanged.
+            (session.Content, session.Salt, session.KeyWrap, session.HasKeyfile) = (remote.Content, remote.Salt, remote.KeyWrap, remote.HasKeyfile);
+            session.Revision = Math.Max(session.Revision, remote.Revision) + 1;
+            return Prepared(session, RequiredString(payload, "encryptedVault"));
+        }
+        // Nothing of the remote side is taken: the vault as it is.
+        if (!changed) return Prepared(session);
+        if (remoteCredentials) (session.Salt, session.KeyWrap, session.HasKeyfile) = (remote.Salt, remote.KeyWrap, remote.HasKeyfile);
         session.Content = merged;
         session.Revision = Math.Max(session.Revision, remote.Revision);
         session.Touch();
         return Prepared(session);
+    }
+
+    /// <summary>The content but its records, revision and updatedAt, with the device grants in device order.</summary>
+    static JsonObject Rest(JsonObject content)
+    {
+        var rest = (JsonObject)content.DeepClone();
+        foreach (var name in new[] { "items", "folders", "revision", "updatedAt" }) rest.Remove(name);
+        rest["deviceGrants"] = new JsonArray(ObjectsIn(content, "deviceGrants")
+            .OrderBy(grant => Text(grant, "deviceId"), StringComparer.Ordinal).Select(grant => grant.DeepClone()).ToArray());
+        return rest;
     }
 
     static string LastEvent(JsonObject grant) => Text(grant, "revokedAt") ?? Text(grant, "createdAt") ?? "";

@@ -164,6 +164,60 @@ public class ToolsTests
         Assert.Equal("identical", PassaryCoreBridge.ReviewSync(local, resolved.Resolution.EncryptedVault).Review!.Relationship);
     }
 
+    /// <summary>The vault saved: its encrypted document, confirmed as persisted.</summary>
+    static string Persisted(ulong vault)
+    {
+        var export = PassaryCoreBridge.ExportVault(vault);
+        Ok(PassaryCoreBridge.ConfirmPersisted(vault, export.SaveToken));
+        return export.VaultJson!;
+    }
+
+    [Fact]
+    public void TwoDevicesSettleOnOneDocumentAndAConflictAnsweredOnOneIsNotAskedOnTheOther()
+    {
+        var a = NewVault();
+        Ok(PassaryCoreBridge.AddItem(a, Login("Shared", "original")));
+        var b = PassaryCoreBridge.UnlockSession(Encoding.UTF8.GetBytes(Persisted(a)), Password, null).Summary!.SessionId;
+        Ok(PassaryCoreBridge.UpdateItem(a, Find(a, "Shared").Id, Login("Shared", "a-2")));
+        Ok(PassaryCoreBridge.AddItem(a, Login("Only A", "a-1")));
+        Ok(PassaryCoreBridge.UpdateItem(b, Find(b, "Shared").Id, Login("Shared", "b-2")));
+        Ok(PassaryCoreBridge.AddItem(b, Login("Only B", "b-1")));
+        Persisted(b);
+        var remote = Persisted(a);
+
+        // B takes A's upload, keeping its own version of the conflict, and uploads the merge.
+        var conflict = Assert.Single(PassaryCoreBridge.ReviewSync(b, remote).Review!.RecordConflicts);
+        var merged = PassaryCoreBridge.ResolveSync(b, remote, new Dictionary<string, string> { [conflict.Id] = "local" }, null).Resolution!;
+        Ok(PassaryCoreBridge.ConfirmPersisted(b, merged.SaveToken));
+        remote = merged.EncryptedVault;
+
+        // A is asked nothing and takes B's upload as it is; then neither has anything new to upload.
+        var review = PassaryCoreBridge.ReviewSync(a, remote).Review!;
+        Assert.Equal(("remote-ahead", 0), (review.Relationship, review.RecordConflicts.Length));
+        var accepted = PassaryCoreBridge.ResolveSync(a, remote, new Dictionary<string, string>(), null).Resolution!;
+        Assert.Equal(remote, accepted.EncryptedVault);
+        Ok(PassaryCoreBridge.ConfirmPersisted(a, accepted.SaveToken));
+        Assert.Equal(remote, PassaryCoreBridge.ExportVault(a).VaultJson);
+        Assert.Equal(remote, PassaryCoreBridge.ExportVault(b).VaultJson);
+        Assert.Equal(("b-2", "a-1", "b-1"), (PassaryCoreBridge.ItemDetail(a, Find(a, "Shared").Id).Item!.Password,
+            PassaryCoreBridge.ItemDetail(a, Find(a, "Only A").Id).Item!.Password, PassaryCoreBridge.ItemDetail(a, Find(a, "Only B").Id).Item!.Password));
+    }
+
+    [Fact]
+    public void CopiesWhoseCredentialsDifferAreOfferedTheChoiceAndKeepTheChosenOnes()
+    {
+        var a = NewVault();
+        var b = PassaryCoreBridge.UnlockSession(Encoding.UTF8.GetBytes(Persisted(a)), Password, null).Summary!.SessionId;
+        Ok(PassaryCoreBridge.RekeySession(a, Password, "changed on a", null));
+        var remote = Persisted(a);
+
+        Assert.True(PassaryCoreBridge.ReviewSync(b, remote).Review!.CredentialWrapConflict);
+        Assert.False(PassaryCoreBridge.ResolveSync(b, remote, new Dictionary<string, string>(), null).Ok);
+        var resolved = PassaryCoreBridge.ResolveSync(b, remote, new Dictionary<string, string>(), "remote").Resolution!;
+        Assert.Equal(remote, resolved.EncryptedVault);
+        Assert.True(PassaryCoreBridge.UnlockSession(Encoding.UTF8.GetBytes(resolved.EncryptedVault), "changed on a", null).Ok);
+    }
+
     [Fact]
     public void ADeviceEnrolledForDeviceUnlockOpensTheSavedVault()
     {

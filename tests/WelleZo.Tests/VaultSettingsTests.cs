@@ -62,6 +62,24 @@ public class VaultSettingsTests
     }
 
     [Fact]
+    public void CredentialChangesKeepTheVaultKeySoEnrolledDevicesStillOpenTheVault()
+    {
+        var id = Create("old password", null);
+        var enrollment = PassaryCoreBridge.EnrollDeviceUnlock(id).Enrollment!;
+        Assert.True(PassaryCoreBridge.ApproveDeviceEnrollment(id, PassaryCoreBridge.RequestDeviceEnrollment(Export(id)).EnrollmentRequest!.Code).Ok);
+        Assert.True(PassaryCoreBridge.RekeySession(id, "old password", "new password", null).Ok);
+        Assert.True(PassaryCoreBridge.ReplaceSessionKeyfile(id, "new password", KeyfileA).Ok);
+        Assert.True(PassaryCoreBridge.ReencryptSession(id, "new password").Ok);
+
+        var vault = Export(id);
+        Assert.False(Opens(vault, "old password", null));
+        Assert.False(Opens(vault, "new password", null));
+        Assert.True(Opens(vault, "new password", KeyfileA));
+        Assert.True(PassaryCoreBridge.UnlockSessionWithDevice(vault, enrollment.Bytes).Ok);
+        Assert.True(PassaryCoreBridge.UnlockSessionWithEnrolledDevice(vault).Ok);
+    }
+
+    [Fact]
     public void SettingsAndRecoveryPolicyAreSavedInTheVault()
     {
         var id = Create("correct horse battery", null);
@@ -79,12 +97,16 @@ public class VaultSettingsTests
     }
 
     [Fact]
-    public void ALockedSessionIsGone()
+    public void ALockThatKeepsChangesIsRefusedUntilTheyAreSavedAndALockedSessionIsGone()
     {
         var id = Create("correct horse battery", null);
+        Assert.False(PassaryCoreBridge.TryLockSession(id, discardChanges: false).Ok);
+        Assert.True(PassaryCoreBridge.VaultSettings(id).Ok);
+
+        Assert.True(PassaryCoreBridge.ConfirmPersisted(id, PassaryCoreBridge.ExportVault(id).SaveToken).Ok);
         var locked = PassaryCoreBridge.TryLockSession(id, discardChanges: false);
         Assert.True(locked.Ok, locked.Error);
-        Assert.True(locked.Summary!.Dirty);
+        Assert.False(locked.Summary!.Dirty);
         Assert.False(PassaryCoreBridge.VaultSettings(id).Ok);
     }
 }

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json.Nodes;
 
 namespace WelleZo.Tests;
 
@@ -21,6 +22,25 @@ public class VaultTests
         Assert.True(unlocked.Ok, unlocked.Error);
         Assert.Equal(created.Summary.VaultId, unlocked.Summary!.VaultId);
         Assert.Equal(3, PassaryCoreBridge.InspectVault(bytes).Inspection!.FileFormatVersion);
+    }
+
+    [Fact]
+    public void ADamagedVaultFileIsRefusedWithAMessage()
+    {
+        var id = PassaryCoreBridge.CreateEmptySession("correct horse battery", null).Summary!.SessionId;
+        var saved = JsonNode.Parse(PassaryCoreBridge.ExportVault(id).VaultJson!)!;
+        foreach (var damage in new Action<JsonObject>[]
+        {
+            record => record["ciphertext"] = "AAAA",
+            record => record.Remove("nonce")
+        })
+        {
+            var damaged = saved.DeepClone();
+            damage(damaged["records"]![0]!.AsObject());
+            var unlocked = PassaryCoreBridge.UnlockSession(Encoding.UTF8.GetBytes(damaged.ToJsonString()), "correct horse battery", null);
+            Assert.False(unlocked.Ok);
+            Assert.False(string.IsNullOrEmpty(unlocked.Error));
+        }
     }
 
     [Fact]
