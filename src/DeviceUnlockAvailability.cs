@@ -6,5 +6,6 @@ namespace WelleZo;
 /// </summary>
 internal enum DeviceUnlockAvailability
 {
-    Available
+    Available,
+    Unavailable
 }

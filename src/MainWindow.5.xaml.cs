@@ -184,6 +184,8 @@ public sealed partial class MainWindow : Window
     {
         this.isolatedAcceptance = isolatedAcceptance;
         InitializeComponent();
+        settingsPanel = SettingsScroll;
+        deviceUnlock = new DeviceUnlockService(this);
         ApplyItemTypePickerParity();
         InitializeTypedEditorOptions();
         ConfigureWindowChrome();

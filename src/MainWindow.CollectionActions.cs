@@ -399,7 +399,7 @@ public sealed partial class MainWindow
             SetLockedVaultSwityzerlandChromeVisibility(false);
             SetLockScreenTransitionState(LockScreenTransitionState.Locked);
         }
-        // The settings panel is built lazily, so its controls are touched only when it exists.
+        // The settings controls are touched only when the settings view is set.
         if (settingsPanel is not null)
         {
             WindowsHelloStatusCard.Visibility = Visibility.Visible;

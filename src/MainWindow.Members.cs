@@ -41,7 +41,7 @@ public sealed partial class MainWindow
     private double? pendingLockedWidth;
     private Windows.Foundation.Size? pendingWorkspaceSize;
     private XamlRoot? windowXamlRoot;
-    /// <summary>The settings panel is built lazily; until then its controls are left alone.</summary>
+    /// <summary>The settings view of MainWindow.xaml, set once the window's elements exist.</summary>
     private FrameworkElement? settingsPanel;
 
     private bool updatingSelectionUi;
@@ -126,11 +126,8 @@ public sealed partial class MainWindow
     private NativeExtensionBridgeProtocol? nativeExtensionBridgeProtocol;
     private Task? nativeExtensionBridgeTask;
     private LockScreenTransitionState lockScreenTransitionState;
-    /// <summary>
-    /// The device's Windows Hello unlock service. None is attached, so the lock screen and the
-    /// settings keep their plain state.
-    /// </summary>
-    private readonly IDeviceUnlockService? deviceUnlock = null;
+    /// <summary>The device's Windows Hello unlock service, created with the window.</summary>
+    private readonly IDeviceUnlockService? deviceUnlock;
 
     private interface IDeviceUnlockService
     {
