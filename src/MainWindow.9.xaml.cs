@@ -578,9 +578,10 @@ public sealed partial class MainWindow : Window
         vaultSessionVersion == version && vaultPath == path && !sessionId.HasValue && !createVaultMode && !shutdownPrepared;
     /// <summary>
     /// Unlocks through a Windows Hello verified device enrollment. This requires a canonical V3
-    /// vault that is not a recovery kit, with an enrollment stored for its vault ID. Unlike
-    /// password unlock, the current session is locked only after Hello verification succeeds, so
-    /// canceling the prompt leaves everything as it was.
+    /// vault that is not a recovery kit; without an enrollment stored for its vault ID, this
+    /// device's grant in the vault unlocks it. Unlike password unlock, the current session is
+    /// locked only after Hello verification succeeds, so canceling the prompt leaves everything
+    /// as it was.
     /// </summary>
     private async void WindowsHelloUnlockButton_Click(object sender, RoutedEventArgs e)
     {
@@ -623,22 +624,21 @@ public sealed partial class MainWindow : Window
                 StatusText.Text = inspection.Error ?? "Windows Hello device unlock requires a canonical V3 vault.";
                 return;
             }
-            if (!WindowsHelloDeviceUnlockStore.HasEnrollment(vaultId))
-            {
-                StatusText.Text = "Windows Hello device unlock is not enabled for this vault. Unlock with the master password, save, then enable it in Settings.";
-                return;
-            }
+            // Without a Windows Hello enrollment here, this device's grant, approved on another
+            // device, opens the vault instead.
+            var helloEnrolled = WindowsHelloDeviceUnlockStore.HasEnrollment(vaultId);
 
             var windowHandle = WindowNative.GetWindowHandle(this);
             byte[]? enrollment = null;
             try
             {
-                enrollment = await WindowsHelloDeviceUnlockStore.LoadVerifiedAsync(vaultId, windowHandle);
+                if (helloEnrolled)
+                    enrollment = await WindowsHelloDeviceUnlockStore.LoadVerifiedAsync(vaultId, windowHandle);
                 // The Hello prompt can stay open a long time, so staleness is checked before using
                 // the result.
                 if (!IsCurrentUnlockAttempt(attemptVersion, selectedPath))
                     return;
-                if (enrollment is null)
+                if (helloEnrolled && enrollment is null)
                 {
                     StatusText.Text = "Windows Hello verification was canceled or unavailable.";
                     return;
@@ -646,7 +646,9 @@ public sealed partial class MainWindow : Window
 
                 // Locks any prior session state just before the device unlock replaces it.
                 LockCurrentSession(clearVaultPath: false, clearKeyfile: false);
-                var response = PassaryCoreBridge.UnlockSessionWithDevice(vaultBytes, enrollment, unpersisted: unlockRecoveryPath == selectedPath);
+                var response = enrollment is null
+                    ? PassaryCoreBridge.UnlockSessionWithEnrolledDevice(vaultBytes)
+                    : PassaryCoreBridge.UnlockSessionWithDevice(vaultBytes, enrollment, unpersisted: unlockRecoveryPath == selectedPath);
                 if (!response.Ok || response.Summary is null)
                 {
                     StatusText.Text = response.Error ?? "The OS-protected device capability could not unlock this vault.";
@@ -662,7 +664,9 @@ public sealed partial class MainWindow : Window
                     await RememberRecentVaultAsync(selectedPath);
                 if (sessionId != response.Summary.SessionId)
                     return;
-                await RefreshVaultAsync("Vault unlocked through Windows Hello and the local revocable device grant.");
+                await RefreshVaultAsync(helloEnrolled
+                    ? "Vault unlocked through Windows Hello and the local revocable device grant."
+                    : "Vault unlocked with this device's enrolled grant.");
                 RestoreLockedDraftAfterAuthentication();
                 if (sessionId == response.Summary.SessionId)
                     await StartAutomaticEncryptedSyncAfterUnlockAsync();
