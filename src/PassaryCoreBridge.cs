@@ -52,12 +52,14 @@ static class PassaryCoreBridge
 
         public void ReplaceKeyfile(byte[]? keyfile)
         {
+            // Copied before the old copy is zeroed: a re-encrypt passes the session's own keyfile.
+            var replacement = keyfile?.ToArray();
             if (CurrentKeyfile is not null)
             {
                 CryptographicOperations.ZeroMemory(CurrentKeyfile);
             }
 
-            CurrentKeyfile = keyfile?.ToArray();
+            CurrentKeyfile = replacement;
         }
 
         public void Dispose()

@@ -57,6 +57,9 @@ public class VaultSettingsTests
         vault = Export(id);
         Assert.False(Opens(vault, "new password", KeyfileA));
         Assert.True(Opens(vault, "new password", KeyfileB));
+        // Re-encrypting keeps the session's keyfile: it still proves it.
+        Assert.True(PassaryCoreBridge.ReencryptSession(id, "new password").Ok);
+        Assert.Equal(PassaryCoreBridge.KeyfileFingerprint(KeyfileB).Fingerprint, PassaryCoreBridge.SessionKeyfileFingerprint(id).Fingerprint);
         Assert.True(PassaryCoreBridge.ReplaceSessionKeyfile(id, "new password", null).Ok);
         Assert.True(Opens(Export(id), "new password", null));
     }
