@@ -176,7 +176,7 @@ public sealed partial class MainWindow : Window
             backupSaved: false);
         // If the user cancels the save dialog, the backup flag stays false and the wizard cannot
         // move past the choose step.
-        await SaveCryptoWizardKeyfileBackupAsync();
+        await ChooseCryptoWizardKeyfileSaveLocationAsync();
     }
 
     private async void SelectCryptoWizardKeyfileButton_Click(object sender, RoutedEventArgs e)
