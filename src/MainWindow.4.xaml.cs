@@ -161,7 +161,7 @@ public sealed partial class MainWindow
         {
             throw new InvalidOperationException("The sync adapter is disabled.");
         }
-        if (!await SaveCurrentVaultAsync(id, "Vault saved before encrypted sync."))
+        if (!await SaveCurrentVaultAsync(id, "Vault saved before encrypted sync.", queueEncryptedSync: false))
         {
             throw new InvalidOperationException("The local encrypted vault must be saved before sync can continue.");
         }
