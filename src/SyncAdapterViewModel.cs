@@ -19,7 +19,7 @@ internal sealed record SyncAdapterViewModel(
         "selected-folder" => "Selected folder - immutable encrypted generations",
         "webdav" => "WebDAV - strong ETag conditional writes",
         "s3" => "S3-compatible - signed conditional writes",
-        "passary-relay" => "Passary relay - opaque capability protocol",
+        "tornerio-relay" => "Passary relay - opaque capability protocol",
         "self-hosted-relay" => "Self-hosted relay - opaque capability protocol",
         _ => $"{Kind} - encrypted V3 only",
     };
