@@ -104,7 +104,7 @@ public sealed partial class MainWindow : Window
         {
             var picker = new FileSavePicker();
             InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-            picker.FileTypeChoices.Add("Tornerio vault", new List<string> { ".torneriovault" });
+            picker.FileTypeChoices.Add("Passary vault", new List<string> { ".passaryvault" });
             picker.SuggestedFileName = Path.GetFileNameWithoutExtension(source.Name);
             var target = await picker.PickSaveFileAsync();
             if (target is null || sessionVersion != vaultSessionVersion)

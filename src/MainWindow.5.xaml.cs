@@ -227,7 +227,7 @@ public sealed partial class MainWindow : Window
     {
         if (sessionId != null || unlockInProgress) return;
         var version = vaultSessionVersion;
-        var file = await PickFileAsync(new[] { ".torneriovault", ".torneriokit" });
+        var file = await PickFileAsync(new[] { ".passaryvault", ".passarykit" });
         if (file is null || version != vaultSessionVersion || sessionId != null || unlockInProgress) return;
         SelectVaultPath(file.Path, "Vault selected: " + file.Name, credentialImportMode: true);
     }
@@ -244,9 +244,9 @@ public sealed partial class MainWindow : Window
         var extension = Path.GetExtension(path);
         // Only the two vault extensions are accepted, compared case-insensitively. On this branch
         // the keyfile bytes are neither zeroed nor stored.
-        if (!extension.Equals(".torneriovault", StringComparison.OrdinalIgnoreCase) && !extension.Equals(".torneriokit", StringComparison.OrdinalIgnoreCase))
+        if (!extension.Equals(".passaryvault", StringComparison.OrdinalIgnoreCase) && !extension.Equals(".passarykit", StringComparison.OrdinalIgnoreCase))
         {
-            StatusText.Text = "Choose a .torneriovault or .torneriokit file.";
+            StatusText.Text = "Choose a .passaryvault or .passarykit file.";
             return;
         }
         var sessionAlreadyLocked = false;
