@@ -526,7 +526,7 @@ public sealed partial class MainWindow : Window {
             if (kitKeyfileFingerprint != null) {
                 kit["keyfileFingerprintSha256"] = kitKeyfileFingerprint;
             }
-            var file = await SaveRecoveryKitFileAsync(kitVaultId, now);
+            var file = await PickVaultRecoveryKitSaveFileAsync(kitVaultId, now);
             if (file == null || sessionId != id) {
                 return;
             }

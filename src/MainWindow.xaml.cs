@@ -245,7 +245,7 @@ public sealed partial class MainWindow : Window
                 ["vaultFile"] = JsonNode.Parse(recovery.EncryptedVault),
                 ["windowsLockedDraftBase64"] = Convert.ToBase64String(recovery.ProtectedDraft)
             };
-            var file = await SaveRecoveryKitFileAsync(recovery.VaultId, createdAt);
+            var file = await PickVaultRecoveryKitSaveFileAsync(recovery.VaultId, createdAt);
             // The session may have changed, for example by locking, while the save picker was
             // open. In that case the export is abandoned.
             if (file is null || sessionId != id) return;
