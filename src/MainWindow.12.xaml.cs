@@ -179,7 +179,7 @@ public sealed partial class MainWindow : Window {
                 if (vaultPath == null) {
                     // A vault without a path asks for a destination first. Canceling keeps the
                     // session unlocked and unsaved.
-                    var file = await SaveVaultFileAsync();
+                    var file = await PickNewVaultSaveFileAsync();
                     if (sessionId != id) {
                         return false;
                     }
