@@ -173,7 +173,7 @@ namespace WelleZo
             if (PasswordBox.Password != ConfirmCreatePasswordBox.Password) { StatusText.Text = "Passwords do not match"; return; }
             var masterPassword = PasswordBox.Password;
             newVaultSuggestedName = VaultNameBox.Text.Trim();
-            byte[]? keyA = keyfileBytes;
+            byte[]? keyA = UseKeyfileToggle.IsChecked == true ? keyfileBytes : null;
             // A generated keyfile must be backed up first; without the backup, losing the
             // in-memory copy would make the new vault impossible to open.
             if (keyA is not null && generatedKeyfileNeedsBackup)
