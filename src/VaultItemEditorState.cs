@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Text.Json.Serialization;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using Windows.UI;
@@ -18,6 +19,7 @@ internal sealed class VaultUrlEditorItem : INotifyPropertyChanged
     private int position;
     private bool compactEditorLayout;
 
+    [JsonConstructor]
     internal VaultUrlEditorItem(
         string? id = null,
         string? url = null,
@@ -190,6 +192,7 @@ internal sealed class VaultTotpEditorItem : INotifyPropertyChanged
     private int period;
     private int position;
 
+    [JsonConstructor]
     internal VaultTotpEditorItem(
         string id,
         string secret,
@@ -316,6 +319,7 @@ internal sealed class VaultCustomFieldEditorItem : INotifyPropertyChanged
     private bool isRevealed;
     private bool compactEditorLayout;
 
+    [JsonConstructor]
     internal VaultCustomFieldEditorItem(
         string? id = null, string? label = null, string? value = null,
         string? type = null, string? autofillName = null)

@@ -1,4 +1,7 @@
 using System.Text;
+using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
+using Microsoft.UI.Xaml.Media;
 
 namespace WelleZo.Tests;
 
@@ -47,5 +50,30 @@ public class VaultTests
         Assert.True(PassaryCoreBridge.VerifyEncryptedVault(snapshot, "correct horse battery", keyfile, created.VaultId).Ok);
         Assert.False(PassaryCoreBridge.VerifyEncryptedVault(snapshot, "correct horse battery", null, created.VaultId).Ok);
         Assert.Contains("different vault", PassaryCoreBridge.VerifyEncryptedVault(snapshot, "correct horse battery", keyfile, "another-vault").Error);
+    }
+
+    [Fact]
+    public void AnAutoLockedLoginDraftWithUrlCodeAndFieldRowsComesBackAndSaves()
+    {
+        // The window writes and reads its locked draft with System.Text.Json's default options.
+        // Off Windows no brush can be made, so this writer skips the custom field's preview brush,
+        // a get-only display property the reader never reads back.
+        var writer = new JsonSerializerOptions { TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers =
+            { info => { foreach (var property in info.Properties.Where(p => p.PropertyType == typeof(Brush)).ToList()) info.Properties.Remove(property); } } } };
+        var url = new VaultUrlEditorItem(url: "https://mail.example.org") { MatchMode = "advanced", AdvancedMatchType = "url-prefix", AdvancedPattern = "https://mail.example.org/inbox" };
+        var totp = new VaultTotpEditorItem("", "JBSWY3DPEHPK3PXP", "Example", "alice", null, "SHA256", 8, 60) { Label = "Work code" };
+        var field = new VaultCustomFieldEditorItem(label: "PIN", value: "1234") { Type = "concealed" };
+        var draft = new ItemEditInput(null!, "Mail", "login", "alice", "s3cret-Password!", null!, "exact-host", [], [], [], null!, [], null!,
+            false, null!, [], false, null!, null!, [], [url], [totp], [field]);
+        var restored = JsonSerializer.Deserialize<ItemEditInput>(JsonSerializer.SerializeToUtf8Bytes(draft, writer))!;
+
+        var id = PassaryCoreBridge.CreateEmptySession("correct horse battery", null).Summary!.SessionId;
+        Assert.True(PassaryCoreBridge.AddItem(id, restored).Ok);
+        var saved = PassaryCoreBridge.ItemDetail(id, PassaryCoreBridge.AllItemSummaries(id).Items!.Single().Id).Item!;
+        Assert.Equal((url.Id, "advanced", "url-prefix", "https://mail.example.org/inbox"),
+            (saved.Urls[0].Id, saved.Urls[0].MatchMode, saved.Urls[0].AdvancedMatchType, saved.Urls[0].AdvancedPattern));
+        Assert.Equal(("JBSWY3DPEHPK3PXP", "Work code", "SHA256", 8, 60),
+            (saved.TotpConfigs[0].Secret, saved.TotpConfigs[0].Label, saved.TotpConfigs[0].Algorithm, saved.TotpConfigs[0].Digits, saved.TotpConfigs[0].Period));
+        Assert.Equal((field.Id, "PIN", "1234", "concealed"), (saved.CustomFields[0].Id, saved.CustomFields[0].Label, saved.CustomFields[0].Value, saved.CustomFields[0].Type));
     }
 }
