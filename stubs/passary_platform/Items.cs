@@ -128,7 +128,8 @@ public static partial class Engine
             ["item"] = Revealed(current)
         };
         version["item"]!.AsObject().Remove("history");
-        foreach (var field in EngineItemFields) next[field] = current[field]?.DeepClone();
+        foreach (var field in EngineItemFields)
+            if (current.TryGetPropertyValue(field, out var value)) next[field] = value?.DeepClone();
         next["updatedAt"] = Now();
         ListIn(next, "history").Add((JsonNode)version);
         var oldPassword = OptionalString(current, "password");

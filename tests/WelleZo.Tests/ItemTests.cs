@@ -50,17 +50,19 @@ public class ItemTests
     {
         var vault = NewVault();
         Ok(PassaryCoreBridge.AddItem(vault, Input("Mail", password: "first-password-1")));
+        Ok(PassaryCoreBridge.UpdateItem(vault, Find(vault, "Mail").Id, Input("Mail", password: "first-password-1") with { Notes = "changed" }));
+        Assert.Equal(["notes"], Assert.Single(Detail(vault, "Mail").Versions).ChangedFields);
         Ok(PassaryCoreBridge.UpdateItem(vault, Find(vault, "Mail").Id, Input("Mail", password: "second-password-2")));
 
         var detail = Detail(vault, "Mail");
         Assert.Equal("second-password-2", detail.Password);
         Assert.Equal("first-password-1", Assert.Single(detail.PasswordHistory).Password);
-        var version = Assert.Single(detail.Versions);
+        var version = detail.Versions[0];
         Assert.Contains("password", version.ChangedFields);
 
         Ok(PassaryCoreBridge.RestoreItemVersion(vault, detail.Id, version.Id));
         detail = Detail(vault, "Mail");
-        Assert.Equal(("first-password-1", 2), (detail.Password, detail.Versions.Length));
+        Assert.Equal(("first-password-1", 3), (detail.Password, detail.Versions.Length));
         Ok(PassaryCoreBridge.ClearItemHistory(vault, detail.Id));
         Assert.Empty(Detail(vault, "Mail").Versions);
         Assert.Equal(0, Find(vault, "Mail").HistoryCount);
