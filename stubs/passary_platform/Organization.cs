@@ -150,11 +150,11 @@ public static partial class Engine
         return TouchedSummary(session);
     }
 
-    /// <summary>Runs a change on the tag a request names and answers with the summary.</summary>
+    /// <summary>Runs a change on the tag a request names, trimmed, and answers with the summary.</summary>
     static JsonNode ChangeTag(JsonObject payload, Action<VaultSession, string> change)
     {
         var session = Session(payload);
-        change(session, RequiredString(payload, "tag"));
+        change(session, RequiredString(payload, "tag").Trim());
         return TouchedSummary(session);
     }
 
@@ -199,11 +199,14 @@ public static partial class Engine
     }
 
     /// <summary>
-    /// Every source tag becomes the target on all items (a rename is a merge of one). The target
-    /// keeps its own metadata, or takes the first source's when it has none; the rest is dropped.
+    /// Every source tag becomes the target on all items (a rename is a merge of one), the names
+    /// trimmed. The target keeps its own metadata, or takes the first source's when it has none;
+    /// the rest is dropped.
     /// </summary>
     static JsonNode MergeTags(VaultSession session, string[] sources, string target)
     {
+        sources = [.. sources.Select(source => source.Trim())];
+        target = target.Trim();
         Retag(session, session.Items.OfType<JsonObject>(), tags => tags.Select(tag => sources.Contains(tag) ? target : tag));
         foreach (var source in sources.Where(source => source != target))
         {

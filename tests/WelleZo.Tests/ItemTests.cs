@@ -144,26 +144,26 @@ public class ItemTests
         string[] Tags(string name) => Find(vault, name).Tags;
         TagSummary? Tag(string name) => PassaryCoreBridge.TagSummaries(vault).Tags!.SingleOrDefault(tag => tag.Name == name);
 
-        Ok(PassaryCoreBridge.RenameTag(vault, "web", "internet"));
+        Ok(PassaryCoreBridge.RenameTag(vault, "web ", "internet "));
         Ok(PassaryCoreBridge.UpdateTagMetadata(vault, "internet", new TagMetadataInput(false, "globe", ["www"])));
         Assert.Equal(["home", "internet"], Tags("Mail"));
         Assert.Equal("globe", Tag("internet")!.Icon);
         Assert.Equal(["www"], Tag("internet")!.Aliases);
 
-        Ok(PassaryCoreBridge.MergeTags(vault, ["home", "work"], "personal"));
+        Ok(PassaryCoreBridge.MergeTags(vault, ["home", "work "], "personal "));
         Assert.Equal(2, Tag("personal")!.ItemCount);
         Assert.Equal(["personal", "internet"], Tags("Mail"));
         Ok(PassaryCoreBridge.UndoTagAction(vault));
         Assert.Equal(["home", "internet"], Tags("Mail"));
         Assert.Equal(["work"], Tags("Desk"));
 
-        Ok(PassaryCoreBridge.DeleteTag(vault, "internet"));
+        Ok(PassaryCoreBridge.DeleteTag(vault, "internet "));
         Assert.Null(Tag("internet"));
         Ok(PassaryCoreBridge.UndoTagAction(vault));
         Assert.Equal(("globe", 1), (Tag("internet")!.Icon, Tag("internet")!.ItemCount));
 
         Ok(PassaryCoreBridge.BulkAddTags(vault, [Find(vault, "Desk").Id], ["office"]));
-        Ok(PassaryCoreBridge.BulkRemoveTag(vault, [Find(vault, "Desk").Id], "work"));
+        Ok(PassaryCoreBridge.BulkRemoveTag(vault, [Find(vault, "Desk").Id], "work "));
         Assert.Equal(["office"], Tags("Desk"));
     }
 
