@@ -46,6 +46,30 @@ public class ItemTests
     }
 
     [Fact]
+    public void EditorRowsKeepTheirMatchModesAndFieldTypesAndAnAdvancedPatternFollowsItsUrl()
+    {
+        var vault = NewVault();
+        VaultUrlEditorItem Rule(int position, string url, string mode) => new(position: position) { Url = url, MatchMode = mode };
+        var advanced = Rule(1, "https://old.example.org/login", "advanced");
+        advanced.AdvancedMatchType = "url-prefix";
+        Ok(PassaryCoreBridge.AddItem(vault, Input("Mail") with
+        {
+            Urls = [Rule(0, "https://mail.example.org", "base-domain"), advanced],
+            CustomFields = [new(label: "PIN", value: "1234", type: "concealed"), new(label: "Email", value: "me@example.org", type: "autofill", autofillName: "email")]
+        }));
+
+        var detail = Detail(vault, "Mail");
+        Assert.Equal([("base-domain", "https://mail.example.org"), ("advanced", "https://old.example.org/login")],
+            detail.Urls.Select(url => (url.MatchMode, url.MatchPatternDisplay)));
+        Assert.Equal([("concealed", "1234", ""), ("autofill", "me@example.org", "email")],
+            detail.CustomFields.Select(field => (field.Type, field.Value, field.AutofillName)));
+        detail.Urls[1].Url = "https://new.example.org/login";
+        Ok(PassaryCoreBridge.UpdateItem(vault, detail.Id, Input("Mail") with { Urls = detail.Urls, CustomFields = detail.CustomFields }));
+        var rule = Detail(vault, "Mail").Urls[1];
+        Assert.Equal(("url-prefix", "https://new.example.org/login"), (rule.AdvancedMatchType, rule.AdvancedPattern));
+    }
+
+    [Fact]
     public void AnEditKeepsThePreviousVersionWhichCanBeRestored()
     {
         var vault = NewVault();
