@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window
             TotpSecretSetupBox.Password,
             TotpIssuerSetupBox.Text,
             TotpAccountSetupBox.Text,
-            null,
+            TotpLabelSetupBox.Text,
             TotpAlgorithmSetupCombo.SelectedValue as string ?? "SHA1",
             digits,
             period,
