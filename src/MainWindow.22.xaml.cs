@@ -604,7 +604,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        await AddAttachmentAsync(id, selectedItem.Id, reopenDetails: false);
+        await AttachEncryptedFileAsync(id, selectedItem.Id, reopenDetails: false);
     }
 
     private async void DetailsAddAttachmentButton_Click(object sender, RoutedEventArgs e)
@@ -615,7 +615,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        await AddAttachmentAsync(id, detailsItem.Id, reopenDetails: true);
+        await AttachEncryptedFileAsync(id, detailsItem.Id, reopenDetails: true);
     }
 
     private async Task AddAttachmentAsync(ulong id, string itemId, bool reopenDetails)
