@@ -107,9 +107,10 @@ public sealed partial class MainWindow : Window
         DeleteConfirmMessageText.Text = $"Move items from {selected.Length} selected folders, then delete the emptied source folders.";
         pendingDeleteAction = async () =>
         {
-            // Each source folder is merged and then deleted. If either step fails, processing
-            // stops there, and folders already handled stay merged and deleted without a refresh.
-            foreach (var folder in selected)
+            // Each source folder is merged and then deleted; the target is kept even if it was
+            // among the selected ones. If either step fails, processing stops there, and folders
+            // already handled stay merged and deleted without a refresh.
+            foreach (var folder in selected.Where(folder => folder.Id != target?.Id))
             {
                 var merge = PassaryCoreBridge.MergeFolders(id, folder.Id, target?.Id);
                 if (!merge.Ok)
