@@ -450,6 +450,8 @@ public sealed partial class MainWindow
 
         var name = BulkInlineFolderNameBox.Text.Trim();
         var parentId = (BulkFolderCombo.SelectedItem as FolderSummary)?.Id;
+        // The ids known before, so the folder just created is the one whose id is new.
+        var knownFolderIds = folders.Select(folder => folder.Id).ToHashSet();
         // The new folder is created inside the currently chosen target, or at the root when none
         // is chosen.
         var result = PassaryCoreBridge.AddFolder(id, new FolderEditInput(null, name, parentId, null));
@@ -464,7 +466,7 @@ public sealed partial class MainWindow
         // The refresh rebuilds the folder collection, so the list is rebound to pick up the new
         // folder.
         BulkFolderList.ItemsSource = folders;
-        var createdFolder = parentId is null ? null : folders.FirstOrDefault(folder => folder.Id == parentId);
+        var createdFolder = folders.FirstOrDefault(folder => !knownFolderIds.Contains(folder.Id));
         BulkFolderList.SelectedItem = createdFolder;
         BulkFolderCombo.SelectedItem = createdFolder;
         BulkMoveOverlay.Visibility = Visibility.Visible;
