@@ -315,13 +315,15 @@ public sealed partial class MainWindow
         if (sessionId is not { } id) return;
         var compromised = compromisedPasswordRevision is { } revision && PassaryCoreBridge.SessionRevision(id) == revision
             ? new Dictionary<string, int>(compromisedPasswordCounts, StringComparer.Ordinal) : null;
-        var issues = await Task.Run(() => PassaryCoreBridge.SecurityIssues(id, compromised));
+        var (issues, metrics) = await Task.Run(() =>
+            (PassaryCoreBridge.SecurityIssues(id, compromised), PassaryCoreBridge.SecurityMetrics(id, compromised)));
         if (sessionId != id) return;
-        if (!issues.Ok)
+        if (!issues.Ok || !metrics.Ok)
         {
-            StatusText.Text = issues.Error ?? "Could not analyse the vault's security.";
+            StatusText.Text = issues.Error ?? metrics.Error ?? "Could not analyse the vault's security.";
             return;
         }
+        ShowSecurityScore(metrics.Metrics);
         securityIssues = issues.Issues ?? [];
         SecurityIssueFiltersPanel.ItemsSource = securityIssues.SelectMany(issue => issue.Types).Distinct(StringComparer.Ordinal)
             .Select(type => new SecurityFilterOption(type, SecurityIssue.Label(type)))
@@ -333,6 +335,18 @@ public sealed partial class MainWindow
     {
         SecurityIssueFiltersPanel.ItemsSource = Array.Empty<SecurityFilterOption>();
         ShowSecurityIssues([]);
+        ShowSecurityScore(null);
+    }
+
+    /// <summary>The health score out of 100 and its status in the score frame; none collapses it.</summary>
+    private void ShowSecurityScore(SecurityMetrics? metrics)
+    {
+        SecurityScoreLine.Children.Clear();
+        if (metrics is not null) SecurityScoreLine.Children.Add(new TextBlock { Text = $"{metrics.HealthScore}/100" });
+        SecurityHealthStatusText.Text = metrics is null ? "" : CultureInfo.InvariantCulture.TextInfo.ToTitleCase(metrics.Status);
+        SecurityScoreFrame.Visibility = metrics is null ? Visibility.Collapsed : Visibility.Visible;
+        // The security layout spaces the overview by the frame's visibility.
+        ApplyResponsiveSecurityLayout(WorkspaceView.ActualWidth);
     }
 
     private void ShowSecurityIssues(SecurityIssue[] issues)
