@@ -135,7 +135,8 @@ public static partial class Engine
     static void Replace(VaultSession session, JsonObject current, JsonObject next, string reason)
     {
         var version = HistoryVersion(current, reason);
-        foreach (var field in EngineItemFields) next[field] = current[field]?.DeepClone();
+        foreach (var field in EngineItemFields)
+            if (current.TryGetPropertyValue(field, out var value)) next[field] = value?.DeepClone();
         next["updatedAt"] = Now();
         ListIn(next, "history").Add((JsonNode)version);
         var oldPassword = OptionalString(current, "password");

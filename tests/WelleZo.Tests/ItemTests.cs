@@ -46,21 +46,47 @@ public class ItemTests
     }
 
     [Fact]
+    public void EditorRowsKeepTheirMatchModesAndFieldTypesAndAnAdvancedPatternFollowsItsUrl()
+    {
+        var vault = NewVault();
+        VaultUrlEditorItem Rule(int position, string url, string mode) => new(position: position) { Url = url, MatchMode = mode };
+        var advanced = Rule(1, "https://old.example.org/login", "advanced");
+        advanced.AdvancedMatchType = "url-prefix";
+        Ok(PassaryCoreBridge.AddItem(vault, Input("Mail") with
+        {
+            Urls = [Rule(0, "https://mail.example.org", "base-domain"), advanced],
+            CustomFields = [new(label: "PIN", value: "1234", type: "concealed"), new(label: "Email", value: "me@example.org", type: "autofill", autofillName: "email")]
+        }));
+
+        var detail = Detail(vault, "Mail");
+        Assert.Equal([("base-domain", "https://mail.example.org"), ("advanced", "https://old.example.org/login")],
+            detail.Urls.Select(url => (url.MatchMode, url.MatchPatternDisplay)));
+        Assert.Equal([("concealed", "1234", ""), ("autofill", "me@example.org", "email")],
+            detail.CustomFields.Select(field => (field.Type, field.Value, field.AutofillName)));
+        detail.Urls[1].Url = "https://new.example.org/login";
+        Ok(PassaryCoreBridge.UpdateItem(vault, detail.Id, Input("Mail") with { Urls = detail.Urls, CustomFields = detail.CustomFields }));
+        var rule = Detail(vault, "Mail").Urls[1];
+        Assert.Equal(("url-prefix", "https://new.example.org/login"), (rule.AdvancedMatchType, rule.AdvancedPattern));
+    }
+
+    [Fact]
     public void AnEditKeepsThePreviousVersionWhichCanBeRestored()
     {
         var vault = NewVault();
         Ok(PassaryCoreBridge.AddItem(vault, Input("Mail", password: "first-password-1")));
+        Ok(PassaryCoreBridge.UpdateItem(vault, Find(vault, "Mail").Id, Input("Mail", password: "first-password-1") with { Notes = "changed" }));
+        Assert.Equal(["notes"], Assert.Single(Detail(vault, "Mail").Versions).ChangedFields);
         Ok(PassaryCoreBridge.UpdateItem(vault, Find(vault, "Mail").Id, Input("Mail", password: "second-password-2")));
 
         var detail = Detail(vault, "Mail");
         Assert.Equal("second-password-2", detail.Password);
         Assert.Equal("first-password-1", Assert.Single(detail.PasswordHistory).Password);
-        var version = Assert.Single(detail.Versions);
+        var version = detail.Versions[0];
         Assert.Contains("password", version.ChangedFields);
 
         Ok(PassaryCoreBridge.RestoreItemVersion(vault, detail.Id, version.Id));
         detail = Detail(vault, "Mail");
-        Assert.Equal(("first-password-1", 2), (detail.Password, detail.Versions.Length));
+        Assert.Equal(("first-password-1", 3), (detail.Password, detail.Versions.Length));
         Ok(PassaryCoreBridge.ClearItemHistory(vault, detail.Id));
         Assert.Empty(Detail(vault, "Mail").Versions);
         Assert.Equal(0, Find(vault, "Mail").HistoryCount);
@@ -142,26 +168,26 @@ public class ItemTests
         string[] Tags(string name) => Find(vault, name).Tags;
         TagSummary? Tag(string name) => PassaryCoreBridge.TagSummaries(vault).Tags!.SingleOrDefault(tag => tag.Name == name);
 
-        Ok(PassaryCoreBridge.RenameTag(vault, "web", "internet"));
+        Ok(PassaryCoreBridge.RenameTag(vault, "web ", "internet "));
         Ok(PassaryCoreBridge.UpdateTagMetadata(vault, "internet", new TagMetadataInput(false, "globe", ["www"])));
         Assert.Equal(["home", "internet"], Tags("Mail"));
         Assert.Equal("globe", Tag("internet")!.Icon);
         Assert.Equal(["www"], Tag("internet")!.Aliases);
 
-        Ok(PassaryCoreBridge.MergeTags(vault, ["home", "work"], "personal"));
+        Ok(PassaryCoreBridge.MergeTags(vault, ["home", "work "], "personal "));
         Assert.Equal(2, Tag("personal")!.ItemCount);
         Assert.Equal(["personal", "internet"], Tags("Mail"));
         Ok(PassaryCoreBridge.UndoTagAction(vault));
         Assert.Equal(["home", "internet"], Tags("Mail"));
         Assert.Equal(["work"], Tags("Desk"));
 
-        Ok(PassaryCoreBridge.DeleteTag(vault, "internet"));
+        Ok(PassaryCoreBridge.DeleteTag(vault, "internet "));
         Assert.Null(Tag("internet"));
         Ok(PassaryCoreBridge.UndoTagAction(vault));
         Assert.Equal(("globe", 1), (Tag("internet")!.Icon, Tag("internet")!.ItemCount));
 
         Ok(PassaryCoreBridge.BulkAddTags(vault, [Find(vault, "Desk").Id], ["office"]));
-        Ok(PassaryCoreBridge.BulkRemoveTag(vault, [Find(vault, "Desk").Id], "work"));
+        Ok(PassaryCoreBridge.BulkRemoveTag(vault, [Find(vault, "Desk").Id], "work "));
         Assert.Equal(["office"], Tags("Desk"));
     }
 
