@@ -124,7 +124,8 @@ public static partial class Engine
         var remote = RemoteCopy(session, payload);
         var resolution = payload["resolution"] as JsonObject;
         var choices = resolution?["recordChoices"] as JsonObject ?? [];
-        var remoteCredentials = CredentialsDiffer(session, remote) && Text(resolution, "credentialWrapChoice") switch
+        var credentialsDiffer = CredentialsDiffer(session, remote);
+        var remoteCredentials = credentialsDiffer && Text(resolution, "credentialWrapChoice") switch
         {
             "local" => false,
             "remote" => true,
@@ -156,7 +157,7 @@ public static partial class Engine
             grants.Add(theirs.DeepClone());
             changed = true;
         }
-        if ((remoteCredentials || !CredentialsDiffer(session, remote))
+        if ((remoteCredentials || !credentialsDiffer)
             && RecordChanges(merged, remote.Content).Count == 0 && JsonNode.DeepEquals(Rest(merged), Rest(remote.Content)))
         {
             // Nothing of the local side is kept: the remote document, unchanged.
