@@ -173,7 +173,7 @@ namespace WelleZo
             if (PasswordBox.Password != ConfirmCreatePasswordBox.Password) { StatusText.Text = "Passwords do not match"; return; }
             var masterPassword = PasswordBox.Password;
             newVaultSuggestedName = VaultNameBox.Text.Trim();
-            byte[]? keyA = UseKeyfileToggle.IsChecked == true ? keyfileBytes : null;
+            byte[]? keyA = keyfileBytes;
             // A generated keyfile must be backed up first; without the backup, losing the
             // in-memory copy would make the new vault impossible to open.
             if (keyA is not null && generatedKeyfileNeedsBackup)
@@ -304,6 +304,9 @@ namespace WelleZo
             if (enabled)
             {
                 UseKeyfileToggle.IsChecked = false;
+                // An already unchecked toggle raises no event, so its handler is run here to wipe a
+                // keyfile held from unlock mode.
+                UseKeyfileToggle_Changed(UseKeyfileToggle, new RoutedEventArgs());
             }
             if (!enabled)
             {

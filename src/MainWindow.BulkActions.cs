@@ -452,6 +452,7 @@ public sealed partial class MainWindow
         var parentId = (BulkFolderCombo.SelectedItem as FolderSummary)?.Id;
         // The ids known before, so the folder just created is the one whose id is new.
         var knownFolderIds = folders.Select(folder => folder.Id).ToHashSet();
+        var selectedIds = SelectedItemIds();
         // The new folder is created inside the currently chosen target, or at the root when none
         // is chosen.
         var result = PassaryCoreBridge.AddFolder(id, new FolderEditInput(null, name, parentId, null));
@@ -463,6 +464,13 @@ public sealed partial class MainWindow
 
         BulkInlineFolderNameBox.Text = "";
         await RefreshVaultAsync("Folder added.");
+        // The refresh rebuilds every row unticked, so the rows ticked for the move are ticked again.
+        foreach (var item in visibleEntryItems.Where(item => selectedIds.Contains(item.Id)))
+        {
+            item.IsSelected = true;
+        }
+        UpdateBulkActionState();
+        UpdateSelectionSummary();
         // The refresh rebuilds the folder collection, so the list is rebound to pick up the new
         // folder.
         BulkFolderList.ItemsSource = folders;

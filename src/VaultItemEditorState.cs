@@ -47,12 +47,8 @@ internal sealed class VaultUrlEditorItem : INotifyPropertyChanged
         get => url;
         set
         {
-            // A pattern that still mirrors the URL follows it; one of the rule's own is kept.
-            var previous = url;
-            if (!Set(ref url, value ?? "", nameof(Url))) return;
-            if (advancedPattern == previous) AdvancedPattern = url;
             // MatchPatternDisplay can fall back to Url, so a URL change must refresh it too.
-            Notify(nameof(MatchPatternDisplay));
+            if (Set(ref url, value ?? "", nameof(Url))) Notify(nameof(MatchPatternDisplay));
         }
     }
 

@@ -146,7 +146,7 @@ public static partial class Engine
                 wrapped.AsSpan(key.Length), key, Encoding.UTF8.GetBytes(vaultId + "/" + deviceId));
             return key;
         }
-        catch (Exception error) when (error is CryptographicException or FormatException or ArgumentException)
+        catch (Exception error) when (error is CryptographicException or FormatException or ArgumentException or OverflowException)
         {
             throw new EngineException(refusal);
         }

@@ -18,11 +18,11 @@ namespace PassaryPlatform;
 /// Resolving takes each record changed on one side from that side, and each conflict from the
 /// side its choice ("local" or "remote", keyed by the conflict id) names; a conflict kept local
 /// records the remote version it overrode in its history, so the other side takes it as a
-/// descendant. The credentials come from the side credentialWrapChoice names. Device grants are
-/// merged by device, the later event (approval or revocation) winning; the rest of the content
-/// (settings and the like) stays local. Where the merge keeps the local vault as it is, or takes
-/// the remote one unchanged, that document is handed back as it is, so two devices settle on one;
-/// otherwise the merged vault is encrypted anew. Either way it is dirty until the save token
+/// descendant. The credentials come from the side credentialWrapChoice names, the remote one
+/// when none is named. Device grants are merged by device, the later event (approval or
+/// revocation) winning; the rest of the content (settings and the like) stays local. Where the
+/// merge keeps the local vault as it is, or takes the remote one unchanged, that document is
+/// handed back as it is, so two devices settle on one; otherwise the merged vault is encrypted anew. Either way it is dirty until the save token
 /// confirms it.
 /// </summary>
 public static partial class Engine
@@ -128,8 +128,8 @@ public static partial class Engine
         var remoteCredentials = credentialsDiffer && Text(resolution, "credentialWrapChoice") switch
         {
             "local" => false,
-            "remote" => true,
-            _ => throw new EngineException("Choose the local or the remote vault credentials.")
+            // The window gives no choice only on a fast-forward, where the local side is the one last synced.
+            _ => true
         };
         var merged = (JsonObject)session.Content.DeepClone();
         var changed = remoteCredentials;

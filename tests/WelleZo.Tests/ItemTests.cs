@@ -46,11 +46,11 @@ public class ItemTests
     }
 
     [Fact]
-    public void EditorRowsKeepTheirMatchModesAndFieldTypesAndAnAdvancedPatternFollowsItsUrl()
+    public void EditorRowsKeepTheirMatchModesFieldTypesAndTypedAdvancedPatterns()
     {
         var vault = NewVault();
         VaultUrlEditorItem Rule(int position, string url, string mode) => new(position: position) { Url = url, MatchMode = mode };
-        var advanced = Rule(1, "https://old.example.org/login", "advanced");
+        var advanced = Rule(1, "https://mail.example.org/account/", "advanced");
         advanced.AdvancedMatchType = "url-prefix";
         Ok(PassaryCoreBridge.AddItem(vault, Input("Mail") with
         {
@@ -59,14 +59,16 @@ public class ItemTests
         }));
 
         var detail = Detail(vault, "Mail");
-        Assert.Equal([("base-domain", "https://mail.example.org"), ("advanced", "https://old.example.org/login")],
+        Assert.Equal([("base-domain", "https://mail.example.org"), ("advanced", "https://mail.example.org/account/")],
             detail.Urls.Select(url => (url.MatchMode, url.MatchPatternDisplay)));
         Assert.Equal([("concealed", "1234", ""), ("autofill", "me@example.org", "email")],
             detail.CustomFields.Select(field => (field.Type, field.Value, field.AutofillName)));
-        detail.Urls[1].Url = "https://new.example.org/login";
+        // The URL typed on, key by key: the prefix saved for it stays as it is.
+        foreach (var character in "login") detail.Urls[1].Url += character;
         Ok(PassaryCoreBridge.UpdateItem(vault, detail.Id, Input("Mail") with { Urls = detail.Urls, CustomFields = detail.CustomFields }));
         var rule = Detail(vault, "Mail").Urls[1];
-        Assert.Equal(("url-prefix", "https://new.example.org/login"), (rule.AdvancedMatchType, rule.AdvancedPattern));
+        Assert.Equal(("url-prefix", "https://mail.example.org/account/", "https://mail.example.org/account/login"),
+            (rule.AdvancedMatchType, rule.AdvancedPattern, rule.Url));
     }
 
     [Fact]

@@ -204,18 +204,30 @@ public class ToolsTests
     }
 
     [Fact]
-    public void CopiesWhoseCredentialsDifferAreOfferedTheChoiceAndKeepTheChosenOnes()
+    public void CopiesWhoseCredentialsDifferKeepTheChosenOnesAndAnUnchangedCopyTakesTheRemoteOnes()
     {
-        var a = NewVault();
-        var b = PassaryCoreBridge.UnlockSession(Encoding.UTF8.GetBytes(Persisted(a)), Password, null).Summary!.SessionId;
-        Ok(PassaryCoreBridge.RekeySession(a, Password, "changed on a", null));
-        var remote = Persisted(a);
+        var b = NewVault();
+        var saved = Encoding.UTF8.GetBytes(Persisted(b));
+        var a = PassaryCoreBridge.UnlockSession(saved, Password, null).Summary!.SessionId;
+        var c = PassaryCoreBridge.UnlockSession(saved, Password, null).Summary!.SessionId;
+        Ok(PassaryCoreBridge.RekeySession(b, Password, "changed on b", null));
+        Ok(PassaryCoreBridge.AddItem(b, Login("Added on B", "b-1")));
+        var remote = Persisted(b);
 
-        Assert.True(PassaryCoreBridge.ReviewSync(b, remote).Review!.CredentialWrapConflict);
-        Assert.False(PassaryCoreBridge.ResolveSync(b, remote, new Dictionary<string, string>(), null).Ok);
-        var resolved = PassaryCoreBridge.ResolveSync(b, remote, new Dictionary<string, string>(), "remote").Resolution!;
-        Assert.Equal(remote, resolved.EncryptedVault);
-        Assert.True(PassaryCoreBridge.UnlockSession(Encoding.UTF8.GetBytes(resolved.EncryptedVault), "changed on a", null).Ok);
+        // A, unchanged since it last synced, fast-forwards with no choices: B's password and item.
+        var review = PassaryCoreBridge.ReviewSync(a, remote).Review!;
+        Assert.Equal(("remote-ahead", true), (review.Relationship, review.CredentialWrapConflict));
+        var accepted = PassaryCoreBridge.ResolveSync(a, remote, new Dictionary<string, string>(), null).Resolution!;
+        Ok(PassaryCoreBridge.ConfirmPersisted(a, accepted.SaveToken));
+        Assert.Equal((remote, remote, remote),
+            (accepted.EncryptedVault, PassaryCoreBridge.ExportVault(a).VaultJson, PassaryCoreBridge.ExportVault(b).VaultJson));
+        Assert.Equal("b-1", PassaryCoreBridge.ItemDetail(a, Find(a, "Added on B").Id).Item!.Password);
+        Assert.True(PassaryCoreBridge.UnlockSession(Encoding.UTF8.GetBytes(accepted.EncryptedVault), "changed on b", null).Ok);
+
+        // C, asked, keeps its own password and still takes the item.
+        var kept = PassaryCoreBridge.ResolveSync(c, remote, new Dictionary<string, string>(), "local").Resolution!;
+        Assert.True(PassaryCoreBridge.UnlockSession(Encoding.UTF8.GetBytes(kept.EncryptedVault), Password, null).Ok);
+        Assert.Equal("b-1", PassaryCoreBridge.ItemDetail(c, Find(c, "Added on B").Id).Item!.Password);
     }
 
     [Fact]

@@ -32,14 +32,15 @@ public class VaultTests
     {
         var id = PassaryCoreBridge.CreateEmptySession("correct horse battery", null).Summary!.SessionId;
         var saved = JsonNode.Parse(PassaryCoreBridge.ExportVault(id).VaultJson!)!;
-        foreach (var damage in new Action<JsonObject>[]
+        foreach (var damage in new Action<JsonNode>[]
         {
-            record => record["ciphertext"] = "AAAA",
-            record => record.Remove("nonce")
+            vault => vault["records"]![0]!["ciphertext"] = "AAAA",
+            vault => vault["records"]![0]!.AsObject().Remove("nonce"),
+            vault => vault["manifest"]!["keyWrap"]!["wrappedKey"] = "AAAA"
         })
         {
             var damaged = saved.DeepClone();
-            damage(damaged["records"]![0]!.AsObject());
+            damage(damaged);
             var unlocked = PassaryCoreBridge.UnlockSession(Encoding.UTF8.GetBytes(damaged.ToJsonString()), "correct horse battery", null);
             Assert.False(unlocked.Ok);
             Assert.False(string.IsNullOrEmpty(unlocked.Error));
