@@ -22,8 +22,8 @@ namespace PassaryPlatform;
 /// when none is named. Device grants are merged by device, the later event (approval or
 /// revocation) winning; the rest of the content (settings and the like) stays local. Where the
 /// merge keeps the local vault as it is, or takes the remote one unchanged, that document is
-/// handed back as it is, so two devices settle on one; otherwise the merged vault is encrypted anew. Either way it is dirty until the save token
-/// confirms it.
+/// handed back as it is, so two devices settle on one; otherwise the merged vault is encrypted
+/// anew. Either way it is dirty until the save token confirms it.
 /// </summary>
 public static partial class Engine
 {
@@ -125,12 +125,8 @@ public static partial class Engine
         var resolution = payload["resolution"] as JsonObject;
         var choices = resolution?["recordChoices"] as JsonObject ?? [];
         var credentialsDiffer = CredentialsDiffer(session, remote);
-        var remoteCredentials = credentialsDiffer && Text(resolution, "credentialWrapChoice") switch
-        {
-            "local" => false,
-            // The window gives no choice only on a fast-forward, where the local side is the one last synced.
-            _ => true
-        };
+        // The window gives no choice only on a fast-forward, where the local side is the one last synced.
+        var remoteCredentials = credentialsDiffer && Text(resolution, "credentialWrapChoice") != "local";
         var merged = (JsonObject)session.Content.DeepClone();
         var changed = remoteCredentials;
         foreach (var change in RecordChanges(session.Content, remote.Content))
