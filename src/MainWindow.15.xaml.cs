@@ -314,6 +314,7 @@ public sealed partial class MainWindow : Window
             // blocked.
             await FileIO.WriteBytesAsync(file, cryptoWizardKeyfileBytes);
             cryptoWizardKeyfileBackupSaved = true;
+            ContinueCryptoWizardChooseButton.IsEnabled = true;
             CryptoWizardStatusText.Text = "";
         }
         catch (Exception ex)
