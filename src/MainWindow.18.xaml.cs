@@ -341,9 +341,10 @@ public sealed partial class MainWindow : Window
         }
 
         // Empty and whitespace-only pieces are dropped. For example, "a, ,b," becomes ["a","b"].
-        // Duplicate entries are passed through as typed.
-        var aliases = TagAliasesBox.Text
-            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        // Duplicate entries are passed through as typed. The typed aliases are added to the tag's
+        // existing ones, which the box does not hold, so saving the icon keeps them.
+        var aliases = selected.Aliases.Concat(TagAliasesBox.Text
+            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)).ToArray();
         // A blank icon box is sent as null, which clears the icon.
         var icon = string.IsNullOrWhiteSpace(TagIconBox.Text) ? null : TagIconBox.Text.Trim();
         var result = PassaryCoreBridge.UpdateTagMetadata(id, selected.Name, new TagMetadataInput(
@@ -356,6 +357,7 @@ public sealed partial class MainWindow : Window
             StatusText.Text = result.Error ?? "Could not update tag metadata.";
             return;
         }
+        TagAliasesBox.Text = "";
         await RefreshVaultAsync("Tag metadata updated.");
     }
 
