@@ -139,7 +139,7 @@ public sealed partial class MainWindow : Window
     private async void OpenEntryLink_Click(object sender, RoutedEventArgs e)
     {
         if (sessionId is not { } linkedLaunchSessionId ||
-            detailsItem is null ||
+            detailsItem is not { } linkedItem ||
             sender is not FrameworkElement { Tag: string url })
         {
             return;
@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window
         await Launcher.LaunchUriAsync(uri);
         // Use is recorded with the session id captured before the awaits, not whatever session is
         // current when the launch returns.
-        await MarkItemUsedAsync(linkedLaunchSessionId, detailsItem.Id);
+        await MarkItemUsedAsync(linkedLaunchSessionId, linkedItem.Id);
     }
 
     private async void GetKeyfileHelp_Click(object sender, RoutedEventArgs e)
