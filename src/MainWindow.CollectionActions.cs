@@ -496,6 +496,7 @@ public sealed partial class MainWindow
             var root = document.RootElement;
             if (root.ValueKind != JsonValueKind.Object ||
                 !root.TryGetProperty("format", out var format) ||
+                format.ValueKind != JsonValueKind.String ||
                 format.GetString() != "PASSARY-RECOVERY-KIT-1" ||
                 !root.TryGetProperty("vaultFile", out var vaultFile) ||
                 vaultFile.ValueKind != JsonValueKind.Object)
