@@ -339,7 +339,7 @@ public sealed partial class MainWindow : Window
                 SidebarRenameNameBox.Text = sidebarTagSuggestions[sidebarTagSuggestionIndex];
             }
             // A chosen suggestion is an existing tag name. It still goes through the confirm
-            // handler, which acts on the box text whether or not the button is enabled.
+            // handler, which rejects a tag name that already exists.
             ConfirmSidebarRenameButton_Click(sender, new RoutedEventArgs());
             return;
         }
@@ -430,6 +430,11 @@ public sealed partial class MainWindow : Window
         }
         else if (sidebarInputMode == "create-tag")
         {
+            if (tags.Any(existing => existing.Name.Equals(nextName, StringComparison.Ordinal)))
+            {
+                StatusText.Text = "A tag with that name already exists.";
+                return;
+            }
             // A tag is created by writing metadata for the new name with an empty list.
             CoreEnvelope<SessionSummary> result = PassaryCoreBridge.UpdateTagMetadata(currentSessionId, nextName, new TagMetadataInput(false, null, Array.Empty<string>()));
             if (!result.Ok)
