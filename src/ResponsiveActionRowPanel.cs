@@ -29,7 +29,7 @@ public sealed class ResponsiveActionRowPanel : Panel
         if (Children.Count == 0) return default;
         var bounded = !double.IsInfinity(availableSize.Width);
         // Under an unbounded width the children are measured against double.MaxValue, and the
-        // reported width is the sum of their desired widths.
+        // reported width follows their desired widths.
         double availableWidth = bounded ? Math.Max(0d, availableSize.Width) : double.MaxValue;
 
         var primary = Children[0];
@@ -40,8 +40,8 @@ public sealed class ResponsiveActionRowPanel : Panel
         }
 
         var alternate = Children[1];
-        // Stacking is decided here only under a bounded width, so an unbounded measure always lays
-        // the actions out inline.
+        // Stacking is decided here under a bounded width; an unbounded measure decides it below
+        // from the inline width.
         if (bounded && availableWidth < StackBelowWidth)
         {
             primary.Measure(new Size((float)availableWidth, float.PositiveInfinity));
@@ -62,6 +62,11 @@ public sealed class ResponsiveActionRowPanel : Panel
         double width = bounded
             ? availableWidth
             : primary.DesiredSize.Width + InlineGap + alternate.DesiredSize.Width;
+        // An unbounded inline row narrower than the threshold is arranged stacked.
+        if (!bounded && width < StackBelowWidth)
+            return new Size(
+                (float)Math.Max(primary.DesiredSize.Width, alternate.DesiredSize.Width),
+                primary.DesiredSize.Height + (float)StackedGap + alternate.DesiredSize.Height);
         return new Size(
             (float)width,
             Math.Max(primary.DesiredSize.Height, alternate.DesiredSize.Height));
