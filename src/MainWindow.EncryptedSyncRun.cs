@@ -176,7 +176,7 @@ public sealed partial class MainWindow
         var local = SelectedFolderSyncTransport.InspectEncryptedVault(expectedLocalEncrypted, syncVaultId);
         // The transport steps of this run; each checks before and after its await that the run is
         // still current.
-        var run = new cm { bkk = this, id = id, syncVaultId = syncVaultId, syncVaultPath = syncVaultPath, expectedLocalEncrypted = expectedLocalEncrypted, transport = transport, adapter = adapter, cancellationToken = cancellationToken };
+        var run = new SyncRunContext { owner = this, id = id, syncVaultId = syncVaultId, syncVaultPath = syncVaultPath, expectedLocalEncrypted = expectedLocalEncrypted, transport = transport, adapter = adapter, cancellationToken = cancellationToken };
         Task<SelectedFolderReadResult> ReadCurrentRemoteAsync() => run.ReadRemoteAsync();
         Task EnsureCurrentTransportAsync() => run.VerifyLocalVaultUnchangedAsync();
         Task<SelectedFolderRemoteObject> WriteResolvedSyncArtifactAsync(string encrypted, string? version) => run.WriteRemoteAsync(encrypted, version!);

@@ -396,7 +396,7 @@ public sealed partial class MainWindow
         if (!enabled)
         {
             LockScreenVaultCard.Opacity = 1;
-            SetLockedVaultSwityzerlandChromeVisibility(false);
+            SetLockScreenGreetingVisibility(false);
             SetLockScreenTransitionState(LockScreenTransitionState.Locked);
         }
         // The settings controls are touched only when the settings view is set.

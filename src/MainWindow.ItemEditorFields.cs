@@ -186,7 +186,7 @@ public sealed partial class MainWindow : Window
         for (var index = 0; index < urlEditorItems.Length; index++)
         {
             urlEditorItems[index].Position = index;
-            urlEditorItems[index].SetCompactEditorLayout(stackEditorSmRows);
+            urlEditorItems[index].SetCompactEditorLayout(stackEditorRichFieldPairs);
             urlEditorItems[index].PropertyChanged -= EditorPreviewModel_PropertyChanged;
             urlEditorItems[index].PropertyChanged += EditorPreviewModel_PropertyChanged;
         }
@@ -250,7 +250,7 @@ public sealed partial class MainWindow : Window
     {
         foreach (var item in customFieldEditorItems)
         {
-            item.SetCompactEditorLayout(stackEditorSmRows);
+            item.SetCompactEditorLayout(stackEditorRichFieldPairs);
             item.PropertyChanged -= EditorPreviewModel_PropertyChanged;
             item.PropertyChanged += EditorPreviewModel_PropertyChanged;
         }

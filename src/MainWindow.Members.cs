@@ -34,7 +34,7 @@ public sealed partial class MainWindow
     private bool compactRowDensity;
     private bool compactTypedCollectionRows;
     private bool organizeCompactShowDetail;
-    private bool stackEditorSmRows;
+    private bool stackEditorRichFieldPairs;
     private bool settingsStackListRows;
     private bool entriesTableLayoutApplied;
     private double minimumWindowScale;
@@ -146,12 +146,12 @@ public sealed partial class MainWindow
     private sealed record SyncConflictSelection(bool Confirmed, IReadOnlyDictionary<string, string> Selections, string? CredentialSelection);
 
     /// <summary>
-    /// The captured state of one sync run. bkl stops the run once it is cancelled or the session
-    /// or vault it started in is gone.
+    /// The captured state of one sync run. EnsureRunCurrent stops the run once it is cancelled or
+    /// the session or vault it started in is gone.
     /// </summary>
-    private sealed partial class cm
+    private sealed partial class SyncRunContext
     {
-        internal MainWindow bkk = null!;
+        internal MainWindow owner = null!;
         internal ulong id;
         internal string syncVaultId = "";
         internal string syncVaultPath = "";
@@ -160,10 +160,10 @@ public sealed partial class MainWindow
         internal SyncAdapterConfig adapter = null!;
         internal CancellationToken cancellationToken;
 
-        internal void bkl()
+        internal void EnsureRunCurrent()
         {
             cancellationToken.ThrowIfCancellationRequested();
-            bkk.EnsureCurrentSyncContext(id, syncVaultId);
+            owner.EnsureCurrentSyncContext(id, syncVaultId);
         }
     }
 
@@ -379,7 +379,7 @@ public sealed partial class MainWindow
     private void SetShellSaving(bool saving) => SaveVaultMenuItem.IsEnabled = !saving && sessionId is not null;
 
     /// <summary>The device-unlock greeting and avatar of the lock screen.</summary>
-    private void SetLockedVaultSwityzerlandChromeVisibility(bool visible) =>
+    private void SetLockScreenGreetingVisibility(bool visible) =>
         LockScreenGreetingText.Visibility = LockScreenAvatarImage.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
 
     private void SetLockScreenTransitionState(LockScreenTransitionState state) => lockScreenTransitionState = state;

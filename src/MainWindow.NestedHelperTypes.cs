@@ -12,7 +12,7 @@ namespace WelleZo;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class cm
+    private sealed partial class SyncRunContext
     {
         /// <summary>
         /// Throws when the local vault no longer matches what sync started from: the path switched,
@@ -22,17 +22,17 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal async Task VerifyLocalVaultUnchangedAsync()
         {
-            // bkl() runs before and after every await in this class, so a state change or
-            // cancellation during the read is seen before the comparison runs.
-            bkl();
+            // EnsureRunCurrent() runs before and after every await in this class, so a state change
+            // or cancellation during the read is seen before the comparison runs.
+            EnsureRunCurrent();
             // The read is capped at 50 * 1024 * 1024 bytes (52,428,800), so a larger vault file
             // fails here instead of being compared.
             var localEncrypted = await BoundedFileReader.ReadUtf8Async(syncVaultPath, 50 * 1024 * 1024, cancellationToken);
-            bkl();
+            EnsureRunCurrent();
             var session = PassaryCoreBridge.GetSessionSummary(id);
             // A session that cannot be read, or has no summary, counts as changed, so a sync never
             // proceeds on an unknown local state.
-            if (bkk.vaultPath != syncVaultPath || localEncrypted != expectedLocalEncrypted || !session.Ok || session.Summary is null || session.Summary.Dirty)
+            if (owner.vaultPath != syncVaultPath || localEncrypted != expectedLocalEncrypted || !session.Ok || session.Summary is null || session.Summary.Dirty)
             {
                 throw new InvalidOperationException("The local vault changed while sync was running. Save it and retry sync.");
             }
@@ -40,17 +40,17 @@ public sealed partial class MainWindow : Window
 
         internal async Task<SelectedFolderReadResult> ReadRemoteAsync()
         {
-            bkl();
+            EnsureRunCurrent();
             var remote = await transport.ReadAsync(cancellationToken);
-            bkl();
+            EnsureRunCurrent();
             return remote;
         }
 
         internal async Task<SelectedFolderRemoteObject> WriteRemoteAsync(string encrypted, string version)
         {
-            bkl();
+            EnsureRunCurrent();
             var written = await transport.WriteAsync(encrypted, version, cancellationToken);
-            bkl();
+            EnsureRunCurrent();
             return written;
         }
 
@@ -62,24 +62,24 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal async Task AcceptWrittenRemoteAsync(SelectedFolderRemoteObject result)
         {
-            bkl();
-            await bkk.SaveAcceptedSyncStateAsync(syncVaultId, adapter, result);
-            bkl();
+            EnsureRunCurrent();
+            await owner.SaveAcceptedSyncStateAsync(syncVaultId, adapter, result);
+            EnsureRunCurrent();
             var localEncrypted = await BoundedFileReader.ReadUtf8Async(syncVaultPath, 50 * 1024 * 1024, cancellationToken);
-            bkl();
+            EnsureRunCurrent();
             if (SelectedFolderSyncTransport.HashContent(localEncrypted) != result.Descriptor.ContentHash)
             {
                 await WindowsSyncStore.MarkPendingAsync(syncVaultId, adapter.Id, adapter.Kind, "Local vault changed during transport; encrypted sync queued.", null, null, false);
-                bkl();
-                bkk.ScheduleAutomaticSyncRetry();
+                EnsureRunCurrent();
+                owner.ScheduleAutomaticSyncRetry();
             }
         }
 
         internal async Task RecordBackupProofAsync(SelectedFolderRemoteObject result)
         {
-            bkl();
-            await bkk.RecordEncryptedSyncBackupProofAsync(id, result.Descriptor.ContentHash);
-            bkl();
+            EnsureRunCurrent();
+            await owner.RecordEncryptedSyncBackupProofAsync(id, result.Descriptor.ContentHash);
+            EnsureRunCurrent();
         }
     }
 
@@ -388,7 +388,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class fb
+    private sealed partial class FolderFlattenState
     {
         public FolderSummary[] source = Array.Empty<FolderSummary>();
         public HashSet<string> visited = new();

@@ -273,7 +273,7 @@ public sealed partial class MainWindow : Window
             LoginCredentialsSecondRowDefinition, LoginPasswordPanel,
             layout.StackLoginCredentials, 16);
 
-        var smFieldPairs = new[]
+        var richFieldPairs = new[]
         {
             (CardIdentityGrid, CardIdentitySecondColumnDefinition,
                 CardIdentitySecondRowDefinition, (FrameworkElement)CardBrandBox),
@@ -304,7 +304,7 @@ public sealed partial class MainWindow : Window
             (SshPortGrid, SshPortSecondColumnDefinition,
                 SshPortSecondRowDefinition, SshFingerprintBox),
         };
-        foreach (var (grid, secondColumn, secondRow, secondField) in smFieldPairs)
+        foreach (var (grid, secondColumn, secondRow, secondField) in richFieldPairs)
         {
             PositionEditorFieldPair(
                 grid, secondColumn, secondRow, secondField, layout.StackRichFieldPairs, 8);
@@ -312,11 +312,11 @@ public sealed partial class MainWindow : Window
 
         // The flag is stored so URL and custom-field rows created later can start with the same
         // stacking as the rows updated here.
-        stackEditorSmRows = layout.StackRichFieldPairs;
+        stackEditorRichFieldPairs = layout.StackRichFieldPairs;
         foreach (var item in urlEditorItems)
-            item.SetCompactEditorLayout(stackEditorSmRows);
+            item.SetCompactEditorLayout(stackEditorRichFieldPairs);
         foreach (var field in customFieldEditorItems)
-            field.SetCompactEditorLayout(stackEditorSmRows);
+            field.SetCompactEditorLayout(stackEditorRichFieldPairs);
     }
 
     private static void PositionEditorFieldPair(
