@@ -333,9 +333,9 @@ internal sealed record CustomCollectionRow(ItemSummary Item, string[] Columns)
     public string Column1Label => LabelFor(0);
     public string Column2Label => LabelFor(1);
     public string Column3Label => LabelFor(2);
-    public Visibility Column1Visibility => RowVisibilityFor(0);
-    public Visibility Column2Visibility => RowVisibilityFor(1);
-    public Visibility Column3Visibility => RowVisibilityFor(2);
+    public Visibility Column1Visibility => ColumnVisibilityFor(0);
+    public Visibility Column2Visibility => ColumnVisibilityFor(1);
+    public Visibility Column3Visibility => ColumnVisibilityFor(2);
     public Visibility Column1ConcealedVisibility => ConcealedVisibilityFor(0);
     public Visibility Column2ConcealedVisibility => ConcealedVisibilityFor(1);
     public Visibility Column3ConcealedVisibility => ConcealedVisibilityFor(2);
@@ -363,7 +363,7 @@ internal sealed record CustomCollectionRow(ItemSummary Item, string[] Columns)
         return index < Columns.Length ? Columns[index] : string.Empty;
     }
 
-    private Visibility RowVisibilityFor(int index)
+    private Visibility ColumnVisibilityFor(int index)
     {
         return index < Columns.Length ? Visibility.Visible : Visibility.Collapsed;
     }

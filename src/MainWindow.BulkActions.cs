@@ -334,8 +334,8 @@ public sealed partial class MainWindow
         {
             // Only the right-clicked entry stays selected, so the move dialog that follows acts on
             // that one entry alone.
-            foreach (var i in visibleEntryItems)
-                i.IsSelected = ReferenceEquals(i, item);
+            foreach (var entry in visibleEntryItems)
+                entry.IsSelected = ReferenceEquals(entry, item);
         }
         finally
         {

@@ -270,12 +270,12 @@ public sealed partial class MainWindow
         var action = CollectionActionColor(activeItemType);
         NewItemButton.Background = new SolidColorBrush(action);
         NewItemButton.BorderBrush = new SolidColorBrush(action);
-        var passwordType = activeItemType is null or "login";
-        StrongestPasswordSortOption.Visibility = passwordType ? Visibility.Visible : Visibility.Collapsed;
-        WeakestPasswordSortOption.Visibility = passwordType ? Visibility.Visible : Visibility.Collapsed;
+        var isPasswordCollection = activeItemType is null or "login";
+        StrongestPasswordSortOption.Visibility = isPasswordCollection ? Visibility.Visible : Visibility.Collapsed;
+        WeakestPasswordSortOption.Visibility = isPasswordCollection ? Visibility.Visible : Visibility.Collapsed;
         // When the strength sort options are hidden, a selection at index 6 or 7 falls back to
         // index 0 so a hidden option does not stay selected.
-        if (!passwordType && SortCombo.SelectedIndex is 6 or 7) SortCombo.SelectedIndex = 0;
+        if (!isPasswordCollection && SortCombo.SelectedIndex is 6 or 7) SortCombo.SelectedIndex = 0;
     }
 
     /// <summary>

@@ -565,18 +565,18 @@ public sealed partial class MainWindow
         {
             // The previous envelope is staged before the core changes anything, so there is always
             // an undo copy once a change succeeds.
-            var recoverySlot = await StageCredentialRecoveryAsync(id);
-            if (recoverySlot is null) return;
+            var stagedRecoveryPath = await StageCredentialRecoveryAsync(id);
+            if (stagedRecoveryPath is null) return;
             var result = PassaryCoreBridge.RekeySession(
                 id, CurrentPasswordBox.Password, NewPasswordBox.Password, currentProof ?? keyfileBytes);
             if (!result.Ok || result.Summary is null)
             {
-                var cleanupError = DiscardStagedCredentialRecovery(recoverySlot);
+                var cleanupError = DiscardStagedCredentialRecovery(stagedRecoveryPath);
                 StatusText.Text = CredentialChangeFailure(
                     result.Error ?? "Could not change the master password.", cleanupError);
                 return;
             }
-            if (!await CommitCredentialRecoveryAsync(id, recoverySlot, "credential-rotation")) return;
+            if (!await CommitCredentialRecoveryAsync(id, stagedRecoveryPath, "credential-rotation")) return;
             CurrentPasswordBox.Password = "";
             NewPasswordBox.Password = "";
             ConfirmNewPasswordBox.Password = "";
@@ -655,18 +655,18 @@ public sealed partial class MainWindow
         newKeyfile = newKeyfile.ToArray();
         try
         {
-            var recoverySlot = await StageCredentialRecoveryAsync(id);
-            if (recoverySlot is null) return false;
+            var stagedRecoveryPath = await StageCredentialRecoveryAsync(id);
+            if (stagedRecoveryPath is null) return false;
             var result = PassaryCoreBridge.ReplaceSessionKeyfile(id, password, newKeyfile);
             if (!result.Ok || result.Summary is null)
             {
-                var cleanupError = DiscardStagedCredentialRecovery(recoverySlot);
+                var cleanupError = DiscardStagedCredentialRecovery(stagedRecoveryPath);
                 StatusText.Text = CredentialChangeFailure(
                     result.Error ?? "Could not apply keyfile.", cleanupError);
                 return false;
             }
             if (!await CommitCredentialRecoveryAsync(
-                    id, recoverySlot, "credential-rotation")) return false;
+                    id, stagedRecoveryPath, "credential-rotation")) return false;
             if (keyfileBytes is not null && !ReferenceEquals(keyfileBytes, newKeyfile))
                 CryptographicOperations.ZeroMemory(keyfileBytes);
             // This is yet another copy, because newKeyfile is zeroed on exit while keyfileBytes
@@ -690,18 +690,18 @@ public sealed partial class MainWindow
         if (!TryBeginCredentialChange(id)) return false;
         try
         {
-            var recoverySlot = await StageCredentialRecoveryAsync(id);
-            if (recoverySlot is null) return false;
+            var stagedRecoveryPath = await StageCredentialRecoveryAsync(id);
+            if (stagedRecoveryPath is null) return false;
             var result = PassaryCoreBridge.ReplaceSessionKeyfile(id, password, null);
             if (!result.Ok || result.Summary is null)
             {
-                var cleanupError = DiscardStagedCredentialRecovery(recoverySlot);
+                var cleanupError = DiscardStagedCredentialRecovery(stagedRecoveryPath);
                 StatusText.Text = CredentialChangeFailure(
                     result.Error ?? "Could not remove keyfile.", cleanupError);
                 return false;
             }
             if (!await CommitCredentialRecoveryAsync(
-                    id, recoverySlot, "credential-rotation")) return false;
+                    id, stagedRecoveryPath, "credential-rotation")) return false;
             // The old keyfile is zeroed only after the core has accepted the removal and the
             // previous envelope is committed.
             if (keyfileBytes is not null) CryptographicOperations.ZeroMemory(keyfileBytes);
@@ -721,18 +721,18 @@ public sealed partial class MainWindow
         if (!TryBeginCredentialChange(id)) return false;
         try
         {
-            var recoverySlot = await StageCredentialRecoveryAsync(id);
-            if (recoverySlot is null) return false;
+            var stagedRecoveryPath = await StageCredentialRecoveryAsync(id);
+            if (stagedRecoveryPath is null) return false;
             var result = PassaryCoreBridge.ReencryptSession(id, password);
             if (!result.Ok || result.Summary is null)
             {
-                var cleanupError = DiscardStagedCredentialRecovery(recoverySlot);
+                var cleanupError = DiscardStagedCredentialRecovery(stagedRecoveryPath);
                 StatusText.Text = CredentialChangeFailure(
                     result.Error ?? "Could not refresh the credential wrap.", cleanupError);
                 return false;
             }
             if (!await CommitCredentialRecoveryAsync(
-                    id, recoverySlot, "credential-wrap-refresh")) return false;
+                    id, stagedRecoveryPath, "credential-wrap-refresh")) return false;
             return await SaveCurrentVaultAsync(
                 id, "Credential wrap refreshed and previous envelope preserved.");
         }

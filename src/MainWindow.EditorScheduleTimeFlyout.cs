@@ -235,9 +235,9 @@ public sealed partial class MainWindow : Window
         controls.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         // The lower-cased label feeds both the decrease and increase names, e.g. "HOUR" gives
         // "Decrease hour" and "Increase hour".
-        var increaseLabel = label.ToLowerInvariant();
-        var decrease = EditorScheduleFlyoutIconButton("\uE738", $"Decrease {increaseLabel}", 34);
-        var increase = EditorScheduleFlyoutIconButton("\uE710", $"Increase {increaseLabel}", 34);
+        var stepperLabel = label.ToLowerInvariant();
+        var decrease = EditorScheduleFlyoutIconButton("\uE738", $"Decrease {stepperLabel}", 34);
+        var increase = EditorScheduleFlyoutIconButton("\uE710", $"Increase {stepperLabel}", 34);
         decrease.Click += (_, _) => adjust(-1);
         increase.Click += (_, _) => adjust(1);
         controls.Children.Add(decrease);
@@ -454,8 +454,8 @@ public sealed partial class MainWindow : Window
 
     private void LoadWorkspaceNote(string itemId)
     {
-        if (sessionId is not { } vaultId) return;
-        var result = PassaryCoreBridge.ItemDetail(vaultId, itemId);
+        if (sessionId is not { } id) return;
+        var result = PassaryCoreBridge.ItemDetail(id, itemId);
         if (!result.Ok || result.Item is not { } item)
         {
             StatusText.Text = result.Error ?? "Could not open the secure note.";

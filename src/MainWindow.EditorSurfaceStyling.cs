@@ -68,7 +68,7 @@ public sealed partial class MainWindow : Window
             "generic" => (Color.FromArgb(255, 11, 16, 27), Color.FromArgb(255, 217, 70, 239), (byte)36, new Point(1, 0)),
             _ => (Color.FromArgb(255, 11, 17, 29), Color.FromArgb(255, 139, 92, 246), (byte)46, new Point(1, 0))
         };
-        var center = CompositeEditorPreviewAccent(baseColor, accentColor, accentAlpha);
+        var accentGlow = CompositeEditorPreviewAccent(baseColor, accentColor, accentAlpha);
         if (type == "secure-note")
         {
             return new LinearGradientBrush
@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
                 EndPoint = new Point(0.15, 0.85),
                 GradientStops =
                 {
-                    new GradientStop { Color = center, Offset = 0 },
+                    new GradientStop { Color = accentGlow, Offset = 0 },
                     new GradientStop { Color = baseColor, Offset = 0.45 },
                     new GradientStop { Color = baseColor, Offset = 1 }
                 }
@@ -91,7 +91,7 @@ public sealed partial class MainWindow : Window
             RadiusY = 1.1,
             GradientStops =
             {
-                new GradientStop { Color = center, Offset = 0 },
+                new GradientStop { Color = accentGlow, Offset = 0 },
                 new GradientStop { Color = baseColor, Offset = 0.45 },
                 new GradientStop { Color = baseColor, Offset = 1 }
             }

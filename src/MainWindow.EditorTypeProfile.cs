@@ -57,9 +57,9 @@ public sealed partial class MainWindow : Window
         SshKeyFieldsPanel.Visibility = type == "ssh-key" ? Visibility.Visible : Visibility.Collapsed;
         WifiFieldsPanel.Visibility = type == "wifi" ? Visibility.Visible : Visibility.Collapsed;
         var supportsLoginCredentials = type == "login";
-        var secretVisibility = supportsLoginCredentials ? Visibility.Visible : Visibility.Collapsed;
-        LoginCredentialsSection.Visibility = secretVisibility;
-        UsernameBox.Visibility = secretVisibility;
+        var loginFieldsVisibility = supportsLoginCredentials ? Visibility.Visible : Visibility.Collapsed;
+        LoginCredentialsSection.Visibility = loginFieldsVisibility;
+        UsernameBox.Visibility = loginFieldsVisibility;
         // For non-login types both password boxes are hidden outright. Login types go through
         // SetItemPasswordRevealed instead, so that the masked box is shown again and any earlier
         // reveal is reset. That call does not move focus away from the control the user is on.
@@ -74,9 +74,9 @@ public sealed partial class MainWindow : Window
         }
         // The secret action row always starts hidden here, even for logins.
         LoginSecretActionsPanel.Visibility = Visibility.Collapsed;
-        UrlRulesSection.Visibility = secretVisibility;
-        TotpEditorSection.Visibility = secretVisibility;
-        TotpCodeText.Visibility = secretVisibility;
+        UrlRulesSection.Visibility = loginFieldsVisibility;
+        TotpEditorSection.Visibility = loginFieldsVisibility;
+        TotpCodeText.Visibility = loginFieldsVisibility;
         var isSecureNoteType = type == "secure-note";
         EditorNoteFormattingToolbar.Visibility = isSecureNoteType ? Visibility.Visible : Visibility.Collapsed;
         EditorNotesFieldLabelText.Visibility = isSecureNoteType ? Visibility.Collapsed : Visibility.Visible;
@@ -170,7 +170,7 @@ public sealed partial class MainWindow : Window
     private void ApplyEditorTheme(string type)
     {
         var accent = EditorAccentFor(type);
-        var purple = type switch
+        var saveButtonColor = type switch
         {
             "secure-note" => Color.FromArgb(255, 168, 85, 247),
             "payment-card" => Color.FromArgb(255, 59, 130, 246),
@@ -229,7 +229,7 @@ public sealed partial class MainWindow : Window
         CustomFieldsSection.BorderBrush = new SolidColorBrush(Color.FromArgb(0x12, 255, 255, 255));
         EditorAccentWash.Background = new SolidColorBrush(Color.FromArgb(0, 0, 0, 0));
         EditorPreviewFrame.Background = EditorPreviewBackground(type);
-        SaveItemButton.Background = new SolidColorBrush(purple);
+        SaveItemButton.Background = new SolidColorBrush(saveButtonColor);
         InspectorSection.Background = new SolidColorBrush(Color.FromArgb(0xFF, 8, 13, 22));
         ApplyCommonEditorControlSurfaces(type, accent, focusAccent);
     }

@@ -291,14 +291,14 @@ public sealed partial class MainWindow : Window
         try
         {
             using var document = JsonDocument.Parse(DecodeBase64Url(trimmed["passary-pair-v2.".Length..]));
-            var value2 = document.RootElement;
-            var id = value2.GetProperty("id").GetString() ?? "";
-            var key = value2.GetProperty("key").GetString() ?? "";
-            var browser = value2.GetProperty("browser").GetString() ?? "";
+            var root = document.RootElement;
+            var id = root.GetProperty("id").GetString() ?? "";
+            var key = root.GetProperty("key").GetString() ?? "";
+            var browser = root.GetProperty("browser").GetString() ?? "";
             var label = System.Text.RegularExpressions.Regex.Replace(
-                value2.GetProperty("label").GetString()?.Trim() ?? "", @"\s+", " ");
-            var createdAt = value2.GetProperty("createdAt").GetString() ?? "";
-            if (value2.GetProperty("version").GetInt32() != 2 ||
+                root.GetProperty("label").GetString()?.Trim() ?? "", @"\s+", " ");
+            var createdAt = root.GetProperty("createdAt").GetString() ?? "";
+            if (root.GetProperty("version").GetInt32() != 2 ||
                 !ExtensionPairingIdPattern.IsMatch(id) || !IsValidExtensionPairingKey(key) ||
                 browser is not ("chrome" or "firefox" or "other") || label.Length is 0 or > 80 ||
                 !IsCanonicalJavascriptIsoDate(createdAt))
@@ -381,7 +381,7 @@ public sealed partial class MainWindow : Window
                 // entry already uses it. A vault holding both forms therefore lists that key once.
                 if (pairings.Count < 10 && IsValidExtensionPairingKey(key) && keys.Add(key))
                     pairings.Add(new BrowserExtensionPairing(
-                        "legacy-" + key[..MaximumSyncAdapters], key, "chrome",
+                        "legacy-" + key[..16], key, "chrome",
                         "Chrome profile (legacy)", "1970-01-01T00:00:00.000Z", 1));
             }
             catch { }

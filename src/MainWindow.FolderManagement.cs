@@ -80,12 +80,12 @@ public sealed partial class MainWindow
             return;
         }
 
-        var play = PassaryCoreBridge.AddFolder(
+        var result = PassaryCoreBridge.AddFolder(
             activeSessionId,
             new FolderEditInput(null, name, null, null));
-        if (!play.Ok)
+        if (!result.Ok)
         {
-            StatusText.Text = play.Error ?? "Could not create folder.";
+            StatusText.Text = result.Error ?? "Could not create folder.";
             return;
         }
 

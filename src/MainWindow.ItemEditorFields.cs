@@ -217,7 +217,7 @@ public sealed partial class MainWindow : Window
 
     private void PopulateCustomFieldEditor(IEnumerable<VaultCustomFieldEditorItem> values, string itemType, IEnumerable<string> legacyTypeFieldLines)
     {
-        var items = values.Select(value => new VaultCustomFieldEditorItem(
+        var fieldItems = values.Select(value => new VaultCustomFieldEditorItem(
             value.Id,
             value.Label,
             value.Value,
@@ -231,18 +231,18 @@ public sealed partial class MainWindow : Window
         // values.
         if (itemType.Equals("generic", StringComparison.Ordinal))
         {
-            var existing = items.Select(value => value.Label).ToHashSet(StringComparer.CurrentCultureIgnoreCase);
+            var existing = fieldItems.Select(value => value.Label).ToHashSet(StringComparer.CurrentCultureIgnoreCase);
             foreach (var line in legacyTypeFieldLines)
             {
                 var separator = line.IndexOf('=');
                 var label = separator > 0 ? line[..separator].Trim() : line.Trim();
                 var fieldValue = separator > 0 ? line[(separator + 1)..].TrimStart() : "";
                 if (label.Length == 0 || !existing.Add(label)) continue;
-                items.Add(new VaultCustomFieldEditorItem(null, label, fieldValue, null, null));
+                fieldItems.Add(new VaultCustomFieldEditorItem(null, label, fieldValue, null, null));
             }
         }
 
-        customFieldEditorItems = items.ToArray();
+        customFieldEditorItems = fieldItems.ToArray();
         RefreshCustomFieldEditor();
     }
 

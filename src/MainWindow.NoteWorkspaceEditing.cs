@@ -84,17 +84,17 @@ public sealed partial class MainWindow : Window
             return true;
         // A dirty draft with no session or no loaded note reports failure, so the caller skips the
         // refresh and the draft stays on screen.
-        if (sessionId is not { } id || noteWorkspaceItem is not { } originalCandidate)
+        if (sessionId is not { } id || noteWorkspaceItem is not { } openNote)
             return false;
         // The item is reloaded rather than taken from noteWorkspaceItem, so every field other than
         // title and body is written back as it is stored now, not as it was when the note was
         // opened.
-        var original = PassaryCoreBridge.ItemDetail(id, originalCandidate.Id);
+        var reloaded = PassaryCoreBridge.ItemDetail(id, openNote.Id);
         // A failed load, a missing item or one with DeletedAt set leaves the draft unsaved and
         // open, and returns false so no vault refresh follows.
-        if (!original.Ok || original.Item is not { DeletedAt: null } currentItem)
+        if (!reloaded.Ok || reloaded.Item is not { DeletedAt: null } currentItem)
         {
-            StatusText.Text = original.Error ?? "The note is no longer available. Your draft has been kept open.";
+            StatusText.Text = reloaded.Error ?? "The note is no longer available. Your draft has been kept open.";
             return false;
         }
         // A blank title is saved as "Untitled note", matching the read-mode preview, and any other

@@ -69,21 +69,21 @@ namespace WelleZo
             AutomationProperties.SetName(requestBox, "Device enrollment request code");
             var requestToggle = new Button { Content = "Show manual request code", HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(0), Background = new SolidColorBrush(Windows.UI.Color.FromArgb(0, 0, 0, 0)), BorderThickness = new Thickness(0), Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 203, 213, 225)), FontSize = 14, FontWeight = Microsoft.UI.Text.FontWeights.Medium };
             requestToggle.Click += (_, _) => requestBox.Visibility = requestBox.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
-            var copyInstruction = new Border { Background = new SolidColorBrush(Windows.UI.Color.FromArgb(26, 59, 130, 246)), BorderBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(51, 59, 130, 246)), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(16), Child = new TextBlock { Text = $"Scan this on an already unlocked copy of the same vault. The request contains public keys only and expires at {request.ExpiresDisplay}.", Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 219, 234, 254)), TextWrapping = TextWrapping.Wrap, FontSize = 14, LineHeight = 21 } };
+            var scanInstruction = new Border { Background = new SolidColorBrush(Windows.UI.Color.FromArgb(26, 59, 130, 246)), BorderBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(51, 59, 130, 246)), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(16), Child = new TextBlock { Text = $"Scan this on an already unlocked copy of the same vault. The request contains public keys only and expires at {request.ExpiresDisplay}.", Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 219, 234, 254)), TextWrapping = TextWrapping.Wrap, FontSize = 14, LineHeight = 21 } };
             var qrImage = new Image { Source = qrBitmap, Width = 320, Height = 320, Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center };
             AutomationProperties.SetName(qrImage, "Passary device enrollment QR code");
             // QR modules must stay dark on a light background regardless of application theme.
             var qrFrame = new Border { Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 255, 255)), CornerRadius = new CornerRadius(16), Padding = new Thickness(16), HorizontalAlignment = HorizontalAlignment.Stretch, Child = qrImage };
-            var fingerprint = new Border { Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 2, 6, 23)), BorderBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 51, 65, 85)), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(16, 12, 16, 12), Child = new TextBlock { Text = request.Fingerprint, FontFamily = new FontFamily("Cascadia Mono"), Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 103, 232, 249)), TextWrapping = TextWrapping.Wrap } };
+            var fingerprintFrame = new Border { Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 2, 6, 23)), BorderBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 51, 65, 85)), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(16, 12, 16, 12), Child = new TextBlock { Text = request.Fingerprint, FontFamily = new FontFamily("Cascadia Mono"), Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 103, 232, 249)), TextWrapping = TextWrapping.Wrap } };
             var technicalDetails = new StackPanel { Spacing = 12 };
             technicalDetails.Children.Add(requestToggle);
             technicalDetails.Children.Add(requestBox);
             var technicalFrame = new Border { Background = new SolidColorBrush(Windows.UI.Color.FromArgb(153, 2, 6, 23)), BorderBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 30, 41, 59)), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(16), Child = technicalDetails };
             var verifySection = new StackPanel { Spacing = 4 };
             verifySection.Children.Add(new TextBlock { Text = "VERIFY ON BOTH DEVICES", Foreground = (Brush)RootShell.Resources["TextMuted"], FontSize = 12, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, CharacterSpacing = 75 });
-            verifySection.Children.Add(fingerprint);
+            verifySection.Children.Add(fingerprintFrame);
             var content = new StackPanel { Spacing = 20, HorizontalAlignment = HorizontalAlignment.Stretch };
-            content.Children.Add(copyInstruction);
+            content.Children.Add(scanInstruction);
             content.Children.Add(qrFrame);
             content.Children.Add(verifySection);
             content.Children.Add(technicalFrame);
@@ -92,8 +92,7 @@ namespace WelleZo
             // dialog open and reports the copy inside it instead of in the main status line.
             await ShowCanonicalDialogAsync("Request device access", content, "Done", "", "Copy request", ContentDialogButton.Primary, false, 672, true, () =>
             {
-                // The clipboard copy carries a 30 argument, likely a timeout so the code does not
-                // stay on the clipboard indefinitely.
+                // The request code is cleared from the clipboard after 30 seconds.
                 CopyToClipboard(request.Code, "Enrollment request", 30, false);
                 CanonicalDialogActionStatusText.Text = "Request copied";
                 CanonicalDialogActionStatusText.Visibility = Visibility.Visible;
@@ -173,10 +172,10 @@ namespace WelleZo
             if (PasswordBox.Password != ConfirmCreatePasswordBox.Password) { StatusText.Text = "Passwords do not match"; return; }
             var masterPassword = PasswordBox.Password;
             newVaultSuggestedName = VaultNameBox.Text.Trim();
-            byte[]? keyA = keyfileBytes;
+            byte[]? keyfile = keyfileBytes;
             // A generated keyfile must be backed up first; without the backup, losing the
             // in-memory copy would make the new vault impossible to open.
-            if (keyA is not null && generatedKeyfileNeedsBackup)
+            if (keyfile is not null && generatedKeyfileNeedsBackup)
             {
                 StatusText.Text = "Download the generated keyfile backup before creating this vault.";
                 return;
@@ -185,7 +184,7 @@ namespace WelleZo
             UpdateCreateVaultFormState();
             try
             {
-                var result = PassaryCoreBridge.CreateEmptySession(masterPassword, keyA);
+                var result = PassaryCoreBridge.CreateEmptySession(masterPassword, keyfile);
                 if (!result.Ok || result.Summary is null)
                 {
                     StatusText.Text = result.Error ?? "Failed to create vault";

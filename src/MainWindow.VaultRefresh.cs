@@ -676,7 +676,7 @@ public sealed partial class MainWindow : Window
         // Track folders that have already been laid out to stop infinite walks
         // on corrupt parent_id cycles before the native indent cap is reached.
         var visited = new HashSet<string>(StringComparer.Ordinal);
-        void Add(string? parentId, int depth)
+        void AddChildrenOf(string? parentId, int depth)
         {
             foreach (var folder in source.Where(folder => folder.ParentId == parentId)
                 .OrderBy(folder => folder.Name, StringComparer.CurrentCulture))
@@ -694,10 +694,10 @@ public sealed partial class MainWindow : Window
                     HasChildren = source.Any(candidate =>
                         candidate.ParentId == folder.Id)
                 });
-                Add(folder.Id, depth + 1);
+                AddChildrenOf(folder.Id, depth + 1);
             }
         }
-        Add(null, 0);
+        AddChildrenOf(null, 0);
         // Folders not reached from the roots, whose parent is missing or part of a cycle, are
         // shown as depth-0 roots, with their subtrees indented beneath them.
         foreach (var orphan in source.Where(folder => !visited.Contains(folder.Id))
@@ -715,7 +715,7 @@ public sealed partial class MainWindow : Window
                 Depth = 0,
                 HasChildren = source.Any(candidate => candidate.ParentId == orphan.Id)
             });
-            Add(orphan.Id, 1);
+            AddChildrenOf(orphan.Id, 1);
         }
         return result.ToArray();
     }

@@ -123,13 +123,13 @@ public sealed partial class MainWindow : Window
     }
     private async void OpenSecurityModelButton_Click(object sender, RoutedEventArgs e)
     {
-        var help = NonNull(NonNull(Content, "AppWindow content is unavailable.").XamlRoot, "AppWindow XamlRoot is unavailable.");
+        var xamlRoot = NonNull(NonNull(Content, "AppWindow content is unavailable.").XamlRoot, "AppWindow XamlRoot is unavailable.");
         var dialog = new ContentDialog
         {
             Title = "Security Action Hub and health score",
             PrimaryButtonText = "Got it",
             DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = help
+            XamlRoot = xamlRoot
         };
         dialog.Content = new ScrollView
         {
@@ -145,13 +145,13 @@ public sealed partial class MainWindow : Window
     }
     private async void OpenKeyfileGuideButton_Click(object sender, RoutedEventArgs e)
     {
-        var help = NonNull(NonNull(Content, "AppWindow content is unavailable.").XamlRoot, "AppWindow XamlRoot is unavailable.");
+        var xamlRoot = NonNull(NonNull(Content, "AppWindow content is unavailable.").XamlRoot, "AppWindow XamlRoot is unavailable.");
         var dialog = new ContentDialog
         {
             Title = "Good keyfile management",
             PrimaryButtonText = "Got it",
             DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = help
+            XamlRoot = xamlRoot
         };
         dialog.Content = new ScrollView
         {

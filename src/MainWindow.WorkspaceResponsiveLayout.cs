@@ -81,17 +81,17 @@ public sealed partial class MainWindow
     /// </summary>
     private void ApplyRecentVaultCardWidth(double width)
     {
-        var cardOuterWidth = double.IsFinite(LockedCard.Width) && LockedCard.Width > LockedCard.Padding.Left + LockedCard.Padding.Right
+        var cardInnerWidth = double.IsFinite(LockedCard.Width) && LockedCard.Width > LockedCard.Padding.Left + LockedCard.Padding.Right
             ? LockedCard.Width - LockedCard.Padding.Left - LockedCard.Padding.Right
             : width;
         // The empty panel is 12 narrower than the card interior and never below 1, so a tiny or
         // zero width still yields a positive size.
-        var emptyWidth = Math.Max(1, cardOuterWidth - 12);
+        var emptyWidth = Math.Max(1, cardInnerWidth - 12);
         NoRecentVaultsPanel.Width = emptyWidth;
 
         // A single recent vault takes the card's full interior width. With zero or several vaults,
         // each card gets the passed width.
-        var cardWidth = recentVaults.Length == 1 ? cardOuterWidth : width;
+        var cardWidth = recentVaults.Length == 1 ? cardInnerWidth : width;
         foreach (var entry in recentVaults)
         {
             entry.CardWidth = cardWidth;

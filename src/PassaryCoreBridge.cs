@@ -167,11 +167,11 @@ static class PassaryCoreBridge
                 return Failure<RecoveryVerification>(result.Error);
             }
             token = RequiredString(result.Result, "sessionHandle");
-            var summary = RequiredString(result.Result.GetProperty("summary"), "vaultId");
+            var unlockedVaultId = RequiredString(result.Result.GetProperty("summary"), "vaultId");
             // Vault ids are compared ordinally, so ids that differ only in case are treated as
             // different vaults.
-            return string.Equals(summary, expectedVaultId, StringComparison.Ordinal)
-                ? new CoreEnvelope<RecoveryVerification> { Ok = true, Item = new(summary) }
+            return string.Equals(unlockedVaultId, expectedVaultId, StringComparison.Ordinal)
+                ? new CoreEnvelope<RecoveryVerification> { Ok = true, Item = new(unlockedVaultId) }
                 : Failure<RecoveryVerification>("The encrypted backup belongs to a different vault.");
         }
         catch (Exception error)
@@ -2368,7 +2368,7 @@ static class PassaryCoreBridge
     static string TypeFieldKey(string type, string label)
     {
         var compact = new string(label.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
-        var aliases = type switch
+        var fieldKeys = type switch
         {
             "payment-card" => new[] { "cardholderName", "brand", "number", "expiryMonth", "expiryYear", "securityCode", "pin" },
             "identity" => new[] { "title", "firstName", "middleName", "lastName", "company", "email", "phone", "address1", "address2", "address3", "city", "state", "postalCode", "country", "socialSecurityNumber", "passportNumber", "licenseNumber" },
@@ -2379,7 +2379,7 @@ static class PassaryCoreBridge
             "generic" => new[] { label.Trim() },
             _ => Array.Empty<string>()
         };
-        return aliases.FirstOrDefault(candidate =>
+        return fieldKeys.FirstOrDefault(candidate =>
             new string(candidate.Where(char.IsLetterOrDigit).ToArray())
                 .Equals(compact, StringComparison.OrdinalIgnoreCase)) ?? "";
     }
@@ -2505,10 +2505,10 @@ static class PassaryCoreBridge
         var bits = 0;
         foreach (var character in secret)
         {
-            var sextet = character is >= 'A' and <= 'Z'
+            var quintet = character is >= 'A' and <= 'Z'
                 ? character - 'A'
                 : character - '2' + 26;
-            buffer = (buffer << 5) | sextet;
+            buffer = (buffer << 5) | quintet;
             bits += 5;
             if (bits >= 8)
             {

@@ -228,7 +228,7 @@ internal static class ResponsiveWorkspaceLayout
     }
 
     /// <summary>
-    /// Here "compact" is true from 384 up, not below it.
+    /// Labels show from 384 up, not below it.
     /// </summary>
     internal static ResponsiveBulkActionsLayoutPlan CalculateBulkActions(double workspaceWidth)
     {
@@ -239,17 +239,17 @@ internal static class ResponsiveWorkspaceLayout
                 "The bulk-actions width must be a positive finite value.");
         }
 
-        var compact = workspaceWidth >= EntriesLabelBreakpoint;
+        var showLabels = workspaceWidth >= EntriesLabelBreakpoint;
         var wide = workspaceWidth >= EntriesDensityBreakpoint;
         // The second value is 24 below 384, 16 from 384 to 511, and 24 again from 512 up.
         return new ResponsiveBulkActionsLayoutPlan(
-            compact,
-            !compact ? 24 : wide ? 24 : 16,
-            compact ? 16 : 8,
-            compact ? 8 : 4,
-            compact ? 12 : 8,
-            compact ? 16 : 20,
-            compact ? 8 : 4);
+            showLabels,
+            !showLabels ? 24 : wide ? 24 : 16,
+            showLabels ? 16 : 8,
+            showLabels ? 8 : 4,
+            showLabels ? 12 : 8,
+            showLabels ? 16 : 20,
+            showLabels ? 8 : 4);
     }
 
     /// <summary>
@@ -265,14 +265,14 @@ internal static class ResponsiveWorkspaceLayout
                 "The editor-form width must be a positive finite value.");
         }
 
-        var compact = workspaceWidth >= EntriesLabelBreakpoint;
+        var atLeastSmall = workspaceWidth >= EntriesLabelBreakpoint;
         var wide = workspaceWidth >= EntriesDensityBreakpoint;
 
         return new ResponsiveEditorFormLayoutPlan(
-            !compact,
+            !atLeastSmall,
             !wide,
-            !compact,
-            compact ? 20 : 16);
+            !atLeastSmall,
+            atLeastSmall ? 20 : 16);
     }
 
     internal static ResponsiveModalLayoutPlan CalculateModal(double viewportWidth, double viewportHeight)
@@ -519,15 +519,15 @@ internal static class ResponsiveWorkspaceLayout
                 "The Recovery width must be a positive finite value.");
         }
 
-        var mediumArtifacts = workspaceWidth >= RecoverySmallBreakpoint;
-        var largeArtifacts = workspaceWidth >= RecoveryLargeBreakpoint;
+        var atLeastSmall = workspaceWidth >= RecoverySmallBreakpoint;
+        var atLeastLarge = workspaceWidth >= RecoveryLargeBreakpoint;
         // The last two values stay at 24 at every width.
         return new ResponsiveRecoveryLayoutPlan(
-            !mediumArtifacts,
-            !largeArtifacts,
-            !largeArtifacts,
-            !mediumArtifacts,
-            !mediumArtifacts,
+            !atLeastSmall,
+            !atLeastLarge,
+            !atLeastLarge,
+            !atLeastSmall,
+            !atLeastSmall,
             24,
             24);
     }
@@ -544,7 +544,7 @@ internal static class ResponsiveWorkspaceLayout
         var mediumColumns = workspaceWidth >= SettingsSmallBreakpoint;
         var twoColumns = workspaceWidth >= SettingsMediumBreakpoint;
         // The large breakpoint changes only the danger-zone horizontal padding.
-        var third = workspaceWidth >= SettingsLargeBreakpoint;
+        var large = workspaceWidth >= SettingsLargeBreakpoint;
 
         return new ResponsiveSettingsLayoutPlan(
             !mediumColumns,
@@ -555,7 +555,7 @@ internal static class ResponsiveWorkspaceLayout
             twoColumns,
             mediumColumns ? 30 : 24,
             mediumColumns ? 24 : 20,
-            third ? 32 : mediumColumns ? 24 : 16,
+            large ? 32 : mediumColumns ? 24 : 16,
             mediumColumns ? 80 : 48,
             mediumColumns ? 96 : 56,
             mediumColumns ? 48 : 32,

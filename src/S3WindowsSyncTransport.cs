@@ -222,13 +222,13 @@ internal sealed class S3WindowsSyncTransport : IWindowsSyncTransport, IDisposabl
     private static string AwsEncode(string value)
     {
         var builder = new StringBuilder();
-        foreach (var character in Encoding.UTF8.GetBytes(value))
+        foreach (var octet in Encoding.UTF8.GetBytes(value))
         {
-            var safe = (char)character is >= 'A' and <= 'Z'
+            var safe = (char)octet is >= 'A' and <= 'Z'
                 or >= 'a' and <= 'z'
                 or >= '0' and <= '9'
                 or '-' or '.' or '_' or '~';
-            builder.Append(safe ? ((char)character).ToString() : $"%{character:X2}");
+            builder.Append(safe ? ((char)octet).ToString() : $"%{octet:X2}");
         }
         return builder.ToString();
     }

@@ -22,8 +22,9 @@ internal sealed record RecentVaultEntry(string Path, string Name, DateTimeOffset
     public string LastOpenedDisplay =>
         LastOpenedAt.ToLocalTime().ToString("d", CultureInfo.CurrentCulture);
 
-    /// <summary>Latest card width from <see cref="HomePage.RelayoutRecentCards"/>. Kept off the
-    /// JSON shape because vault ordering is the durable state; geometry is an observation.</summary>
+    /// <summary>Latest card width from <see cref="MainWindow.ApplyRecentVaultCardWidth"/>. Kept
+    /// off the JSON shape because vault ordering is the durable state; geometry is an
+    /// observation.</summary>
     [JsonIgnore]
     public double CardWidth
     {

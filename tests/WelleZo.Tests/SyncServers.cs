@@ -125,7 +125,7 @@ internal sealed class SyncServer : IDisposable
     SyncServer Ready(int port, string url)
     {
         Url = url;
-        var deadline = Stopwatch.StartNew();
+        var elapsed = Stopwatch.StartNew();
         while (true)
         {
             try
@@ -134,7 +134,7 @@ internal sealed class SyncServer : IDisposable
                 probe.Connect(IPAddress.Loopback, port);
                 return this;
             }
-            catch (SocketException) when (deadline.Elapsed < StartTimeout && !process.HasExited)
+            catch (SocketException) when (elapsed.Elapsed < StartTimeout && !process.HasExited)
             {
                 Thread.Sleep(100);
             }
