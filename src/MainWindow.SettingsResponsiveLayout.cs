@@ -199,7 +199,7 @@ public sealed partial class MainWindow
         CancelChangePasswordButton.HorizontalAlignment = layout.StackActionRows
             ? HorizontalAlignment.Stretch
             : HorizontalAlignment.Left;
-        ChangePasswordActionsGrid.ColumnSpacing = layout.StackActionRows ? 0 : MaximumSyncAdapters;
+        ChangePasswordActionsGrid.ColumnSpacing = layout.StackActionRows ? 0 : 16;
 
         SettingsDangerZone.CornerRadius = new CornerRadius(layout.DangerCornerRadius);
         // The negative horizontal margin equals the horizontal padding. The danger zone's

@@ -245,7 +245,7 @@ public sealed partial class MainWindow : Window
         var matches = MatchingRelatedItems();
         // Only the first 8 matches are shown; UpdateRelatedItemResultCount tells the user when
         // more matches exist.
-        RelatedItemsEditorList.ItemsSource = matches.Take(8).ToArray();
+        RelatedItemsEditorList.ItemsSource = matches.Take(RelatedItemPicker.ResultLimit).ToArray();
         RelatedItemsEmptyText.Text = relatedItemEditorOptions.Length == 0
             ? "No other active items are available."
             : "No matching items. Try another search or turn off Selected only.";
@@ -260,10 +260,10 @@ public sealed partial class MainWindow : Window
         var matches = MatchingRelatedItems();
         // The count covers all selected options, including ones hidden by the current search or
         // the 8-item cap.
-        var selected = relatedItemEditorOptions.Count(option => option.IsSelected);
-        RelatedItemsResultsText.Text = $"{selected} selected · {matches.Length} matching items"
-            + (matches.Length > 8
-                ? $". Showing the first {8}; search to narrow the list."
+        var selectedCount = relatedItemEditorOptions.Count(option => option.IsSelected);
+        RelatedItemsResultsText.Text = $"{selectedCount} selected · {matches.Length} matching items"
+            + (matches.Length > RelatedItemPicker.ResultLimit
+                ? $". Showing the first {RelatedItemPicker.ResultLimit}; search to narrow the list."
                 : "");
     }
 
