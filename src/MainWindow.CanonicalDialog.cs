@@ -165,7 +165,7 @@ public sealed partial class MainWindow
         string? secondaryButtonText = null,
         ContentDialogButton defaultButton = ContentDialogButton.Close,
         bool danger = false,
-        double width = 448,
+        double width = ResponsiveWorkspaceLayout.SmallModalMaximumWidth,
         bool primaryEnabled = true,
         Action? secondaryAction = null)
     {

@@ -624,7 +624,7 @@ public sealed partial class MainWindow : Window
     {
         pendingDeleteAction = null;
         DeleteConfirmOverlay.Visibility = Visibility.Collapsed;
-        deleteConfirmPreferredWidth = 448;
+        deleteConfirmPreferredWidth = ResponsiveWorkspaceLayout.SmallModalMaximumWidth;
         DeleteConfirmCard.Width = ConstrainFullWindowModalWidth(deleteConfirmPreferredWidth);
         DeleteConfirmFooter.Padding = new Thickness(24);
         ItemTypePickerOverlay.Visibility = Visibility.Collapsed;
@@ -649,7 +649,7 @@ public sealed partial class MainWindow : Window
         DeleteConfirmOverlay.Visibility = Visibility.Collapsed;
         // Both confirm and cancel restore the default 448-pixel card width and padding, so the
         // next confirmation starts from the default layout.
-        deleteConfirmPreferredWidth = 448;
+        deleteConfirmPreferredWidth = ResponsiveWorkspaceLayout.SmallModalMaximumWidth;
         DeleteConfirmCard.Width = ConstrainFullWindowModalWidth(deleteConfirmPreferredWidth);
         DeleteConfirmFooter.Padding = new Thickness(24);
         if (action is not null)

@@ -171,7 +171,7 @@ public sealed partial class MainWindow
         var syncVaultPath = vaultPath ?? throw new InvalidOperationException("The accepted local encrypted vault is unavailable.");
         // The read is capped at 52428800 bytes (50 MiB). These exact bytes are what gets
         // published, so the remote copy matches what was just saved.
-        var expectedLocalEncrypted = await BoundedFileReader.ReadUtf8Async(syncVaultPath, 52428800, cancellationToken);
+        var expectedLocalEncrypted = await BoundedFileReader.ReadUtf8Async(syncVaultPath, SelectedFolderSyncTransport.MaximumVaultBytes, cancellationToken);
         EnsureCurrentSyncContext(id, syncVaultId);
         var local = SelectedFolderSyncTransport.InspectEncryptedVault(expectedLocalEncrypted, syncVaultId);
         // The transport steps of this run; each checks before and after its await that the run is
@@ -245,7 +245,7 @@ public sealed partial class MainWindow
                     null,
                     ContentDialogButton.Close,
                     false,
-                    672);
+                    ResponsiveWorkspaceLayout.MediumModalMaximumWidth);
                 // The dialog result is used only if the same session and vault are still current.
                 EnsureCurrentSyncContext(id, syncVaultId);
                 if (restoreResult != ContentDialogResult.Primary)
@@ -433,7 +433,7 @@ public sealed partial class MainWindow
         EnsureCurrentSyncContext(id, syncVaultId);
         // The merged vault is read back from disk, not kept from memory. What is uploaded is
         // exactly what was persisted.
-        var merged = await BoundedFileReader.ReadUtf8Async(syncVaultPath, 52428800, cancellationToken);
+        var merged = await BoundedFileReader.ReadUtf8Async(syncVaultPath, SelectedFolderSyncTransport.MaximumVaultBytes, cancellationToken);
         EnsureCurrentSyncContext(id, syncVaultId);
         try
         {

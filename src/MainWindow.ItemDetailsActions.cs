@@ -566,7 +566,7 @@ public sealed partial class MainWindow
     {
         // Preferred width is stored so the card can be re-constrained later; it is clamped to the
         // current window now.
-        deleteConfirmPreferredWidth = 672;
+        deleteConfirmPreferredWidth = ResponsiveWorkspaceLayout.MediumModalMaximumWidth;
         DeleteConfirmCard.Width = ConstrainFullWindowModalWidth(deleteConfirmPreferredWidth);
         DeleteConfirmFooter.Padding = new Thickness(24, 16, 24, 24);
         bool single = count == 1;

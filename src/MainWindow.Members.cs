@@ -549,7 +549,7 @@ public sealed partial class MainWindow
         if (review.CredentialWrapConflict)
             cards.credentialSelector = AddSelector("Vault credentials", review.LocalUpdatedDisplay, review.RemoteUpdatedDisplay, "sync-credentials");
         var result = await ShowCanonicalDialogAsync("Review encrypted sync conflicts", new ScrollViewer { Content = panel, MaxHeight = 480 },
-            "Resolve and sync", "Cancel", null, ContentDialogButton.Close, false, 672, primaryEnabled: false);
+            "Resolve and sync", "Cancel", null, ContentDialogButton.Close, false, ResponsiveWorkspaceLayout.MediumModalMaximumWidth, primaryEnabled: false);
         static string Side((RadioButton, RadioButton, Border, Border) selector) => selector.Item1.IsChecked == true ? "local" : "remote";
         return new(result == ContentDialogResult.Primary,
             cards.selectors.ToDictionary(pair => pair.Key, pair => Side(pair.Value), StringComparer.Ordinal),

@@ -27,7 +27,7 @@ public sealed partial class MainWindow : Window
             EnsureRunCurrent();
             // The read is capped at 50 * 1024 * 1024 bytes (52,428,800), so a larger vault file
             // fails here instead of being compared.
-            var localEncrypted = await BoundedFileReader.ReadUtf8Async(syncVaultPath, 50 * 1024 * 1024, cancellationToken);
+            var localEncrypted = await BoundedFileReader.ReadUtf8Async(syncVaultPath, SelectedFolderSyncTransport.MaximumVaultBytes, cancellationToken);
             EnsureRunCurrent();
             var session = PassaryCoreBridge.GetSessionSummary(id);
             // A session that cannot be read, or has no summary, counts as changed, so a sync never
@@ -65,7 +65,7 @@ public sealed partial class MainWindow : Window
             EnsureRunCurrent();
             await owner.SaveAcceptedSyncStateAsync(syncVaultId, adapter, result);
             EnsureRunCurrent();
-            var localEncrypted = await BoundedFileReader.ReadUtf8Async(syncVaultPath, 50 * 1024 * 1024, cancellationToken);
+            var localEncrypted = await BoundedFileReader.ReadUtf8Async(syncVaultPath, SelectedFolderSyncTransport.MaximumVaultBytes, cancellationToken);
             EnsureRunCurrent();
             if (SelectedFolderSyncTransport.HashContent(localEncrypted) != result.Descriptor.ContentHash)
             {

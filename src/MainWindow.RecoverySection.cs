@@ -166,7 +166,7 @@ public sealed partial class MainWindow : Window
             null,
             ContentDialogButton.Primary,
             false,
-            448,
+            ResponsiveWorkspaceLayout.SmallModalMaximumWidth,
             true,
             null) != ContentDialogResult.Primary)
         {
@@ -215,7 +215,7 @@ public sealed partial class MainWindow : Window
             null,
             ContentDialogButton.Close,
             false,
-            448,
+            ResponsiveWorkspaceLayout.SmallModalMaximumWidth,
             true,
             null) != ContentDialogResult.Primary)
         {
@@ -295,7 +295,7 @@ public sealed partial class MainWindow : Window
             null,
             ContentDialogButton.Close,
             true,
-            448,
+            ResponsiveWorkspaceLayout.SmallModalMaximumWidth,
             true,
             null) != ContentDialogResult.Primary)
         {
@@ -552,7 +552,7 @@ public sealed partial class MainWindow : Window
             null,
             ContentDialogButton.Close,
             true,
-            448,
+            ResponsiveWorkspaceLayout.SmallModalMaximumWidth,
             true,
             null) != ContentDialogResult.Primary)
         {

@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window
         // Clamp to at least 1 so a very narrow workspace never yields a zero or negative width; 18
         // leaves room for the scrollbar. For example, 800 wide with 24 padding gives min(896, 800
         // - 48 - 18) = 734.
-        ImportsSection.Width = Math.Min(896, Math.Max(1, workspaceWidth - importsHorizontalPadding * 2 - 18));
+        ImportsSection.Width = Math.Min(896, Math.Max(1, workspaceWidth - importsHorizontalPadding * 2 - ResponsiveWorkspaceLayout.ScrollBarReserve));
         OrganizeSection.Width = modalLayout.LargeWidth;
         OrganizeSection.Height = modalLayout.OrganizeHeight;
         FolderManagementPanel.Height = modalLayout.OrganizeBodyHeight;

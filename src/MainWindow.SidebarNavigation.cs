@@ -83,7 +83,7 @@ public sealed partial class MainWindow
     {
         // The card width is stored so it can be constrained again against the window width after a
         // resize.
-        sidebarRenamePreferredWidth = 672;
+        sidebarRenamePreferredWidth = ResponsiveWorkspaceLayout.MediumModalMaximumWidth;
         SidebarRenameCard.Width = ConstrainFullWindowModalWidth(sidebarRenamePreferredWidth);
         SidebarRenameContent.Spacing = 16;
         sidebarInputMode = "create-folder";
@@ -122,7 +122,7 @@ public sealed partial class MainWindow
 
     private void CreateTagSidebarButton_Click(object sender, RoutedEventArgs e)
     {
-        sidebarRenamePreferredWidth = 448;
+        sidebarRenamePreferredWidth = ResponsiveWorkspaceLayout.SmallModalMaximumWidth;
         SidebarRenameCard.Width = ConstrainFullWindowModalWidth(sidebarRenamePreferredWidth);
         SidebarRenameContent.Spacing = 24;
         sidebarInputMode = "create-tag";

@@ -175,7 +175,7 @@ public sealed partial class MainWindow : Window
         try
         {
             // Reads at most 96 MiB (100,663,296 bytes) of the snapshot into memory.
-            data = await BoundedFileReader.ReadAsync(snapshot.FullName, 96 * 1024 * 1024);
+            data = await BoundedFileReader.ReadAsync(snapshot.FullName, BoundedFileReader.DefaultMaximumBytes);
         }
         catch (Exception ex)
         {

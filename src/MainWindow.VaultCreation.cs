@@ -49,7 +49,7 @@ namespace WelleZo
             byte[] bytes;
             // Reads at most 100,663,296 bytes (96 MiB) so a huge or wrong file cannot be pulled
             // into memory whole.
-            try { bytes = await BoundedFileReader.ReadAsync(selectedPath, 100_663_296, default, false); }
+            try { bytes = await BoundedFileReader.ReadAsync(selectedPath, BoundedFileReader.DefaultMaximumBytes, default, false); }
             catch (Exception ex) { if (version == vaultSessionVersion) { StatusText.Text = $"Could not read the selected vault: {ex.Message}"; } return; }
             // The read was awaited, so the user may have locked, switched or reopened a vault
             // meanwhile; building a request from bytes of a vault that is no longer selected would
@@ -58,7 +58,7 @@ namespace WelleZo
             var requestResult = PassaryCoreBridge.RequestDeviceEnrollment(bytes);
             if (!requestResult.Ok || requestResult.EnrollmentRequest is null) { StatusText.Text = requestResult.Error ?? "Could not create a device enrollment request."; return; }
             var request = requestResult.EnrollmentRequest;
-            var qrPixels = QrCodeImageEncoder.EncodeBgraPixels(request.Code, 320);
+            var qrPixels = QrCodeImageEncoder.EncodeBgraPixels(request.Code, QrCodeImageEncoder.DefaultSize);
             var qrBitmap = new WriteableBitmap(qrPixels.Width, qrPixels.Height);
             // The encoder returns BGRA pixels sized to fit a 320 pixel square, which matches the
             // WriteableBitmap pixel layout. They are copied into the bitmap, and Invalidate makes
@@ -90,7 +90,7 @@ namespace WelleZo
             content.Children.Add(new TextBlock { Text = "Passary does not send this request anywhere. After approval, bring back the updated encrypted vault through an export or one of your configured encrypted sync adapters.", TextWrapping = TextWrapping.Wrap, Foreground = (Brush)RootShell.Resources["TextMuted"], FontSize = 12, LineHeight = 18 });
             // Copying is the primary action while "Done" closes the dialog. The callback keeps the
             // dialog open and reports the copy inside it instead of in the main status line.
-            await ShowCanonicalDialogAsync("Request device access", content, "Done", "", "Copy request", ContentDialogButton.Primary, false, 672, true, () =>
+            await ShowCanonicalDialogAsync("Request device access", content, "Done", "", "Copy request", ContentDialogButton.Primary, false, ResponsiveWorkspaceLayout.MediumModalMaximumWidth, true, () =>
             {
                 // The request code is cleared from the clipboard after 30 seconds.
                 CopyToClipboard(request.Code, "Enrollment request", 30, false);
@@ -134,7 +134,7 @@ namespace WelleZo
             if (expectedVaultId is null || sessionId is not { } activeSession) return;
             // Close is the default button so pressing Enter cancels rather than removing the
             // capability.
-            if (await ShowCanonicalDialogAsync("Disable Windows Hello device unlock?", "The local OS-protected capability will be removed. Your encrypted vault and master-password unlock remain unchanged.", "Disable", "Cancel", null, ContentDialogButton.Close, true, 448, true, null) != ContentDialogResult.Primary) return;
+            if (await ShowCanonicalDialogAsync("Disable Windows Hello device unlock?", "The local OS-protected capability will be removed. Your encrypted vault and master-password unlock remain unchanged.", "Disable", "Cancel", null, ContentDialogButton.Close, true, ResponsiveWorkspaceLayout.SmallModalMaximumWidth, true, null) != ContentDialogResult.Primary) return;
             // The confirmation dialog is awaited, so the deletion is skipped if the session or
             // vault changed while it was open.
             if (sessionId != activeSession || currentVaultId != expectedVaultId) return;

@@ -480,7 +480,7 @@ public sealed partial class MainWindow : Window {
         try {
             // The read is capped at 96 MiB. The bytes must match the fingerprint from this
             // session's last write or read, so changes made outside the session stop the kit.
-            var vaultBytes = await BoundedFileReader.ReadAsync(kitVaultPath, 96 * 1024 * 1024, CancellationToken.None, false);
+            var vaultBytes = await BoundedFileReader.ReadAsync(kitVaultPath, BoundedFileReader.DefaultMaximumBytes, CancellationToken.None, false);
             if (sessionId != id) {
                 return;
             }

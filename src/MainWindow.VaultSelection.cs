@@ -167,9 +167,9 @@ public sealed partial class MainWindow : Window
     private int sidebarTagSuggestionIndex = -1;
     private string folderManagementSortMode = "name";
     private string tagManagementSortMode = "name";
-    private double sidebarRenamePreferredWidth = 448;
-    private double canonicalDialogPreferredWidth = 448;
-    private double deleteConfirmPreferredWidth = 448;
+    private double sidebarRenamePreferredWidth = ResponsiveWorkspaceLayout.SmallModalMaximumWidth;
+    private double canonicalDialogPreferredWidth = ResponsiveWorkspaceLayout.SmallModalMaximumWidth;
+    private double deleteConfirmPreferredWidth = ResponsiveWorkspaceLayout.SmallModalMaximumWidth;
     private WindowsRecoveryState recoveryState = new WindowsRecoveryState(null, null, null, null, null, null, null, null, null, null, null);
     private readonly Dictionary<string, int> compromisedPasswordCounts = new(StringComparer.Ordinal);
     private readonly ClipboardOwnership clipboardOwnership = new();

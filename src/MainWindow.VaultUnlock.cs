@@ -426,7 +426,7 @@ public sealed partial class MainWindow : Window
                     "Migrate V" + inspection.Inspection.FileFormatVersion + " vault to V3?",
                     "Passary can open this older vault only through an explicit V3 migration. The original file is not changed. Save the migrated vault after checking its contents.",
                     "Migrate and open", "Cancel",
-                    defaultButton: ContentDialogButton.Close, width: 448);
+                    defaultButton: ContentDialogButton.Close, width: ResponsiveWorkspaceLayout.SmallModalMaximumWidth);
                 if (migrate != ContentDialogResult.Primary)
                 {
                     PasswordBox.Password = "";

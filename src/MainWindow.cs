@@ -175,7 +175,7 @@ public sealed partial class MainWindow : Window
 
         // Folder renaming uses the wider card and hides the message line. Tag renaming uses 448
         // with the message line shown.
-        sidebarRenamePreferredWidth = 672;
+        sidebarRenamePreferredWidth = ResponsiveWorkspaceLayout.MediumModalMaximumWidth;
         SidebarRenameCard.Width = ConstrainFullWindowModalWidth(sidebarRenamePreferredWidth);
         SidebarRenameContent.Spacing = 16;
         sidebarRenameFolder = folder;
@@ -202,7 +202,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        sidebarRenamePreferredWidth = 448;
+        sidebarRenamePreferredWidth = ResponsiveWorkspaceLayout.SmallModalMaximumWidth;
         SidebarRenameCard.Width = ConstrainFullWindowModalWidth(sidebarRenamePreferredWidth);
         SidebarRenameContent.Spacing = 24;
         sidebarRenameFolder = null;
@@ -485,7 +485,7 @@ public sealed partial class MainWindow : Window
     private void CloseSidebarRenameOverlay()
     {
         SidebarRenameOverlay.Visibility = Visibility.Collapsed;
-        sidebarRenamePreferredWidth = 448;
+        sidebarRenamePreferredWidth = ResponsiveWorkspaceLayout.SmallModalMaximumWidth;
         SidebarRenameCard.Width = ConstrainFullWindowModalWidth(sidebarRenamePreferredWidth);
         SidebarRenameContent.Spacing = 16;
         SidebarRenameNameBox.Text = string.Empty;

@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
     private Task RunNativeExtensionBridgeAsync(CancellationToken cancellationToken)
     {
         return NativeExtensionBridgeTransport.RunAsync(
-            "Passary.Windows.ExtensionBridge.v1",
+            NativeExtensionBridgeProtocol.PipeName,
             async (request, token) => (await RouteNativeExtensionRequestAsync(request, token)).Response,
             cancellationToken);
     }
@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
         {
             // Recovery kits can embed a vault plus an encrypted draft, so they get a larger 96 MiB
             // read limit.
-            return await BoundedFileReader.ReadAsync(path, 96 * 1024 * 1024);
+            return await BoundedFileReader.ReadAsync(path, BoundedFileReader.DefaultMaximumBytes);
         }
         if (lockedChanges.TryGetValue(path, out var recovery))
         {

@@ -56,7 +56,7 @@ internal sealed class NativeExtensionBridgeProtocol
             RefreshPairings(context);
             return new(StatusResponse(context, String(request, "requestId")), false);
         }
-        if (String(request, "type") != "PASSARY_EXTENSION_SECURE_REQUEST") return Error("invalid-request");
+        if (String(request, "type") != NativeExtensionSecureBridge.SecureRequestType) return Error("invalid-request");
         // Every secure request fails while locked, and pairings are dropped at once so none
         // outlives the unlocked session.
         if (context.SessionId is null) { ClearUnlockedAuthorization(); return Error("vault-locked"); }

@@ -128,7 +128,7 @@ internal static class ResponsiveWorkspaceLayout
         // Label width is 148 below 384, 106 from 384 to 1023, and 58 from 1024 up.
         var entriesHeaderLabelWidth = viewportWidth < EntriesLabelBreakpoint
             ? 148d
-            : viewportWidth < EditorWideGapBreakpoint
+            : viewportWidth < EntriesInlineHeaderBreakpoint
                 ? 106d
                 : 58d;
         var entriesHorizontalPadding = viewportWidth < EntriesLabelBreakpoint
@@ -479,7 +479,7 @@ internal static class ResponsiveWorkspaceLayout
         return new ResponsiveItemTypePickerLayoutPlan(
             workspaceWidth < ItemTypePickerTwoColumnBreakpoint,
             workspaceWidth < SecuritySmallBreakpoint ? 16 : workspaceWidth < ItemTypePickerTwoColumnBreakpoint ? 24 : 32,
-            workspaceWidth < SecuritySmallBreakpoint ? 24 : 30);
+            workspaceWidth < ItemTypePickerLargeTitleBreakpoint ? 24 : 30);
     }
 
     internal static ResponsiveSecurityLayoutPlan CalculateSecurity(double workspaceWidth)

@@ -173,7 +173,7 @@ internal sealed class WebDavWindowsSyncTransport : IWindowsSyncTransport, IDispo
         cancellationToken = bodyTimeout.Token;
         // Content-Length is only advisory, so this is an early reject. The running check in the
         // loop enforces the 50 MiB cap for chunked or lying responses.
-        if (response.Content.Headers.ContentLength is > 50 * 1024 * 1024)
+        if (response.Content.Headers.ContentLength is > SelectedFolderSyncTransport.MaximumVaultBytes)
         {
             throw new System.IO.IOException("The WebDAV response exceeds the 50 MiB limit.");
         }
@@ -189,7 +189,7 @@ internal sealed class WebDavWindowsSyncTransport : IWindowsSyncTransport, IDispo
             }
             // Checked before writing, so the buffer never grows past 50 MiB. For example, 50 MiB
             // already buffered plus a 1-byte read is rejected.
-            if (output.Length + count > 50 * 1024 * 1024)
+            if (output.Length + count > SelectedFolderSyncTransport.MaximumVaultBytes)
             {
                 throw new System.IO.IOException("The WebDAV response exceeds the 50 MiB limit.");
             }
