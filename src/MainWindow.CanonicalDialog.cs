@@ -677,8 +677,7 @@ public sealed partial class MainWindow
             // third and then the second.
             for (var index = typeButtons.Length - 1; index > 0; index--)
             {
-                var insertAt = categoryStack.Children.IndexOf(typeButtons[index]);
-                categoryStack.Children.Insert(insertAt, new Border
+                categoryStack.Children.Insert(categoryStack.Children.IndexOf(typeButtons[index]), new Border
                 {
                     Height = 1,
                     Background = new SolidColorBrush(Windows.UI.Color.FromArgb(11, 255, 255, 255)),

@@ -28,10 +28,7 @@ public sealed partial class MainWindow
 
         if (summary.Summary.Dirty || vaultPath is null)
         {
-            var saved = await SaveCurrentVaultAsync(
-                id,
-                "Vault saved before changing credentials.");
-            if (!saved) return null;
+            if (!await SaveCurrentVaultAsync(id, "Vault saved before changing credentials.")) return null;
         }
 
         // An awaited save can complete after the session was locked or switched, so state is
@@ -51,8 +48,7 @@ public sealed partial class MainWindow
             if (VaultFilePersistence.Fingerprint(bytes) != expectedFingerprint)
                 throw new IOException("The vault file changed outside this session. " +
                     "Reopen it before changing credentials.");
-            var recoveryPath = RecoveryStatePath(stagedVaultId);
-            var directory = Path.GetDirectoryName(recoveryPath)!;
+            var directory = Path.GetDirectoryName(RecoveryStatePath(stagedVaultId))!;
             Directory.CreateDirectory(directory);
             var key = RecoveryStateKey(stagedVaultId);
             // A unique pending name keeps separate staging attempts from colliding. The file
@@ -87,8 +83,7 @@ public sealed partial class MainWindow
         if (currentVaultId is null || sessionId != id) return false;
         try
         {
-            var vaultId = currentVaultId;
-            var recoverySlotPath = CredentialRecoveryPath(vaultId);
+            var recoverySlotPath = CredentialRecoveryPath(currentVaultId);
             // Overwriting replaces the single recovery slot, so only the most recent previous
             // envelope is ever kept.
             File.Move(pendingPath, recoverySlotPath, overwrite: true);

@@ -33,10 +33,9 @@ public sealed partial class MainWindow : Window
 {
     private void OpenCryptoWizard(string mode)
     {
-        var id = sessionId;
         // The wizard needs an open session and is blocked during credential recovery, which
         // manages the same credential state.
-        if (id is null || credentialRecoveryInProgress)
+        if (sessionId is null || credentialRecoveryInProgress)
         {
             return;
         }

@@ -31,8 +31,7 @@ public sealed partial class MainWindow : Window
 
         // A name is passed only for a single item, so the prompt can name it. With several, only
         // the count is shown.
-        var single = count == 1 ? selected[0].Name : null;
-        ConfigureMoveToTrashConfirmation(single, count);
+        ConfigureMoveToTrashConfirmation(count == 1 ? selected[0].Name : null, count);
         // Nothing is deleted here. The action is stored and runs only if the confirmation overlay
         // is accepted, and it reads sessionId again at that time.
         pendingDeleteAction = async () =>
@@ -168,8 +167,7 @@ public sealed partial class MainWindow : Window
         if (sender is not Button { Tag: string tag }) return;
         var parts = tag.Split(':', 2, StringSplitOptions.TrimEntries);
         if (parts.Length != 2 || !int.TryParse(parts[1], out var offsetDays)) return;
-        var now = DateTimeOffset.Now;
-        var target = now.AddDays(offsetDays);
+        var target = DateTimeOffset.Now.AddDays(offsetDays);
         // Seconds are dropped. Purchase presets set only the date, so no time is applied there.
         var time = new TimeSpan(target.Hour, target.Minute, 0);
         switch (parts[0])

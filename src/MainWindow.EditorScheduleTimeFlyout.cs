@@ -166,8 +166,7 @@ public sealed partial class MainWindow : Window
         content.Children.Add(adjustGrid);
         content.Children.Add(quickActions);
         content.Children.Add(applyButton);
-        var presenter = EditorScheduleFlyoutFrame(content, width: 300);
-        flyout.Content = presenter;
+        flyout.Content = EditorScheduleFlyoutFrame(content, width: 300);
         flyout.ShowAt(target);
     }
 

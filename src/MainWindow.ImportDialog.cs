@@ -491,8 +491,7 @@ public sealed partial class MainWindow
     private void ImportAnotherButton_Click(object sender, RoutedEventArgs e)
     {
         // This falls back to KeePass when no mode was recorded.
-        string mode = importMode ?? "keepass";
-        OpenImportDialog(mode);
+        OpenImportDialog(importMode ?? "keepass");
     }
 
     private void ClearPendingImportState()

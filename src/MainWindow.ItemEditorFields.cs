@@ -153,9 +153,8 @@ public sealed partial class MainWindow : Window
             return null;
         }
 
-        var local = date.Value;
         var wallClock = DateTime.SpecifyKind(
-            local.Date.Add(new TimeSpan(time.Hours, time.Minutes, 0)),
+            date.Value.Date.Add(new TimeSpan(time.Hours, time.Minutes, 0)),
             DateTimeKind.Unspecified);
         var zoneOffset = TimeZoneInfo.Local.GetUtcOffset(wallClock);
         // Builds the instant from the picked date and the time picker's hour and minute, read as

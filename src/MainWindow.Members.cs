@@ -442,7 +442,7 @@ public sealed partial class MainWindow
     /// </summary>
     private static JsonArray ValidSyncAdapterNodes(JsonObject settings) => new(
         ((settings["sync"] as JsonObject)?["adapters"] as JsonArray ?? []).OfType<JsonObject>()
-            .Where(IsValidSyncAdapter).Select(value => (JsonNode?)value.DeepClone()).ToArray());
+            .Where(IsValidSyncAdapter).Select(value => value.DeepClone()).ToArray());
 
     private static SyncAdapterConfig[] SyncAdapterConfigs(JsonObject? settings) => settings is null ? [] :
         ValidSyncAdapterNodes(settings).Select(node => node.Deserialize<SyncAdapterConfig>(JsonSerializerOptions.Web)!).ToArray();

@@ -231,8 +231,7 @@ public sealed partial class MainWindow : Window
         RecoverySnapshotPasswordBox.Password = "";
         // A snapshot-specific keyfile wins over the live vault's keyfile. ToArray makes a private
         // copy, so zeroing restoreKeyfile on any exit never clears the live or snapshot buffer.
-        var sourceKeyfile = recoverySnapshotKeyfileBytes ?? keyfileBytes;
-        var restoreKeyfile = sourceKeyfile?.ToArray();
+        var restoreKeyfile = (recoverySnapshotKeyfileBytes ?? keyfileBytes)?.ToArray();
         var restoreKeyfileName = recoverySnapshotKeyfileBytes is not null ? recoverySnapshotKeyfileName : keyfileName;
         var restoreKeyfileFingerprint = recoverySnapshotKeyfileBytes is not null ? recoverySnapshotKeyfileFingerprint : keyfileFingerprint;
 

@@ -39,8 +39,7 @@ public sealed partial class MainWindow : Window
             ? RootShell.ActualWidth
             : workspaceWidth;
         var fullWindowLayout = ResponsiveWorkspaceLayout.CalculateModal(fullWindowWidth, workspaceHeight);
-        var entryLayout = ResponsiveWorkspaceLayout.Calculate(workspaceWidth);
-        double importsHorizontalPadding = entryLayout.PagePadding;
+        double importsHorizontalPadding = ResponsiveWorkspaceLayout.Calculate(workspaceWidth).PagePadding;
         ImportsScroll.Padding = new Thickness(importsHorizontalPadding, 20, importsHorizontalPadding, 32);
         // Clamp to at least 1 so a very narrow workspace never yields a zero or negative width; 18
         // leaves room for the scrollbar. For example, 800 wide with 24 padding gives min(896, 800
@@ -202,10 +201,9 @@ public sealed partial class MainWindow : Window
         EntriesDensityHost.Visibility = layout.ShowEntriesDensity
             ? Visibility.Visible : Visibility.Collapsed;
 
-        var labelVisibility = layout.ShowEntryActionLabels
+        NewItemButtonText.Visibility = layout.ShowEntryActionLabels
             ? Visibility.Visible
             : Visibility.Collapsed;
-        NewItemButtonText.Visibility = labelVisibility;
         // The bulk header geometry depends on the header layout and on the bulk padding, so both
         // responsive paths refresh it after their changes.
         UpdateBulkHeaderGeometry();

@@ -140,11 +140,10 @@ public sealed partial class MainWindow : Window
 
         // The full alias list is sent with the tag's existing metadata, replacing it rather than
         // appending server-side.
-        var aliases = tag.Aliases.Append(alias).ToArray();
         var envelope = PassaryCoreBridge.UpdateTagMetadata(
             id,
             tag.Name,
-            new TagMetadataInput(tag.Deprecated, tag.Icon, aliases));
+            new TagMetadataInput(tag.Deprecated, tag.Icon, tag.Aliases.Append(alias).ToArray()));
         if (!envelope.Ok)
         {
             StatusText.Text = envelope.Error ?? "Could not add the alias.";

@@ -322,10 +322,9 @@ public sealed partial class MainWindow
         UpdateSyncBusyState();
         try
         {
-            var adapterId = Guid.NewGuid().ToString();
             var adapter = new JsonObject
             {
-                ["protocolVersion"] = 1, ["id"] = adapterId, ["kind"] = "webdav",
+                ["protocolVersion"] = 1, ["id"] = Guid.NewGuid().ToString(), ["kind"] = "webdav",
                 ["displayName"] = displayName, ["enabled"] = true, ["endpoint"] = endpoint
             };
             // Credentials are written only when a username is present; a password with no username

@@ -218,9 +218,8 @@ public sealed partial class MainWindow : Window
         {
             return;
         }
-        var extension = Path.GetExtension(path);
         // Only .passaryvault files are remembered. Other paths are ignored without any message.
-        if (!extension.Equals(".passaryvault", StringComparison.OrdinalIgnoreCase))
+        if (!Path.GetExtension(path).Equals(".passaryvault", StringComparison.OrdinalIgnoreCase))
         {
             return;
         }

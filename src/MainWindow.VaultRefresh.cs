@@ -100,8 +100,7 @@ public sealed partial class MainWindow : Window
             {
                 // A failed save aborts the lock and the session stays open, so unsaved changes are
                 // not dropped.
-                var saved = await SaveCurrentVaultAsync(id, "Vault saved.");
-                if (!saved)
+                if (!await SaveCurrentVaultAsync(id, "Vault saved."))
                 {
                     return;
                 }
@@ -197,8 +196,7 @@ public sealed partial class MainWindow : Window
             }
             if (choice == ContentDialogResult.Primary)
             {
-                var saved = await SaveCurrentVaultAsync(id, "Vault saved.");
-                if (!saved)
+                if (!await SaveCurrentVaultAsync(id, "Vault saved."))
                 {
                     return;
                 }

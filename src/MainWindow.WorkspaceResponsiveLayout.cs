@@ -86,8 +86,7 @@ public sealed partial class MainWindow
             : width;
         // The empty panel is 12 narrower than the card interior and never below 1, so a tiny or
         // zero width still yields a positive size.
-        var emptyWidth = Math.Max(1, cardInnerWidth - 12);
-        NoRecentVaultsPanel.Width = emptyWidth;
+        NoRecentVaultsPanel.Width = Math.Max(1, cardInnerWidth - 12);
 
         // A single recent vault takes the card's full interior width. With zero or several vaults,
         // each card gets the passed width.

@@ -275,12 +275,10 @@ public sealed partial class MainWindow : Window
 
     private MenuFlyout CreateVaultContextMenu()
     {
-        MenuFlyout menu = new()
+        return new()
         {
             MenuFlyoutPresenterStyle = (Style)RootShell.Resources["VaultContextMenuPresenterStyle"]
         };
-
-        return menu;
     }
 
     private MenuFlyoutItem CreateVaultContextMenuItem(string text, string glyph, bool danger = false)

@@ -425,8 +425,7 @@ internal sealed class NativeExtensionBridgeProtocol
             };
             (candidate.MatchType == "parent-domain" ? parent : exact).Add(value);
         }
-        var richMatches = RichMatches(sessionId, target, request);
-        return new JsonArray(exact.Concat(parent).Concat(richMatches).Take(500).ToArray());
+        return new JsonArray(exact.Concat(parent).Concat(RichMatches(sessionId, target, request)).Take(500).ToArray());
     }
 
     /// <summary>

@@ -1513,8 +1513,7 @@ static class PassaryCoreBridge
             {
                 if (discardChanges)
                 {
-                    var lockAll = Call("system.lockAll", new { });
-                    if (lockAll.Ok)
+                    if (Call("system.lockAll", new { }).Ok)
                     {
                         lock (SessionGate)
                         {
@@ -2979,8 +2978,7 @@ static class PassaryCoreBridge
     {
         if (error is DllNotFoundException)
         {
-            var bundled = Path.Combine(AppContext.BaseDirectory, "passary_platform.dll");
-            return File.Exists(bundled)
+            return File.Exists(Path.Combine(AppContext.BaseDirectory, "passary_platform.dll"))
                 ? "Windows could not load Passary's native library or one of its dependencies. The library is installed; report this error and the Windows version to Passary support."
                 : "The Passary installation is incomplete: passary_platform.dll is missing beside PassaryWindows.exe. Close Passary and reinstall with the current Windows installer.";
         }

@@ -84,8 +84,7 @@ internal static class QrCodeImageDecoder
             throw new InvalidOperationException("Decoded QR image exceeds the safe pixel limit.");
 
         var reader = new BarcodeReaderGeneric { Options = new DecodingOptions { PossibleFormats = [BarcodeFormat.QR_CODE], TryHarder = true } };
-        var source = new RGBLuminanceSource(pixels, width, height, RGBLuminanceSource.BitmapFormat.BGRA32);
-        var result = reader.Decode(source);
+        var result = reader.Decode(new RGBLuminanceSource(pixels, width, height, RGBLuminanceSource.BitmapFormat.BGRA32));
         if (result is null || string.IsNullOrWhiteSpace(result.Text)) throw new InvalidOperationException("No QR code found in image.");
         if (result.Text.Length > MaximumPayloadCharacters) throw new InvalidOperationException("The QR payload exceeds the safe text limit.");
         return result.Text;
