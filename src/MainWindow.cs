@@ -430,7 +430,7 @@ public sealed partial class MainWindow : Window
         {
             if (tags.Any(existing => existing.Name.Equals(nextName, StringComparison.Ordinal)))
             {
-                StatusText.Text = "A tag with that name already exists.";
+                StatusText.Text = "That tag already exists.";
                 return;
             }
             // A tag is created by writing metadata for the new name with an empty list.
