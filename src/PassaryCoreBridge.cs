@@ -2287,6 +2287,8 @@ static class PassaryCoreBridge
     /// </summary>
     static void ApplyTypeFields(JsonObject item, string type, string[] lines)
     {
+        // The stored generic keys, so a label the details show for one maps back to that key.
+        var storedKeys = (item["data"] as JsonObject)?.Select(property => property.Key).ToArray() ?? [];
         foreach (var field in new[] { "paymentCard", "identity", "softwareLicense", "apiCredential", "sshKey", "wifi", "data" })
         {
             item.Remove(field);
@@ -2319,7 +2321,7 @@ static class PassaryCoreBridge
             // Only one leading space after "=" is dropped, so values whose own spacing matters,
             // such as keys, keep the rest.
             value = value.StartsWith(' ') ? value[1..] : value;
-            var key = TypeFieldKey(type, label);
+            var key = TypeFieldKey(type, label, storedKeys);
             if (key.Length == 0)
             {
                 throw new InvalidOperationException($"“{label}” is not a supported field for this item type.");
@@ -2361,10 +2363,10 @@ static class PassaryCoreBridge
 
     /// <summary>
     /// Labels are compared without punctuation or case. For example, "Card holder name" maps to
-    /// cardholderName. The generic type accepts any label as its own key, and an unknown label
-    /// returns an empty string.
+    /// cardholderName. The generic type takes the stored key whose shown label this is, else the
+    /// label as its own key, and an unknown label returns an empty string.
     /// </summary>
-    static string TypeFieldKey(string type, string label)
+    static string TypeFieldKey(string type, string label, string[] storedKeys)
     {
         var compact = new string(label.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
         var fieldKeys = type switch
@@ -2375,7 +2377,7 @@ static class PassaryCoreBridge
             "api-credential" => new[] { "service", "apiKey", "secret", "endpoint", "environment" },
             "ssh-key" => new[] { "username", "hostname", "port", "privateKey", "publicKey", "passphrase", "fingerprint" },
             "wifi" => new[] { "ssid", "password", "security", "hidden" },
-            "generic" => new[] { label.Trim() },
+            "generic" => new[] { storedKeys.FirstOrDefault(key => FriendlyFieldName(key) == label) ?? label.Trim() },
             _ => Array.Empty<string>()
         };
         return fieldKeys.FirstOrDefault(candidate =>

@@ -43,6 +43,12 @@ public class ItemTests
         Assert.Equal(("Tr0ub4dor&3-horse-staple", "mail@example.org"), (detail.Password, detail.Username));
         Assert.Equal(["visible | Account = 42"], detail.CustomFieldLines);
         Assert.Contains("Security Code = 123", Detail(vault, "Visa").TypeFieldLines);
+
+        // A generic item saved again with the lines its details show keeps its own keys.
+        Ok(PassaryCoreBridge.AddItem(vault, Input("Token", "generic", typeLines: ["apiToken = t-1"])));
+        var token = Detail(vault, "Token");
+        Ok(PassaryCoreBridge.UpdateItem(vault, token.Id, Input("Token", "generic", typeLines: token.TypeFieldLines)));
+        Assert.Equal(["Api Token = t-1"], Detail(vault, "Token").TypeFieldLines);
     }
 
     [Fact]
